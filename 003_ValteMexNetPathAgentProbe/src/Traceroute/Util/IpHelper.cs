@@ -1,0 +1,57 @@
+using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
+
+namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
+{
+    /// <summary>
+    /// Passes calls to the native iphlpapi functions so callers can depend on IIpHelper. Native
+    /// return codes come back unchanged, with 0 meaning success.
+    /// </summary>
+    internal class IpHelper : IIpHelper
+    {
+        /// <summary>
+        /// Shared by every instance, so the interface list reflects whatever the cache holds, not a
+        /// fresh query.
+        /// </summary>
+        internal static NetworkInterfaceCache cache = new NetworkInterfaceCache();
+        public static readonly IpHelper Default = new IpHelper();
+
+        [DllImport("iphlpapi.dll", SetLastError = true)]
+        private static extern int SendARP(uint destIp, uint srcIp, byte[] macAddress, ref uint macAddressLength);
+
+        [DllImport("iphlpapi.dll", SetLastError = true)]
+        private static extern int GetBestInterface(uint destAddr, out uint bestIfIndex);
+
+        [DllImport("Iphlpapi.dll", SetLastError = true)]
+        private static extern int GetBestRoute(uint dwDestAddr, uint dwSourceAddr, out MibIpforwardRow pBestRoute);
+
+        private IpHelper()
+        {
+            // Hide constructor for singleton
+        }
+
+        /// <summary>
+        /// IPv4 addresses as uint. On input macAddressLength is the buffer size; on output it is
+        /// the number of bytes written.
+        /// </summary>
+        public int SendArp(uint destIp, uint srcIp, byte[] macAddress, ref uint macAddressLength)
+        {
+            return SendARP(destIp, srcIp, macAddress, ref macAddressLength);
+        }
+
+        public int GetBestInterfaceIndex(uint destAddr, out uint bestIfIndex)
+        {
+            return GetBestInterface(destAddr, out bestIfIndex);
+        }
+
+        public int GetBestRouteEntry(uint dwDestAddr, uint dwSourceAddr, out MibIpforwardRow pBestRoute)
+        {
+            return GetBestRoute(dwDestAddr, dwSourceAddr, out pBestRoute);
+        }
+
+        public NetworkInterface[] GetAllNetworkInterfaces()
+        {
+            return cache.GetAllNetworkInterfaces();
+        }
+    }
+}

@@ -1,0 +1,46 @@
+using System;
+
+namespace ValteMex.Orion.NetPath.Logging {
+    public sealed class ErrCode : Exception
+    {
+        private ErrCode(int code)
+        {
+            this.CodeNumber = code;
+        }
+
+        /// <summary>
+        /// The exception is kept in ProvidedException, not passed to the base, so InnerException
+        /// stays null.
+        /// </summary>
+        private ErrCode(int code, Exception exception)
+        {
+            this.CodeNumber = code;
+            this.ProvidedException = exception;
+        }
+
+        public static ErrCode From(int code)
+        {
+            return new ErrCode(code);
+        }
+
+        public static ErrCode From(int code, Exception exception)
+        {
+            return new ErrCode(code, exception);
+        }
+
+        public override string ToString()
+        {
+            // With an inner exception the standard exception text is used; otherwise only the
+            // code, such as "ErrorCode: 42".
+            if (ProvidedException != null)
+            {
+                return base.ToString();
+            }
+            return $"ErrorCode: {this.CodeNumber}";
+        }
+
+        public Exception ProvidedException { get; }
+
+        public int CodeNumber { get; }
+    }
+}
