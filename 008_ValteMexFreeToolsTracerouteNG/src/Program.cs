@@ -13,7 +13,7 @@ using ValteMex.FreeTools.TracerouteNG.DataComponents;
 using ValteMex.FreeTools.TracerouteNG.DisplayComponents;
 using ValteMex.FreeTools.TracerouteNG.Dependencies;
 using ValteMex.FreeTools.TracerouteNG.Models;
-using ValteMex.Logging;
+using ValteMex.Orion.NetPath.Logging;
 using ValteMex.Npcap.Net;
 using Enum = ValteMex.NetPath.Client.Utility.Enum;
 

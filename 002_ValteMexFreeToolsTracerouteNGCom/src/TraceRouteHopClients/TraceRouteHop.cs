@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using PcapDotNet.Packets;
 using ValteMex.FreeTools.TracerouteNG.Common.Enums;
-using ValteMex.Logging;
+using ValteMex.Orion.NetPath.Logging;
 using ValteMex.NetPath.Client.Utility.Enum;
 
 namespace ValteMex.FreeTools.TracerouteNG.Common.TraceRouteHopClients

@@ -32,7 +32,7 @@ namespace ValteMex.NetPath.Probing.Common.Smoothing
             // Any value not listed falls back to path-based backward smoothing with a warning.
             switch (smoothingType)
             {
-                case SmoothingType.Initial:
+                case SmoothingType.VersionOne:
                     return new VersionOneSmoother();
                 case SmoothingType.Backward:
                     return new BackwardSmoother();

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using ValteMex.FreeTools.TracerouteNG.Models;
-using ValteMex.Logging;
+using ValteMex.Orion.NetPath.Logging;
 
 namespace ValteMex.FreeTools.TracerouteNG.DisplayComponents
 {

@@ -22,7 +22,7 @@ namespace ValteMex.NetPath.Probing.Common.Smoothing.PacketLoss
         private Dictionary<string, Dictionary<int, HopPacketLoss>> smoothedHopPacketLossByPathId = new Dictionary<string, Dictionary<int, HopPacketLoss>>();
         private static readonly Log Log = new Log();
 
-        public override SmoothingType SmoothingType => SmoothingType.PathBasedBackwardSmoother;
+        public override SmoothingType SmoothingType => SmoothingType.PathBasedBackward;
 
         protected override float CalculateTargetEndpointPacketLoss(IPathResult[] paths)
         {
