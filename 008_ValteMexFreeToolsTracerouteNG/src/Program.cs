@@ -124,11 +124,17 @@ namespace ValteMex.FreeTools.TracerouteNG
             {
                 Environment.Exit(0);
             }
+            // Mono cannot size a terminal: there the terminal must already hold 135x40 cells.
+            catch (NotSupportedException)
+            {
+                if (Console.WindowWidth < consoleWidth || Console.WindowHeight < 40)
+                    Environment.Exit(0);
+            }
          
             // Removes the Size entry from the console's system menu, so the 135-column layout
             // cannot be resized by the user.
             DeleteMenu(GetSystemMenu(GetConsoleWindow(), false), SC_SIZE, 0);
-            Console.BufferHeight = 300;
+            try { Console.BufferHeight = 300; } catch (NotSupportedException) { }
             while (true)
             {
                 // The log name uses a 12-hour clock with no AM/PM, so runs exactly twelve hours
@@ -137,7 +143,7 @@ namespace ValteMex.FreeTools.TracerouteNG
 
                 using (new ConsoleState(noCursorReset: true))
                 {
-                    Console.WindowWidth = consoleWidth;
+                    try { Console.WindowWidth = consoleWidth; } catch (NotSupportedException) { }
 
                     try
                     {
@@ -150,9 +156,6 @@ namespace ValteMex.FreeTools.TracerouteNG
                             args = new [] {"--help"};
                         }
 
-                        if (HandleTestsRequest(args))
-                            return;
-
                         // This subscribes again on every prompt iteration, so handlers accumulate.
                         // Each one ends the process, so only the first ever runs.
                         Console.CancelKeyPress += Console_CancelKeyPress;
@@ -162,6 +165,8 @@ namespace ValteMex.FreeTools.TracerouteNG
                         // here. Quoted arguments therefore cannot contain spaces.
                         if (args.Length == 1 && args[0].Contains(" "))
                             args = args[0].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                        if (HandleTestsRequest(args))
+                            return;
                         if (args.Length == 1 && args[0].Equals("/?", StringComparison.InvariantCultureIgnoreCase))
                             args = new string[] { };
 

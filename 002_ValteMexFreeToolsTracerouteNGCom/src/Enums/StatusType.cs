@@ -10,6 +10,8 @@ namespace ValteMex.FreeTools.TracerouteNG.Common.Enums
         Progress = 2,
         Details = 3,
         Debug = 4,
-        Error = 5
+        Error = 5,
+        IssueDetected = 6,
+        ProbeAgent = 7
     }
 }

@@ -8,6 +8,7 @@ namespace ValteMex.FreeTools.TracerouteNG.Common.Enums
         Unknown = 0,
         Sent = 1,
         Completed = 2,
-        TimedOut = 3
+        TimedOut = 3,
+        Error = 4
     }
 }

@@ -105,9 +105,15 @@ namespace ValteMex.FreeTools.TracerouteNG.DataComponents
             Console.CursorVisible = false;
             // The buffer is widened to at least the layout width (132) so that full lines do not
             // wrap. It is never narrowed.
-            Console.BufferWidth = Math.Max(Console.BufferWidth, consoleDisplay.DisplayWidth);
-            // The buffer width is set again together with a fixed height of 100 rows.
-            Console.SetBufferSize(Math.Max(Console.BufferWidth, consoleDisplay.DisplayWidth), 100);
+            // Mono cannot size a terminal (NotSupportedException, NotImplementedException): the
+            // terminal keeps its own size there.
+            try
+            {
+                Console.BufferWidth = Math.Max(Console.BufferWidth, consoleDisplay.DisplayWidth);
+                // The buffer width is set again together with a fixed height of 100 rows.
+                Console.SetBufferSize(Math.Max(Console.BufferWidth, consoleDisplay.DisplayWidth), 100);
+            }
+            catch (SystemException e) when (e is NotSupportedException || e is NotImplementedException) { }
             consoleDisplay.Clear();
 
             // We are running.
@@ -194,6 +200,7 @@ namespace ValteMex.FreeTools.TracerouteNG.DataComponents
                                                                             .Item("[c] Copy").Padding(1)
                                                                             .Item("[s] Switch Probe Type").Padding(1)
                                                                             .BoundItem("EnableLogging").AlignLeft().Padding(1)
+                                                                            .BoundItem("DisableDns").AlignLeft().Padding(1)
                                                                             .Item(null).FillWidth();
         #endregion
         #region Public Properties
@@ -340,7 +347,7 @@ namespace ValteMex.FreeTools.TracerouteNG.DataComponents
         {
             if (e.Failed)
             {
-                DisplayError($"Unable to resolve{(e.IpVersion == SW_Utilities.Enum.IpVersion.Ipv4 ? " IPv4" : e.IpVersion == SW_Utilities.Enum.IpVersion.Ipv6 ? " IPv6" : string.Empty)} {e.UnresolvedIpAddress}");
+                DisplayError($"Unable to resolve{(e.IpVersion == SW_Utilities.Enum.IpVersion.IPv4 ? " IPv4" : e.IpVersion == SW_Utilities.Enum.IpVersion.IPv6 ? " IPv6" : string.Empty)} {e.UnresolvedIpAddress}");
                 DisplayStatus("Please press Enter to continue", hideRun: true);
             }
             ResolvedIpAddress = e.ResolvedIpAddress;
@@ -442,9 +449,9 @@ namespace ValteMex.FreeTools.TracerouteNG.DataComponents
                 // stale after the scale grows until they are redrawn.
                 thisHop.LatencyBar = thisHop.GetHopBar(bar, maxLatency, (int)HopColumnWidths.LatencyChart);
 
-                // The row index is the hop's TTL, so a hop is always drawn on the same line in
-                // every run.
-                consoleDisplay.Section(nameof(Section.Hops), false).DisplayLineAt(0, thisHop.Ttl, thisHop, isLastHop, thisHop.GetHopBackgroundColor());
+                // The hop of TTL n is the section's line n - 1, which is screen row n below the
+                // header, so a hop is always drawn on the same line in every run.
+                consoleDisplay.Section(nameof(Section.Hops), false).DisplayLineAt(0, thisHop.Ttl - 1, thisHop, isLastHop, thisHop.GetHopBackgroundColor());
                 UpdateProgress($"Received reply for hop {thisHop.Ttl}");
             }
         }
@@ -501,7 +508,7 @@ namespace ValteMex.FreeTools.TracerouteNG.DataComponents
 
                 // The buffer is widened again, since the window may have been resized between
                 // runs.
-                Console.BufferWidth = Math.Max(Console.BufferWidth, consoleDisplay.DisplayWidth);
+                try { Console.BufferWidth = Math.Max(Console.BufferWidth, consoleDisplay.DisplayWidth); } catch (NotSupportedException) { }
 
                 consoleDisplay.Section(nameof(Section.HopsHeader), false).DisplayLines();
 

@@ -133,7 +133,7 @@ namespace ValteMex.FreeTools.TracerouteNG.DisplayComponents
                 // the new height and the screen cleared, so sections must redraw afterwards.
                 if (top >= Console.BufferHeight)
                 {
-                    Console.BufferHeight = top + 1;
+                    try { Console.BufferHeight = top + 1; } catch (NotSupportedException) { }
                     lineBuffer = new string[Console.BufferHeight];
                     Clear();
                 }

@@ -92,10 +92,10 @@ namespace ValteMex.FreeTools.TracerouteNG.DisplayComponents
 		}
 
 		public ConsoleLine ItemDividers(string divider = "|",
-		                                ConsoleColor color = ConsoleColor.DarkGray)
+		                                ConsoleColor foregroundColor = ConsoleColor.DarkGray)
 		{
 			itemDividers = divider;
-			dividerColor = color;
+			dividerColor = foregroundColor;
 			return this;
 		}
 
