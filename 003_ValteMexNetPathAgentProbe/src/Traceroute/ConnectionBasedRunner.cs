@@ -156,7 +156,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute
                 source: new PcapDotNet.Packets.IpV4.IpV4Address(job.SenderSettings.LocalIpAddress.ToString()),
                 destination: new PcapDotNet.Packets.IpV4.IpV4Address(job.TargetIp.ToString()),
                 protocol: ProtocolType.Tcp,
-                port: job.JobSettings.EndpointPort), noFragment: false, fragmentOffset: 0);
+                port: job.JobSettings.EndpointPort), extractIcmpExtention: false, sourcePort: 0);
         }
 
         bool IsTransient(Exception exception)
@@ -184,7 +184,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute
                 SourcePort = dport
             };
 
-            job.UpdatedMaxTtl(isConnectionBased: true);
+            job.UpdatedMaxTtl(portAvailable: true);
 
             var allHopsResults = new List<Task<IList<HopInfo>>>();
             var allHops = new List<HopInfo>();
@@ -201,7 +201,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute
                     CancelJobIfRequested(job.TargetIp, $"TTL {ttl}", ct);
 
                     var hopTimeout = job.GetAdjustedHopTimeout(ttl);
-                    var sender = GetSender(isConnectionBased: true, job: job, packetSettings: packetSettings, ttl: ttl, hopTimeout: hopTimeout, isFistRound: round == 0);
+                    var sender = GetSender(isConnectionBasedProbing: true, job: job, packetSettings: packetSettings, ttl: ttl, timeout: hopTimeout, extractIcmpExtension: round == 0);
                     allHopsResults.Add(sender.RunAsync(new PacketDeviceWrapper(job.SenderSettings.SenderPacketDevice), ct));
                 }
 

@@ -247,7 +247,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute
                     }
                 }
 
-                ((Jobs.TracerouteJob)job).JobStatus = ProbeContract.JobStatus.Successful;
+                ((Jobs.TracerouteJob)job).JobStatus = ProbeContract.JobStatus.Succeeded;
             }
             catch (OperationCanceledException ex)
             {
@@ -358,7 +358,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute
             // Failed and a single-node result.
             if (runTimeJobs.All(r => r.DnsResolutionStatus == ProbeContract.DnsResolutionStatus.Failed))
             {
-                ((Jobs.TracerouteJob)job).JobStatus = ProbeContract.JobStatus.Successful;
+                ((Jobs.TracerouteJob)job).JobStatus = ProbeContract.JobStatus.Succeeded;
                 ((Jobs.TracerouteJob)job).DnsResolutionStatus = ProbeContract.DnsResolutionStatus.Failed;
                 job.TestResult = await CreateFailedTestResultAsync(runTimeJobs[0], jobResultsUpdateService, true, ct);
                 return false;

@@ -7,6 +7,7 @@ namespace ValteMex.NetPath.Probe.Contract.Models
         /// </summary>
         Succeeded = 0,
         UsedCache,
-        Failed
+        Failed,
+        DnsServerError
     }
 }

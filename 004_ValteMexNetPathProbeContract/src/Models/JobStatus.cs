@@ -8,6 +8,7 @@ namespace ValteMex.NetPath.Probe.Contract.Models
         Unknown = 0,
         Succeeded = 1,
         Cancelled = 2,
-        Failed = 3
+        Failed = 3,
+        Aborted = 4
     }
 }

@@ -32,5 +32,9 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Jobs
         [Description("Reachable")]
         [MeasurementAvailable(true)]
         Reachable = 4,
+        [EnumMember(Value = "AckIcmp")]
+        [Description("AckIcmp")]
+        [MeasurementAvailable(true)]
+        AckIcmp = 5,
     }
 }

@@ -14,6 +14,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Jobs
         IPAddress LocalIpAddress { get; }
         Guid AgentId { get; }
         List<KeyValuePair<string, object>> Properties { get; set; }
+        PacketDevice SenderPacketDevice { get; }
         void SetSender(string localInterfaceMac, IPAddress localInterfaceIp, PacketDevice senderPacketDevice);
         /// <summary>
         /// False until SetSender has supplied a packet device.

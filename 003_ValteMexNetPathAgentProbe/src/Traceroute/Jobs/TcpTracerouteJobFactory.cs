@@ -80,7 +80,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Jobs
             // successful.
             if(targetIp != null)
             {
-                newJob.DnsResolutionStatus = DnsResolutionStatus.Success;
+                newJob.DnsResolutionStatus = DnsResolutionStatus.Succeeded;
             }
 
             return newJob;
@@ -142,8 +142,8 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Jobs
                 router.Add(new HopInfo { Ttl = 1, Fqdn = string.Empty, Hopstatus = HopStatus.Timeout, Ipaddr = null, EndOfPath = true, Responsetime = null, Msg = "Test failed", DestinationReached = false });
             }
             failedJob.Paths.Add(new TraceRoutePath(router.ToArray(), false));
-            ((TracerouteJob)failedJob).DnsResolutionStatus = dnsFailed ? DnsResolutionStatus.Failed_DNS : DnsResolutionStatus.Success;
-            ((TracerouteJob)failedJob).JobStatus = dnsFailed ? JobStatus.Aborted : JobStatus.Success;
+            ((TracerouteJob)failedJob).DnsResolutionStatus = dnsFailed ? DnsResolutionStatus.Failed : DnsResolutionStatus.Succeeded;
+            ((TracerouteJob)failedJob).JobStatus = dnsFailed ? JobStatus.Aborted : JobStatus.Succeeded;
             ((TracerouteJob)failedJob).ProbeStartTime = DateTime.UtcNow;
             ((TracerouteJob)failedJob).EndpointMetrics = job.EndpointMetrics;
 

@@ -304,7 +304,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Packet
                             //  |                |Exp|S|               |
                             //  +-+-+-+-+-+-+-+-+-+-+-+-+-+-+-+-+-+-+-+-+-+-+-+-+-+-+-+-+-+-+-+-+
                             // 
-                            Label = (int) icmpExtensionBytes.ReadUInt24(b, endianity),
+                            Label = (int) icmpExtensionBytes.ReadUInt24(b, endianity) >> 4,
                             TTL = icmpExtensionBytes.ReadByte(b + 3)
                         });
                     }

@@ -12,6 +12,7 @@ using ValteMex.NetPath.Shared;
 namespace ValteMex.NetPath.Agent.Probe.Traceroute.Packet
 {
     using System.Text;
+    using HttpVersion = PcapDotNet.Packets.Http.HttpVersion;
 
     /// <summary>
     /// Builds TCP probe frames for route tracing; the private constructor means callers share the

@@ -5,10 +5,8 @@ using PcapDotNet.Packets;
 using PcapDotNet.Packets.Ethernet;
 using PcapDotNet.Packets.IpV4;
 using PcapDotNet.Packets.Transport;
-using ValteMex.NetPath.Agent.Probe.Logger;
 using ValteMex.NetPath.Agent.Probe.Traceroute.Jobs;
 using ValteMex.NetPath.Agent.Probe.Traceroute.Packet;
-using ValteMex.NetPath.Agent.Probe.Traceroute.Utils;
 using ValteMex.Orion.NetPath.Logging;
 using Log = ValteMex.Orion.NetPath.Logging.Log;
 

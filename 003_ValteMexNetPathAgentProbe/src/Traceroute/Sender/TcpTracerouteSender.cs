@@ -21,6 +21,8 @@ using ValteMex.NetPath.Shared.ErrorCodes;
 
 namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
 {
+    using Packet = PcapDotNet.Packets.Packet;
+
     public abstract class TcpTracerouteSender : ITracerouteSender
     {
         protected readonly bool EnableAdvancedBpf = Settings.Instance.EnableAdvancedBpf;
@@ -212,7 +214,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
             {
                 if (Logger.IsDebugEnabled)
                 {
-                    Logger.InfoFormat("Failed to parse IP packet. TTL: {0}, Payload: {1}", PacketSettings.Ttl, packet.IpV4.ToHexadecimalString().Substring(14 + ipV4Header.Length));
+                    Logger.InfoFormat("Failed to parse IP packet. TTL: {0}, Payload: {1}", PacketSettings.Ttl, packet.IpV4.ToHexadecimalString().Substring(14));
                 }
 
                 return false;

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Net.NetworkInformation;
 
@@ -21,6 +22,22 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
                 supportsIpv4,
                 ipv4props?.Index,
                 gateways);
+        }
+
+        /// <summary>
+        /// Mono does not implement DuplicateAddressDetectionState; an address that Linux lists on
+        /// an interface is in use, so it counts as Preferred there.
+        /// </summary>
+        public static DuplicateAddressDetectionState GetDadState(this UnicastIPAddressInformation address)
+        {
+            try
+            {
+                return address.DuplicateAddressDetectionState;
+            }
+            catch (NotImplementedException)
+            {
+                return DuplicateAddressDetectionState.Preferred;
+            }
         }
     }
 }

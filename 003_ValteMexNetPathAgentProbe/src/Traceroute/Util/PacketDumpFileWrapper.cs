@@ -4,6 +4,8 @@ using PcapDotNet.Packets;
 
 namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
 {
+    using Packet = PcapDotNet.Packets.Packet;
+
     internal class PacketDumpFileWrapper : IPacketDumpFileWrapper, IDisposable
     {
         private PacketDumpFile packetDumpFile;

@@ -8,6 +8,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using ErrorCodes = ValteMex.NetPath.Shared.ErrorCodes;
+using Settings = ValteMex.NetPath.Probe.Contract.Models.Settings;
 
 namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
 {

@@ -5,7 +5,6 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.Caching;
 using System.Threading;
-using ValteMex.NetPath.Probe.Contract.Common;
 using ValteMex.NetPath.Probe.Contract.Models;
 using ValteMex.NetPath.Shared.ErrorCodes;
 using ValteMex.NetPath.Shared.Extensions;
@@ -243,13 +242,13 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
                 Logger.Debug(
                     networkInterface?.GetIPProperties().UnicastAddresses.IsNullOrEmpty() == true
                         ? "Empty"
-                        : string.Join(",", networkInterface?.GetIPProperties().UnicastAddresses.Select(ua => $"[{ua.Address}: {ua.DuplicateAddressDetectionState}, DNSEligible = {ua.IsDnsEligible}]")));
+                        : string.Join(",", networkInterface?.GetIPProperties().UnicastAddresses.Select(ua => $"[{ua.Address}: {ua.GetDadState()}, DNSEligible = {ua.IsDnsEligible}]")));
             }
 
             // Keeps only IPv4 addresses whose duplicate-address detection state is Preferred, so
             // addresses still under detection or marked duplicate are not picked as the source.
             var ips = networkInterface?.GetIPProperties().UnicastAddresses
-                .Where(x => x.Address.AddressFamily == AddressFamily.InterNetwork && DuplicateAddressDetectionState.Preferred == x.DuplicateAddressDetectionState)
+                .Where(x => x.Address.AddressFamily == AddressFamily.InterNetwork && DuplicateAddressDetectionState.Preferred == x.GetDadState())
                 .ToArray();
 
             IPHostEntry hostEntry;

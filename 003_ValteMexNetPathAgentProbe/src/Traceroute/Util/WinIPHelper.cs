@@ -29,7 +29,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
 				string physicalAddress = ni.GetPhysicalAddress().ToString();
 				foreach( UnicastIPAddressInformation uc in uniCast )
 				{
-					adapterList.Add( new AdapterAddress() { AdapterPhysicalAddress = physicalAddress, IPAddress = uc.Address, DadState = uc.DuplicateAddressDetectionState } );
+					adapterList.Add( new AdapterAddress() { AdapterPhysicalAddress = physicalAddress, IPAddress = uc.Address, DadState = uc.GetDadState() } );
 				}
 
 			}
