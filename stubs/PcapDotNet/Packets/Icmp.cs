@@ -1,0 +1,62 @@
+// Stand-in for PcapDotNet (PcapDotNet.Packets.Icmp): ICMP layer and view, own code written from the callers;
+// the checksum is checked and computed by PacketDotNet.
+using PacketDotNet;
+using PcapDotNet.Packets.Ip;
+using PcapDotNet.Packets.IpV4;
+
+namespace PcapDotNet.Packets.Icmp
+{
+    /// <summary>ICMP type wire values.</summary>
+    public enum IcmpMessageType : byte
+    {
+        TimeExceeded = 11
+    }
+
+    public enum IcmpCodeTimeExceeded : byte
+    {
+        TimeToLive = 0
+    }
+
+    /// <summary>The 8-byte ICMP header; the checksum over it and what follows is always filled.</summary>
+    public abstract class IcmpLayer : Layer
+    {
+        internal abstract IcmpMessageType MessageType { get; }
+
+        internal abstract byte CodeValue { get; }
+
+        public override int Length => 8;
+
+        internal override void Write(byte[] buffer, int offset, int payloadLength, ILayer nextLayer)
+        {
+            buffer[offset] = (byte)MessageType;
+            buffer[offset + 1] = CodeValue;
+        }
+    }
+
+    /// <summary>Time Exceeded; the quoted datagram follows as the next layers.</summary>
+    public sealed class IcmpTimeExceededLayer : IcmpLayer
+    {
+        public IcmpCodeTimeExceeded Code { get; set; }
+
+        internal override IcmpMessageType MessageType => IcmpMessageType.TimeExceeded;
+
+        internal override byte CodeValue => (byte)Code;
+    }
+
+    /// <summary>The ICMP message an IP datagram carries.</summary>
+    public sealed class IcmpDatagram : Datagram
+    {
+        private readonly IpDatagram ip;
+
+        internal IcmpDatagram(IpDatagram ip) : base(ip.Buffer, ip.StartOffset + ip.HeaderLength, ip.TotalLength - ip.HeaderLength)
+        {
+            this.ip = ip;
+        }
+
+        public IcmpMessageType MessageType => (IcmpMessageType)ByteAt(0);
+
+        /// <summary>The IP datagram carries ICMP and the checksum is right (false for TCP and anything else).</summary>
+        public override bool IsValid =>
+            ip.TransportIsValid<IcmpV4Packet>(IpV4Protocol.InternetControlMessageProtocol, icmp => Length >= 8 && icmp.ValidIcmpChecksum);
+    }
+}
