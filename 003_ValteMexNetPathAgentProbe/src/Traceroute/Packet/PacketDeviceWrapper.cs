@@ -31,9 +31,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Packet
         public Task<IPacketCommunicatorWrapper> OpenAsync(int pcapSnapLen, int readTimeout, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            IPacketCommunicatorWrapper communicator = Synchronized(() => new PacketCommunicatorWrapper(
-                device.Open(pcapSnapLen, PacketDeviceOpenAttributes.Promiscuous, readTimeout),
-                device.Open(pcapSnapLen, PacketDeviceOpenAttributes.Promiscuous, readTimeout)));
+            IPacketCommunicatorWrapper communicator = new PacketCommunicatorWrapper(Synchronized(() => device.Open(pcapSnapLen, readTimeout)));
             return Task.FromResult(communicator);
         }
 
@@ -61,62 +59,58 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Packet
     }
 
     /// <summary>
-    /// Captures on one handle and sends on another: a capture handle does not see the frames it
-    /// sent itself, and the probes have to be seen to time their replies.
+    /// An open device; replaceable in tests through IPacketCommunicatorWrapper.
     /// </summary>
     public class PacketCommunicatorWrapper : IPacketCommunicatorWrapper
     {
-        private readonly PacketCommunicator receiver;
-        private readonly PacketCommunicator sender;
+        private readonly PacketCommunicator communicator;
 
-        internal PacketCommunicatorWrapper(PacketCommunicator receiver, PacketCommunicator sender)
+        internal PacketCommunicatorWrapper(PacketCommunicator communicator)
         {
-            this.receiver = receiver;
-            this.sender = sender;
+            this.communicator = communicator;
         }
 
         public void SetFilter(string filterValue)
         {
-            receiver.SetFilter(filterValue);
+            communicator.SetFilter(filterValue);
         }
 
         public PacketCommunicatorReceiveResult ReceivePacket(out PcapDotNet.Packets.Packet packet)
         {
             if (!Settings.Instance.UseMutexAtReceivePackets)
             {
-                return receiver.ReceivePacket(out packet);
+                return communicator.ReceivePacket(out packet);
             }
 
             PcapDotNet.Packets.Packet received = null;
-            var result = PacketDeviceWrapper.Synchronized(() => receiver.ReceivePacket(out received));
+            var result = PacketDeviceWrapper.Synchronized(() => communicator.ReceivePacket(out received));
             packet = received;
             return result;
         }
 
         public void SendPacket(PcapDotNet.Packets.Packet packet)
         {
-            sender.SendPacket(packet);
+            communicator.SendPacket(packet);
         }
 
         public PacketDumpFile OpenDump(string fullFilePath)
         {
-            return receiver.OpenDump(fullFilePath);
+            return communicator.OpenDump(fullFilePath);
         }
 
         public void ReceivePackets(int count, Action<PcapDotNet.Packets.Packet> callback)
         {
-            receiver.ReceivePackets(count, callback);
+            communicator.ReceivePackets(count, callback);
         }
 
         public void Break()
         {
-            receiver.Break();
+            communicator.Break();
         }
 
         public void Dispose()
         {
-            receiver.Dispose();
-            sender.Dispose();
+            communicator.Dispose();
         }
     }
 }
