@@ -11,7 +11,7 @@ namespace ValteMex.FreeTools.TracerouteNG.Common.TraceRouteClients
     /// <summary>
     /// Unknown is the default zero value.
     /// </summary>
-    public enum PcapType { Unknown, NPcap }
+    public enum PcapType { Unknown, NPcap, WinPcap }
     /// <summary>
     /// A trace client probes one destination hop by hop and tracks changes in the path it takes.
     /// EndPointTtl and EstimatedEndPointTtl stay null until a value is known.

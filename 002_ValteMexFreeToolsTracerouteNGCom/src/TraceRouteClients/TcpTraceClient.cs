@@ -153,9 +153,9 @@ namespace ValteMex.FreeTools.TracerouteNG.Common.TraceRouteClients
         /// </summary>
         protected int? CalculateEstimatedTtl(int returnedTtl)
         {
-            if (returnedTtl < 64) return 64 - returnedTtl + 1;
+            if (returnedTtl <= 64) return 64 - returnedTtl + 1;
 
-            if (returnedTtl < 128) return 128 - returnedTtl + 1;
+            if (returnedTtl <= 128) return 128 - returnedTtl + 1;
 
             return 255 - returnedTtl + 1;
         }

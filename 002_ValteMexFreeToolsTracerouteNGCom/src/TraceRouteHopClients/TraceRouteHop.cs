@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PcapDotNet.Packets;
+using PcapDotNet.Packets.Ethernet;
 using ValteMex.FreeTools.TracerouteNG.Common.Enums;
 using ValteMex.Orion.NetPath.Logging;
 using ValteMex.NetPath.Client.Utility.Enum;

@@ -9,6 +9,8 @@ namespace PcapDotNet.Packets.Icmp
     /// <summary>ICMP type wire values.</summary>
     public enum IcmpMessageType : byte
     {
+        EchoReply = 0,
+        Echo = 8,
         TimeExceeded = 11
     }
 
@@ -41,6 +43,25 @@ namespace PcapDotNet.Packets.Icmp
         internal override IcmpMessageType MessageType => IcmpMessageType.TimeExceeded;
 
         internal override byte CodeValue => (byte)Code;
+    }
+
+    /// <summary>Echo request with its identifier and sequence number.</summary>
+    public sealed class IcmpEchoLayer : IcmpLayer
+    {
+        public ushort Identifier { get; set; }
+
+        public ushort SequenceNumber { get; set; }
+
+        internal override IcmpMessageType MessageType => IcmpMessageType.Echo;
+
+        internal override byte CodeValue => 0;
+
+        internal override void Write(byte[] buffer, int offset, int payloadLength, ILayer nextLayer)
+        {
+            base.Write(buffer, offset, payloadLength, nextLayer);
+            buffer.Write(offset + 4, Identifier, 2);
+            buffer.Write(offset + 6, SequenceNumber, 2);
+        }
     }
 
     /// <summary>The ICMP message an IP datagram carries.</summary>
