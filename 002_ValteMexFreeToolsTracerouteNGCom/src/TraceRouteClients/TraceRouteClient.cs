@@ -195,7 +195,7 @@ namespace ValteMex.FreeTools.TracerouteNG.Common.TraceRouteClients
         }
 
         internal TraceRouteHop FindProbedHop(int probeIdentification)
-            => (TraceRouteHop)Hops.FirstOrDefault(h => h.Identification == probeIdentification &&
+            => Hops.OfType<TraceRouteHop>().FirstOrDefault(h => h.Identification == probeIdentification &&
                                                       (h.Status == TraceStatus.Unknown || h.Status == TraceStatus.Sent));
 
         /// <summary>

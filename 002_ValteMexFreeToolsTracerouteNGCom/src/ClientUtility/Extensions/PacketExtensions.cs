@@ -14,9 +14,10 @@ namespace ValteMex.NetPath.Client.Utility.Extensions
             out TcpControlBits controlBits, out IPAddress ipAddress)
         {
             controlBits = packet.Ethernet.Ip.Tcp.ControlBits;
-            ipAddress = IPAddress.Parse(ipVersion == IpVersion.IPv6
-                ? packet.Ethernet.IpV6.Source.ToString()
-                : packet.Ethernet.IpV4.Source.ToString());
+            // The IPv6 source address is the 16 bytes after the first 8 of the header.
+            ipAddress = ipVersion == IpVersion.IPv6
+                ? new IPAddress(packet.Ethernet.IpV6.ToArray().ReadBytes(8, 16))
+                : IPAddress.Parse(packet.Ethernet.IpV4.Source.ToString());
         }
     }
 }
