@@ -480,6 +480,15 @@ namespace ValteMex.FreeTools.TracerouteNG
         {
             if (EulaRegistryHelper.GetEulaAccepted(AppName))
                 return;
+            PromptForEula();
+        }
+
+        /// <summary>
+        /// Kept apart from the check in HandleEULA: where WPF is missing (Mono), a method that creates
+        /// the window cannot even be compiled, and the check must still run there.
+        /// </summary>
+        private static void PromptForEula()
+        {
             var eulaFormRunner = new EulaFormRunner(typeof(Program), "Traceroute01");
             var agreed = eulaFormRunner.PromtUserToAgreeEula();
             if (!agreed)
