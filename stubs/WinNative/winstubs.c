@@ -6,6 +6,8 @@
  */
 #include <arpa/inet.h>
 #include <dlfcn.h>
+#include <ifaddrs.h>
+#include <linux/if_packet.h>
 #include <net/if_arp.h>
 #include <net/if.h>
 #include <linux/rtnetlink.h>
@@ -106,10 +108,33 @@ static int find_neighbour(uint32_t address, unsigned char *mac)
     return found;
 }
 
+/* The MAC of the local interface that holds the address; 1 when the address is this machine's. */
+static int find_local(uint32_t address, unsigned char *mac)
+{
+    struct ifaddrs *list, *entry, *link;
+    int found = 0;
+
+    if (getifaddrs(&list) < 0)
+        return 0;
+    for (entry = list; entry && !found; entry = entry->ifa_next) {
+        if (!entry->ifa_addr || entry->ifa_addr->sa_family != AF_INET
+            || ((struct sockaddr_in *)entry->ifa_addr)->sin_addr.s_addr != address)
+            continue;
+        for (link = list; link && !found; link = link->ifa_next) {
+            if (link->ifa_addr && link->ifa_addr->sa_family == AF_PACKET && strcmp(link->ifa_name, entry->ifa_name) == 0) {
+                memcpy(mac, ((struct sockaddr_ll *)link->ifa_addr)->sll_addr, 6);
+                found = 1;
+            }
+        }
+    }
+    freeifaddrs(list);
+    return found;
+}
+
 /*
- * iphlpapi SendARP: the neighbour's MAC. When the kernel has no complete entry, an empty UDP datagram
- * (from the source address, when one is given) makes it resolve the neighbour; the table is then read
- * again for up to three seconds.
+ * iphlpapi SendARP: for one of this machine's addresses, its interface's MAC; else the neighbour's. When the
+ * kernel has no complete entry for the neighbour, an empty UDP datagram (from the source address, when one is
+ * given) makes it resolve the neighbour; the table is then read again for up to three seconds.
  */
 int SendARP(uint32_t dest, uint32_t source, unsigned char *mac, uint32_t *length)
 {
@@ -119,7 +144,7 @@ int SendARP(uint32_t dest, uint32_t source, unsigned char *mac, uint32_t *length
 
     if (!mac || !length || *length < 6)
         return ERROR_INVALID_PARAMETER;
-    if (!find_neighbour(dest, mac)) {
+    if (!find_local(dest, mac) && !find_neighbour(dest, mac)) {
         sock = socket(AF_INET, SOCK_DGRAM, 0);
         if (sock < 0 || (source && bind(sock, (struct sockaddr *)&from, sizeof from) < 0)) {
             if (sock >= 0)
