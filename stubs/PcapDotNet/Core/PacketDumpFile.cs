@@ -29,8 +29,8 @@ namespace PcapDotNet.Core
             var ticks = (packet.Timestamp.ToUniversalTime() - Epoch).Ticks;
             writer.Write((uint)(ticks / TimeSpan.TicksPerSecond));
             writer.Write((uint)(ticks % TimeSpan.TicksPerSecond / 10));
-            writer.Write((uint)packet.Length);
-            writer.Write((uint)packet.Length);
+            writer.Write((uint)packet.Buffer.Length);
+            writer.Write((uint)packet.Buffer.Length);
             writer.Write(packet.Buffer);
         }
 

@@ -27,7 +27,7 @@ namespace PcapDotNet.Packets
     }
 
     /// <summary>One frame with its capture (or build) time, in local time.</summary>
-    public class Packet : IEnumerable<byte>
+    public class Packet
     {
         internal readonly byte[] Buffer;
 
@@ -42,8 +42,6 @@ namespace PcapDotNet.Packets
 
         public DataLink DataLink { get; }
 
-        public int Length => Buffer.Length;
-
         public EthernetDatagram Ethernet => new EthernetDatagram(Buffer, 0, Buffer.Length);
 
         /// <summary>The whole frame read as an IPv4 datagram; the callers take its bytes.</summary>
@@ -51,10 +49,6 @@ namespace PcapDotNet.Packets
 
         /// <summary>Headers, lengths and checksums of every layer that is known are sane.</summary>
         public bool IsValid => DataLink.Kind == DataLinkKind.Ethernet && Ethernet.IsValid;
-
-        public IEnumerator<byte> GetEnumerator() => ((IEnumerable<byte>)Buffer).GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     /// <summary>A view on part of a frame's bytes.</summary>
@@ -74,7 +68,7 @@ namespace PcapDotNet.Packets
             Length = Math.Max(0, Math.Min(length, buffer.Length - offset));
         }
 
-        public int Length { get; }
+        internal int Length { get; }
 
         public virtual bool IsValid => true;
 
