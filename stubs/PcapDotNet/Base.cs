@@ -1,4 +1,4 @@
-// Stand-in for PcapDotNet (PcapDotNet.Base): the members TraceNG calls, own code written from its callers.
+// Stand-in for PcapDotNet (PcapDotNet.Base): the members TraceNG calls; hands on to nothing, own code written from its callers.
 using System.Collections.Generic;
 using System.Linq;
 

@@ -1,5 +1,5 @@
-// Stand-in for PcapDotNet (PcapDotNet.Core): a pcap capture file, own code. SharpPcap's file writer cannot flush,
-// so the file is written here in the plain pcap format (microsecond timestamps, Ethernet link type).
+// Stand-in for PcapDotNet (PcapDotNet.Core): a pcap capture file; hands on to nothing, own code: SharpPcap's file writer
+// cannot flush, so the file is written here in the plain pcap format (microsecond timestamps, Ethernet link type).
 using System;
 using System.IO;
 using PcapDotNet.Packets;

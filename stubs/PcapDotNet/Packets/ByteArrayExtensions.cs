@@ -1,4 +1,4 @@
-// Stand-in for PcapDotNet (PcapDotNet.Packets): byte-array readers, own code written from the callers.
+// Stand-in for PcapDotNet (PcapDotNet.Packets): byte-array readers; hands on to nothing, own code written from the callers.
 using System;
 using PcapDotNet.Base;
 using PcapDotNet.Packets.IpV4;

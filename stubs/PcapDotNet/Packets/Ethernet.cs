@@ -1,5 +1,5 @@
-// Stand-in for PcapDotNet (PcapDotNet.Packets.Ethernet): MAC addresses, the Ethernet layer and its view, own code
-// written from the callers.
+// Stand-in for PcapDotNet (PcapDotNet.Packets.Ethernet): MAC addresses, the Ethernet layer and its view; hands on to
+// nothing, own code written from the callers.
 using System;
 using System.Linq;
 using PcapDotNet.Packets.Ip;

@@ -1,4 +1,4 @@
-// Stand-in for PcapDotNet (PcapDotNet.Packets.Http): an HTTP request layer, own code written from the callers.
+// Stand-in for PcapDotNet (PcapDotNet.Packets.Http): an HTTP request layer; hands on to nothing, own code written from the callers.
 using System.Linq;
 using System.Text;
 
