@@ -125,7 +125,8 @@ namespace ValteMex.FreeTools.TracerouteNG.DataComponents
             {
                 targetAddress = address;
                 unresolvedAddress = unresolvedIpAddress;
-                SetScanType(commandOptions.ScanType, commandOptions.PortNumber, unresolvedIpAddress);
+                if (client == null)
+                    SetScanType(commandOptions.ScanType, commandOptions.PortNumber, unresolvedIpAddress);
             }
             ResolveIpAddressCompleted?.Invoke(this, args);
             return address != null;

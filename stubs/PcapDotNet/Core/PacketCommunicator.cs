@@ -2,6 +2,7 @@
 // libpcap handles on the interface, one to capture and one to send, because a packet socket does not see the
 // frames it sent itself and the callers capture their own probes.
 using System;
+using System.Threading;
 using PcapDotNet.Packets;
 using SharpPcap;
 using SharpPcap.LibPcap;
@@ -21,11 +22,13 @@ namespace PcapDotNet.Core
         private readonly LibPcapLiveDevice capture;
         private readonly LibPcapLiveDevice sender;
         private readonly int snapshotLength;
+        private readonly int readTimeout;
         private volatile bool breakLoop;
 
         internal PacketCommunicator(PcapInterface pcapInterface, int snapshotLength, int readTimeout)
         {
             this.snapshotLength = snapshotLength;
+            this.readTimeout = readTimeout;
             capture = Open(pcapInterface, snapshotLength, readTimeout);
             sender = Open(pcapInterface, snapshotLength, readTimeout);
         }
@@ -47,6 +50,7 @@ namespace PcapDotNet.Core
                     packet = new Packet(raw.Data, raw.Timeval.Date.ToLocalTime(), (DataLinkKind)(int)raw.LinkLayerType);
                     return PacketCommunicatorReceiveResult.Ok;
                 case GetPacketStatus.ReadTimeout:
+                    Thread.Sleep(Math.Max(1, readTimeout));
                     return PacketCommunicatorReceiveResult.Timeout;
                 case GetPacketStatus.NoRemainingPackets:
                     return PacketCommunicatorReceiveResult.Eof;
@@ -97,7 +101,11 @@ namespace PcapDotNet.Core
         private static LibPcapLiveDevice Open(PcapInterface pcapInterface, int snapshotLength, int readTimeout)
         {
             var device = new LibPcapLiveDevice(pcapInterface);
-            device.Open(new DeviceConfiguration { Snaplen = snapshotLength, ReadTimeout = readTimeout });
+            // Immediate mode hands each frame on as it comes (buffered, Linux holds frames back). Non-blocking,
+            // because libpcap on Linux keeps waiting past the read timeout while no frame comes: ReceivePacket
+            // waits out the timeout itself, so that a capture loop can see that it is told to stop.
+            device.Open(new DeviceConfiguration { Snaplen = snapshotLength, ReadTimeout = readTimeout, Immediate = true });
+            device.NonBlockingMode = true;
             return device;
         }
     }
