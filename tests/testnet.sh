@@ -24,6 +24,9 @@ link() { # link NS1 IF1 ADDR1 ADDR6_1 NS2 IF2 ADDR2 ADDR6_2
     ip link add "$2" netns "$1" type veth peer name "$6" netns "$5"
     ip -n "$1" addr add "$3" dev "$2"; ip -n "$1" addr add "$4" dev "$2" nodad; ip -n "$1" link set "$2" up
     ip -n "$5" addr add "$7" dev "$6"; ip -n "$5" addr add "$8" dev "$6" nodad; ip -n "$5" link set "$6" up
+    # Checksums are computed when sent, as on a real wire: veth leaves them to an offload, so captured
+    # frames would carry wrong ones.
+    ip netns exec "$1" ethtool -K "$2" tx off >/dev/null; ip netns exec "$5" ethtool -K "$6" tx off >/dev/null
 }
 
 route() { # route NS DEST VIA4 VIA6

@@ -6,6 +6,7 @@
  */
 #include <arpa/inet.h>
 #include <dlfcn.h>
+#include <ifaddrs.h>
 #include <net/if_arp.h>
 #include <net/if.h>
 #include <linux/rtnetlink.h>
@@ -14,6 +15,7 @@
 #include <stdio.h>
 #include <string.h>
 #include <strings.h>
+#include <sys/ioctl.h>
 #include <sys/socket.h>
 #include <sys/stat.h>
 #include <unistd.h>
@@ -106,8 +108,34 @@ static int find_neighbour(uint32_t address, unsigned char *mac)
     return found;
 }
 
+/* The MAC of the local interface that holds the address, as Windows answers SendARP for its own address; 1 when found. */
+static int find_local(uint32_t address, unsigned char *mac)
+{
+    struct ifaddrs *list, *entry;
+    struct ifreq request;
+    int found = 0, sock;
+
+    if (getifaddrs(&list) < 0)
+        return 0;
+    for (entry = list; !found && entry; entry = entry->ifa_next) {
+        if (entry->ifa_addr && entry->ifa_addr->sa_family == AF_INET
+            && ((struct sockaddr_in *)entry->ifa_addr)->sin_addr.s_addr == address
+            && (sock = socket(AF_INET, SOCK_DGRAM, 0)) >= 0) {
+            memset(&request, 0, sizeof request);
+            strncpy(request.ifr_name, entry->ifa_name, IFNAMSIZ - 1);
+            if (ioctl(sock, SIOCGIFHWADDR, &request) == 0) {
+                memcpy(mac, request.ifr_hwaddr.sa_data, 6);
+                found = 1;
+            }
+            close(sock);
+        }
+    }
+    freeifaddrs(list);
+    return found;
+}
+
 /*
- * iphlpapi SendARP: the neighbour's MAC. When the kernel has no complete entry, an empty UDP datagram
+ * iphlpapi SendARP: the neighbour's MAC (or a local address's own interface MAC). When the kernel has no complete entry, an empty UDP datagram
  * (from the source address, when one is given) makes it resolve the neighbour; the table is then read
  * again for up to three seconds.
  */
@@ -119,7 +147,7 @@ int SendARP(uint32_t dest, uint32_t source, unsigned char *mac, uint32_t *length
 
     if (!mac || !length || *length < 6)
         return ERROR_INVALID_PARAMETER;
-    if (!find_neighbour(dest, mac)) {
+    if (!find_local(dest, mac) && !find_neighbour(dest, mac)) {
         sock = socket(AF_INET, SOCK_DGRAM, 0);
         if (sock < 0 || (source && bind(sock, (struct sockaddr *)&from, sizeof from) < 0)) {
             if (sock >= 0)
