@@ -21,7 +21,7 @@ namespace ValteMex.Orion.NetPath.Logging {
                 return;
             }
 
-            var logRepository = LogManager.GetRepository(Assembly.GetEntryAssembly());
+            var logRepository = LogManager.GetRepository(Assembly.GetEntryAssembly() ?? typeof(ConfigurationFileRegistrar).Assembly);
 
             lock (WatchedConfigurationFiles)
             {
