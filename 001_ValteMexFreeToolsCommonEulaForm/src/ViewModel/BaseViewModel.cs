@@ -17,7 +17,27 @@ namespace ValteMex.FreeTools.Common.EulaForm.ViewModel
 
         public event EventHandler<DataErrorsChangedEventArgs> ErrorsChanged;
 
-        public bool HasErrors { get; set; }
+        private bool hasErrors;
+
+        /// <summary>
+        /// Setting false drops every property's errors, so a cleared field shows none.
+        /// </summary>
+        public bool HasErrors
+        {
+            get => hasErrors;
+            set
+            {
+                hasErrors = value;
+                if (!value)
+                {
+                    foreach (var propertyName in propertyErrors.Keys.ToList())
+                    {
+                        propertyErrors.Remove(propertyName);
+                        ErrorsChanged?.Invoke(this, new DataErrorsChangedEventArgs(propertyName));
+                    }
+                }
+            }
+        }
 
         public IEnumerable GetErrors(string propertyName)
         {

@@ -21,7 +21,9 @@ namespace ValteMex.Orion.NetPath.Logging {
                 return;
             }
 
-            var logRepository = LogManager.GetRepository(Assembly.GetEntryAssembly());
+            // A host without an entry assembly (a test runner's domain) configures the repository
+            // that Log's loggers come from.
+            var logRepository = LogManager.GetRepository(Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly());
 
             lock (WatchedConfigurationFiles)
             {
