@@ -785,6 +785,7 @@ namespace ValteMex.FreeTools.TracerouteNG.DataComponents
             {
                 // Enter acts on its own only while probing is paused. Otherwise it falls through
                 // to the prompt handling.
+                case '\n': // Enter key in a terminal under Mono
                 case '\r': // Enter key
                     if (ProbingPaused)
                     {

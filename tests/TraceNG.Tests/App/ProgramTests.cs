@@ -111,7 +111,7 @@ namespace TraceNG.Tests.App
                     Thread.Sleep(3000);
                     Assert.Contains("Path changed - Hit [Enter]", terminal.Screen());
                     terminal.Command("");
-                    terminal.WaitFor(s => ShowsPath(s, "198.51.100.1", "198.51.102.2", "198.51.104.2", "203.0.113.10")
+                    terminal.WaitFor(s => ShowsPath(s, "198.51.100.1", "198.51.102.2", "198.51.103.2", "203.0.113.10")
                                           && !s.Contains("Path changed - Hit [Enter]"));
                 }
                 finally

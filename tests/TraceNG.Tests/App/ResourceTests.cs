@@ -1,4 +1,3 @@
-using ValteMex.FreeTools.TracerouteNG;
 using Xunit;
 
 namespace TraceNG.Tests.App
@@ -11,7 +10,8 @@ namespace TraceNG.Tests.App
         [Fact]
         public void LicenceLogoIsEmbeddedInTheProgram()
         {
-            Assert.Contains(typeof(Program).Assembly.GetManifestResourceNames(), name => name.Contains("Traceroute01"));
+            Assert.Contains(typeof(ValteMex.FreeTools.TracerouteNG.Program).Assembly.GetManifestResourceNames(),
+                name => name.Contains("Traceroute01"));
         }
     }
 }

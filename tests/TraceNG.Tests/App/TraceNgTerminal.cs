@@ -66,7 +66,7 @@ namespace TraceNG.Tests.App
             Run("tmux", $"-L {Socket} send-keys -t {session} Enter");
         }
 
-        public void Keys(string keys) => Run("tmux", $"-L {Socket} send-keys -t {session} -l '{keys}'");
+        public void Keys(string keys) => Run("tmux", $"-L {Socket} send-keys -t {session} -l -- '{keys}'");
 
         public string WaitFor(Func<string, bool> condition, int seconds = 60)
         {
