@@ -50,30 +50,6 @@ namespace PcapDotNet.Packets.Ip
             }
         }
 
-        /// <summary>
-        /// A sender that leaves the transport checksum to the network card (checksum offload, as Linux does on
-        /// virtual links) puts only the pseudo-header sum in the field; such a frame is not corrupt.
-        /// </summary>
-        internal bool HasOffloadedChecksum(ushort checksum, int transportLength)
-        {
-            var sum = TransportProtocol + (uint)transportLength;
-            for (var i = 0; i < AddressesLength; i += 2)
-            {
-                sum += UShortAt(AddressesOffset + i);
-            }
-
-            while (sum > 0xFFFF)
-            {
-                sum = (sum & 0xFFFF) + (sum >> 16);
-            }
-
-            return sum == checksum;
-        }
-
-        /// <summary>Where the source and destination addresses lie, one after the other.</summary>
-        internal abstract int AddressesOffset { get; }
-
-        internal abstract int AddressesLength { get; }
 
         internal ByteArraySegment Segment() => new ByteArraySegment(Buffer, StartOffset, TotalLength);
     }
@@ -253,10 +229,6 @@ namespace PcapDotNet.Packets.IpV4
         internal override bool HeaderIsSane =>
             Length >= 20 && ByteAt(0) >> 4 == 4 && HeaderLength >= 20 && UShortAt(2) >= HeaderLength && UShortAt(2) <= Length;
 
-        internal override int AddressesOffset => 12;
-
-        internal override int AddressesLength => 8;
-
         internal override IPPacket Parse() => new IPv4Packet(Segment());
     }
 }
@@ -284,9 +256,6 @@ namespace PcapDotNet.Packets.IpV6
 
         internal override bool HeaderIsSane => Length >= HeaderLength && ByteAt(0) >> 4 == 6 && HeaderLength + UShortAt(4) <= Length;
 
-        internal override int AddressesOffset => 8;
-
-        internal override int AddressesLength => 32;
 
         internal override IPPacket Parse() => new IPv6Packet(Segment());
     }

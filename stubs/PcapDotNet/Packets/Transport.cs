@@ -150,9 +150,9 @@ namespace PcapDotNet.Packets.Transport
         /// <summary>The sequence number that follows this segment's data.</summary>
         public uint NextSequenceNumber => SequenceNumber + (uint)PayloadLength;
 
-        /// <summary>The IP datagram carries TCP, the header fits and the checksum is right (or left to offload).</summary>
+        /// <summary>The IP datagram carries TCP, the header fits and the checksum is right.</summary>
         public override bool IsValid =>
             ip.TransportIsValid<TcpPacket>(IpV4Protocol.Tcp, tcp => Length >= 20 && HeaderLength >= 20 && HeaderLength <= Length &&
-                (tcp.ValidTcpChecksum || ip.HasOffloadedChecksum(UShortAt(16), Length)));
+                tcp.ValidTcpChecksum);
     }
 }
