@@ -54,7 +54,7 @@ namespace TraceNG.Tests.Clients
         [Fact]
         public void HopResultsComeInTtlOrderWithLatencyInHundredthsThatSmoothingTakesBack()
         {
-            var far = new TraceRouteHop(500, ScanType.Tcp) { Ttl = 2, IpAddress = "198.51.101.2", Latency = 12.345 };
+            var far = new TraceRouteHop(500, ScanType.Tcp) { Ttl = 2, IpAddress = "198.51.101.2", Latency = 12.346 };
             var near = new TraceRouteHop(500, ScanType.Tcp) { Ttl = 1, IpAddress = "198.51.100.1", Latency = 0.001 };
             IList<ITraceRouteHop> hops = new List<ITraceRouteHop> { far, near };
 
