@@ -5,7 +5,8 @@
 #   testnet.sh up PREFIX      build it (removes an old one of that prefix first)
 #   testnet.sh down PREFIX    remove it
 #   testnet.sh change PREFIX  move hop 2 from r2 to r3
-# Inside the client, target.test resolves to the server (A and AAAA), v4only.test to its IPv4 address only.
+# Inside the client, target.test resolves to the server (A and AAAA), v4only.test and www.target.test (the TEST
+# job's name) to its IPv4 address only.
 set -eu
 cmd=$1 p=$2
 c=$p-c s=$p-s
@@ -60,7 +61,7 @@ up)
     route $p-r4 default 198.51.103.1 2001:db8:103::1
     route $s default 203.0.113.1 2001:db8:113::1
     mkdir -p "/etc/netns/$c"
-    printf '127.0.0.1\tlocalhost\n203.0.113.10\ttarget.test\n2001:db8:113::10\ttarget.test\n203.0.113.10\tv4only.test\n' \
+    printf '127.0.0.1\tlocalhost\n203.0.113.10\ttarget.test\n2001:db8:113::10\ttarget.test\n203.0.113.10\tv4only.test\n203.0.113.10\twww.target.test\n' \
         > "/etc/netns/$c/hosts"
     # The server answers without TCP timestamps, as Windows does by default: Linux silently drops an ACK probe
     # whose timestamp fails its PAWS check, so a trace on an open connection would not see the endpoint.
