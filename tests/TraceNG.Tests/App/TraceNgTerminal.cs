@@ -53,7 +53,10 @@ namespace TraceNG.Tests.App
 
         public static string LogDirectory => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs");
 
-        public string Screen() => Run("tmux", $"-L {Socket} capture-pane -p -t {session}");
+        /// <summary>
+        /// Empty once the program has ended and taken the tmux session with it.
+        /// </summary>
+        public string Screen() => Process("tmux", $"-L {Socket} capture-pane -p -t {session}").StandardOutput.ReadToEnd();
 
         public bool Exited => Process("tmux", $"-L {Socket} has-session -t {session}").ExitCode != 0;
 
