@@ -1,16 +1,18 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using ValteMex.FreeTools.TracerouteNG.Common.TraceRouteClients;
 using ValteMex.NetPath.Client.Utility.Enum;
 using ValteMex.NetPath.Client.Utility.Model;
 
-// ClientRunner tcp|icmp ADDRESS PORT: one run per input line, as the program's runner does it: hop
+// ClientRunner tcp|icmp ADDRESS PORT (IPv4 or IPv6): one run per input line, as the program's runner does it: hop
 // after hop up to the endpoint, then the path id. Prints a line per run; ends at end of input.
 var parameters = new CommandParameters
 {
     ScanType = (ScanType)Enum.Parse(typeof(ScanType), args[0], true),
     Destination = args[1],
+    IpVersion = IPAddress.Parse(args[1]).AddressFamily == AddressFamily.InterNetworkV6 ? IpVersion.IPv6 : IpVersion.IPv4,
     Port = ushort.Parse(args[2]),
     WaitTime = 1000,
     MaxHops = 8

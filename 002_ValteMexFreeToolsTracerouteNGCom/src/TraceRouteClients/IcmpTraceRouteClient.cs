@@ -35,7 +35,7 @@ namespace ValteMex.FreeTools.TracerouteNG.Common.TraceRouteClients
             string unresolvedServiceAddress = null)
         {
             await base.ConnectAsync(serviceAddress, port, timeOut, unresolvedServiceAddress);
-            Communicator.SetFilter($"icmp and (dst host {SourceIpAddress} or (src host {SourceIpAddress} and dst host {TargetIpAddress}))");
+            Communicator.SetFilter($"{(IsIpV6 ? "icmp6" : "icmp")} and (dst host {SourceIpAddress} or (src host {SourceIpAddress} and dst host {TargetIpAddress}))");
             return true;
         }
 
@@ -43,12 +43,19 @@ namespace ValteMex.FreeTools.TracerouteNG.Common.TraceRouteClients
         /// The echo request carries the probe's identification as its sequence number, so that the
         /// reply names the probe it answers.
         /// </summary>
-        protected override ILayer CreateProbeLayer(ushort identification)
-            => new IcmpEchoLayer { Identifier = EchoIdentifier, SequenceNumber = identification };
+        protected override ILayer CreateProbeLayer(ushort identification) => IsIpV6
+            ? new IcmpV6EchoRequestLayer { Identifier = EchoIdentifier, SequenceNumber = identification }
+            : (ILayer)new IcmpEchoLayer { Identifier = EchoIdentifier, SequenceNumber = identification };
 
         protected override void ProcessPacket(Packet packet)
         {
             if (TryCaptureProbe(packet)) return;
+
+            if (IsIpV6)
+            {
+                ProcessIpV6Packet(packet);
+                return;
+            }
 
             var ipV4 = packet.Ethernet.IpV4;
             var source = IPAddress.Parse(ipV4.Source.ToString());
@@ -68,6 +75,37 @@ namespace ValteMex.FreeTools.TracerouteNG.Common.TraceRouteClients
             {
                 // The quoted header of the probe follows the 8 bytes of the ICMP header.
                 var hop = owner.FindProbedHop(icmp.ReadUShort(12, Endianity.Big));
+                if (hop == null) return;
+
+                hop.IsEndpoint = false;
+                owner.SetHopReply(hop, source, packet.Timestamp);
+            }
+        }
+
+        /// <summary>
+        /// ICMPv6: the echo reply as over IPv4; Time Exceeded quotes the probe's IPv6 header after its
+        /// 8 bytes, the flow label naming the probe and the destination following at 24.
+        /// </summary>
+        private void ProcessIpV6Packet(Packet packet)
+        {
+            var ipV6 = packet.Ethernet.IpV6;
+            var source = IPAddress.Parse(ipV6.Source.ToString());
+            var icmp = ipV6.Icmp.ToArray();
+            var messageType = (IcmpV6MessageType)icmp.ReadByte(0);
+
+            if (messageType == IcmpV6MessageType.EchoReply && source.Equals(TargetIpAddress) &&
+                icmp.ReadUShort(4, Endianity.Big) == EchoIdentifier)
+            {
+                var hop = FindProbedHop(icmp.ReadUShort(6, Endianity.Big));
+                if (hop == null) return;
+
+                EndpointResponses.Add(packet);
+                SetEndpointCompleted(hop, source);
+            }
+            else if (messageType == IcmpV6MessageType.TimeExceeded &&
+                     new IPAddress(icmp.ReadBytes(32, 16)).Equals(TargetIpAddress))
+            {
+                var hop = owner.FindProbedHop((int)(icmp.ReadUInt(8, Endianity.Big) & 0xFFFFF));
                 if (hop == null) return;
 
                 hop.IsEndpoint = false;

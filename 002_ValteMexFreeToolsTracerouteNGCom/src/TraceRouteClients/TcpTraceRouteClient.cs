@@ -16,7 +16,11 @@ namespace ValteMex.FreeTools.TracerouteNG.Common.TraceRouteClients
             IcmpTraceClient = new IcmpTraceRouteClient(commandParameters, this);
         }
 
-        public override string ConnectFilter => $"{TracerouteFilter} and tcp[tcpflags] & tcp-syn != 0";
+        /// <summary>
+        /// BPF reads TCP fields over IPv4 only: over IPv6 the flags are byte 13 of the TCP header after
+        /// the 40 bytes of the IPv6 header.
+        /// </summary>
+        public override string ConnectFilter => $"{TracerouteFilter} and {(IsIpV6 ? "ip6[53]" : "tcp[tcpflags]")} & tcp-syn != 0";
 
         public override string TracerouteFilter =>
             $"tcp and host {SourceIpAddress} and host {TargetIpAddress} and port {DestinationPort}";
@@ -25,8 +29,7 @@ namespace ValteMex.FreeTools.TracerouteNG.Common.TraceRouteClients
 
         protected override void ProcessPacket(Packet packet)
         {
-            var ipV4 = packet.Ethernet.IpV4;
-            var tcp = ipV4.Tcp;
+            var tcp = packet.Ethernet.Ip.Tcp;
             var outgoing = TryCaptureProbe(packet);
 
             if (CaptureOpen)
@@ -41,7 +44,7 @@ namespace ValteMex.FreeTools.TracerouteNG.Common.TraceRouteClients
                          tcp.ControlBits == (TcpControlBits.Synchronize | TcpControlBits.Acknowledgment))
                 {
                     AcknowledgementNumber = tcp.SequenceNumber + 1;
-                    EstimatedEndPointTtl = CalculateEstimatedTtl(ipV4.Ttl);
+                    EstimatedEndPointTtl = CalculateEstimatedTtl(IsIpV6 ? packet.Ethernet.IpV6.HopLimit : packet.Ethernet.IpV4.Ttl);
                     CaptureOpen = false;
                 }
 

@@ -8,6 +8,7 @@ using PcapDotNet.Core;
 using PcapDotNet.Packets;
 using PcapDotNet.Packets.Ethernet;
 using PcapDotNet.Packets.IpV4;
+using PcapDotNet.Packets.IpV6;
 using ValteMex.FreeTools.TracerouteNG.Common.Enums;
 using ValteMex.FreeTools.TracerouteNG.Common.Extensions;
 using ValteMex.FreeTools.TracerouteNG.Common.TraceRouteHopClients;
@@ -161,14 +162,7 @@ namespace ValteMex.FreeTools.TracerouteNG.Common.TraceRouteClients
 
             Communicator.SendPacket(PacketBuilder.Build(DateTime.Now,
                 new EthernetLayer { Source = sourceMac, Destination = gatewayMac },
-                new IpV4Layer
-                {
-                    Source = new IpV4Address(SourceIpAddress.ToString()),
-                    CurrentDestination = new IpV4Address(TargetIpAddress.ToString()),
-                    Ttl = (byte)ttl,
-                    Identification = id,
-                    Fragmentation = new IpV4Fragmentation(IpV4FragmentationOptions.DoNotFragment, 0)
-                },
+                CreateIpLayer(ttl, id),
                 CreateProbeLayer(id)));
 
             var sent = DateTime.Now;
@@ -178,17 +172,40 @@ namespace ValteMex.FreeTools.TracerouteNG.Common.TraceRouteClients
             return hop;
         }
 
+        protected bool IsIpV6 => CommandParameters.IpVersion == IpVersion.IPv6;
+
+        /// <summary>
+        /// The probe's IP header. IPv6 has no identification: its flow label carries it, and the hop
+        /// limit is the ttl.
+        /// </summary>
+        private ILayer CreateIpLayer(int ttl, ushort id) => IsIpV6
+            ? new IpV6Layer
+            {
+                Source = new IpV6Address(SourceIpAddress.ToString()),
+                CurrentDestination = new IpV6Address(TargetIpAddress.ToString()),
+                HopLimit = (byte)ttl,
+                FlowLabel = id
+            }
+            : new IpV4Layer
+            {
+                Source = new IpV4Address(SourceIpAddress.ToString()),
+                CurrentDestination = new IpV4Address(TargetIpAddress.ToString()),
+                Ttl = (byte)ttl,
+                Identification = id,
+                Fragmentation = new IpV4Fragmentation(IpV4FragmentationOptions.DoNotFragment, 0)
+            };
+
         /// <summary>
         /// Takes a packet from this host as the probe it carries, when one is waiting for it.
         /// Returns whether the packet came from this host.
         /// </summary>
         protected bool TryCaptureProbe(Packet packet)
         {
-            var ipV4 = packet.Ethernet.IpV4;
-            if (ipV4.Source.ToString() != SourceIpAddress.ToString())
+            var source = IsIpV6 ? packet.Ethernet.IpV6.Source.ToString() : packet.Ethernet.IpV4.Source.ToString();
+            if (source != SourceIpAddress.ToString())
                 return false;
 
-            var hop = FindProbedHop(ipV4.Identification);
+            var hop = FindProbedHop(IsIpV6 ? packet.Ethernet.IpV6.FlowLabel : packet.Ethernet.IpV4.Identification);
             if (hop != null && hop.Packet == null)
                 hop.SetPacket(packet);
             return true;

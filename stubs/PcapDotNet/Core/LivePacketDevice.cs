@@ -1,16 +1,18 @@
-// Stand-in for PcapDotNet (PcapDotNet.Core): the machine's capture devices and their IPv4 addresses, handed on to
-// SharpPcap over libpcap.
+// Stand-in for PcapDotNet (PcapDotNet.Core): the machine's capture devices and their IPv4 and IPv6 addresses, handed
+// on to SharpPcap over libpcap.
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Net.Sockets;
 using PcapDotNet.Packets.IpV4;
+using PcapDotNet.Packets.IpV6;
 using SharpPcap.LibPcap;
 
 namespace PcapDotNet.Core
 {
     public enum SocketAddressFamily
     {
-        Internet = 2
+        Internet = 2,
+        Internet6 = 23
     }
 
     public class SocketAddress
@@ -31,6 +33,18 @@ namespace PcapDotNet.Core
         }
 
         public IpV4Address Address { get; }
+
+        public override string ToString() => Family + " " + Address;
+    }
+
+    public sealed class IpV6SocketAddress : SocketAddress
+    {
+        internal IpV6SocketAddress(IpV6Address address) : base(SocketAddressFamily.Internet6)
+        {
+            Address = address;
+        }
+
+        public IpV6Address Address { get; }
 
         public override string ToString() => Family + " " + Address;
     }
@@ -81,6 +95,9 @@ namespace PcapDotNet.Core
             Addresses = new ReadOnlyCollection<DeviceAddress>(pcapInterface.Addresses
                 .Where(address => address.Addr?.ipAddress?.AddressFamily == AddressFamily.InterNetwork)
                 .Select(address => new DeviceAddress(new IpV4SocketAddress(new IpV4Address(address.Addr.ipAddress.ToString()))))
+                .Concat(pcapInterface.Addresses
+                    .Where(address => address.Addr?.ipAddress?.AddressFamily == AddressFamily.InterNetworkV6)
+                    .Select(address => new DeviceAddress(new IpV6SocketAddress(new IpV6Address(address.Addr.ipAddress.ToString())))))
                 .ToList());
         }
 
@@ -91,7 +108,7 @@ namespace PcapDotNet.Core
 
         public override string Description => pcapInterface.Description;
 
-        /// <summary>The IPv4 addresses.</summary>
+        /// <summary>The IPv4 addresses, then the IPv6 ones.</summary>
         public override ReadOnlyCollection<DeviceAddress> Addresses { get; }
 
         public override PacketCommunicator Open(int snapshotLength, int readTimeout) => new PacketCommunicator(pcapInterface, snapshotLength, readTimeout);

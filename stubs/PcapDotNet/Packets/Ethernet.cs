@@ -46,7 +46,7 @@ namespace PcapDotNet.Packets.Ethernet
         {
             Destination.Write(buffer, offset);
             Source.Write(buffer, offset + 6);
-            buffer.Write(offset + 12, nextLayer is IpV4Layer ? (uint)EthernetType.IpV4 : 0, 2);
+            buffer.Write(offset + 12, nextLayer is IpV4Layer ? (uint)EthernetType.IpV4 : nextLayer is IpV6Layer ? (uint)EthernetType.IpV6 : 0, 2);
         }
     }
 

@@ -1,5 +1,5 @@
-// Stand-in for PcapDotNet (PcapDotNet.Packets.Icmp): ICMP layer and view, own code written from the callers;
-// the checksum is checked and computed by PacketDotNet.
+// Stand-in for PcapDotNet (PcapDotNet.Packets.Icmp): ICMP and ICMPv6 layers and view, own code written from the
+// callers; the checksum is checked and computed by PacketDotNet.
 using PacketDotNet;
 using PcapDotNet.Packets.Ip;
 using PcapDotNet.Packets.IpV4;
@@ -64,7 +64,32 @@ namespace PcapDotNet.Packets.Icmp
         }
     }
 
-    /// <summary>The ICMP message an IP datagram carries.</summary>
+    /// <summary>ICMPv6 type wire values.</summary>
+    public enum IcmpV6MessageType : byte
+    {
+        TimeExceeded = 3,
+        EchoRequest = 128,
+        EchoReply = 129
+    }
+
+    /// <summary>ICMPv6 echo request with its identifier and sequence number; the IPv6 layer fills the checksum.</summary>
+    public sealed class IcmpV6EchoRequestLayer : Layer
+    {
+        public ushort Identifier { get; set; }
+
+        public ushort SequenceNumber { get; set; }
+
+        public override int Length => 8;
+
+        internal override void Write(byte[] buffer, int offset, int payloadLength, ILayer nextLayer)
+        {
+            buffer[offset] = (byte)IcmpV6MessageType.EchoRequest;
+            buffer.Write(offset + 4, Identifier, 2);
+            buffer.Write(offset + 6, SequenceNumber, 2);
+        }
+    }
+
+    /// <summary>The ICMP (or ICMPv6) message an IP datagram carries.</summary>
     public sealed class IcmpDatagram : Datagram
     {
         private readonly IpDatagram ip;

@@ -1,7 +1,9 @@
-// Stand-in for PcapDotNet (PcapDotNet.Packets.Ip, .IpV4, .IpV6): IP addresses, the IPv4 layer and the IP views,
-// own code written from the callers; checksums are checked and computed by PacketDotNet.
+// Stand-in for PcapDotNet (PcapDotNet.Packets.Ip, .IpV4, .IpV6): IP addresses, the IPv4 and IPv6 layers and the IP
+// views, own code written from the callers; checksums are checked and computed by PacketDotNet, IPv6 addresses are
+// parsed and written by System.Net.
 using System;
 using System.Linq;
+using System.Net;
 using PacketDotNet;
 using PacketDotNet.Utils;
 using PcapDotNet.Packets.Icmp;
@@ -91,7 +93,8 @@ namespace PcapDotNet.Packets.IpV4
     public enum IpV4Protocol : byte
     {
         InternetControlMessageProtocol = 1,
-        Tcp = 6
+        Tcp = 6,
+        InternetControlMessageProtocolForIpV6 = 58
     }
 
     /// <summary>The flag bits of the IPv4 flags and fragment offset field.</summary>
@@ -237,6 +240,76 @@ namespace PcapDotNet.Packets.IpV6
 {
     using PcapDotNet.Packets.Ip;
 
+    public struct IpV6Address
+    {
+        private readonly byte[] bytes;
+
+        /// <summary>Any IPv6 text form, e.g. 2001:db8:100::2.</summary>
+        public IpV6Address(string address)
+        {
+            var parsed = IPAddress.Parse(address);
+            if (parsed.AddressFamily != System.Net.Sockets.AddressFamily.InterNetworkV6)
+            {
+                throw new ArgumentException("not an IPv6 address: " + address, nameof(address));
+            }
+
+            bytes = parsed.GetAddressBytes();
+        }
+
+        internal IpV6Address(byte[] buffer, int offset)
+        {
+            bytes = buffer.ReadBytes(offset, 16);
+        }
+
+        internal void Write(byte[] buffer, int offset) => System.Buffer.BlockCopy(bytes ?? new byte[16], 0, buffer, offset, 16);
+
+        /// <summary>The shortest text form, as System.Net writes it.</summary>
+        public override string ToString() => new IPAddress(bytes ?? new byte[16]).ToString();
+    }
+
+    /// <summary>
+    /// The fixed IPv6 header (no extension headers); the next header is the layer after it (TCP or ICMPv6), and the
+    /// flow label its low 20 bits.
+    /// </summary>
+    public sealed class IpV6Layer : Layer
+    {
+        public IpV6Address Source { get; set; }
+
+        public IpV6Address CurrentDestination { get; set; }
+
+        public byte HopLimit { get; set; }
+
+        public int FlowLabel { get; set; }
+
+        public override int Length => 40;
+
+        internal override void Write(byte[] buffer, int offset, int payloadLength, ILayer nextLayer)
+        {
+            buffer.Write(offset, 0x60000000u | ((uint)FlowLabel & 0xFFFFF), 4);
+            buffer.Write(offset + 4, (uint)payloadLength, 2);
+            buffer[offset + 6] = (byte)(nextLayer is TcpLayer ? IpV4Protocol.Tcp
+                : nextLayer is IcmpV6EchoRequestLayer ? IpV4Protocol.InternetControlMessageProtocolForIpV6 : 0);
+            buffer[offset + 7] = HopLimit;
+            Source.Write(buffer, offset + 8);
+            CurrentDestination.Write(buffer, offset + 24);
+        }
+
+        /// <summary>PacketDotNet computes the TCP checksum that was left unset, or the ICMPv6 one.</summary>
+        internal void FillChecksums(byte[] buffer, int offset, ILayer nextLayer)
+        {
+            var packet = new IPv6Packet(new ByteArraySegment(buffer, offset, buffer.Length - offset));
+            if (nextLayer is TcpLayer tcpLayer && tcpLayer.Checksum == null)
+            {
+                ((TcpPacket)packet.PayloadPacket).UpdateTcpChecksum();
+            }
+
+            if (nextLayer is IcmpV6EchoRequestLayer)
+            {
+                ((IcmpV6Packet)packet.PayloadPacket).UpdateIcmpChecksum();
+            }
+        }
+    }
+
     /// <summary>An IPv6 datagram whose payload follows the fixed header (no extension headers).</summary>
     public sealed class IpV6Datagram : IpDatagram
     {
@@ -245,6 +318,12 @@ namespace PcapDotNet.Packets.IpV6
         }
 
         public byte HopLimit => ByteAt(7);
+
+        public int FlowLabel => (int)(UIntAt(0) & 0xFFFFF);
+
+        public IpV6Address Source => new IpV6Address(Buffer, StartOffset + 8);
+
+        public IpV6Address Destination => new IpV6Address(Buffer, StartOffset + 24);
 
         public override bool IsValid => HeaderIsSane && (TransportProtocol != (byte)IpV4Protocol.Tcp || Tcp.IsValid);
 

@@ -7,6 +7,7 @@ using System.Linq;
 using PcapDotNet.Base;
 using PcapDotNet.Packets.Ethernet;
 using PcapDotNet.Packets.IpV4;
+using PcapDotNet.Packets.IpV6;
 
 namespace PcapDotNet.Packets
 {
@@ -122,23 +123,27 @@ namespace PcapDotNet.Packets
         {
             var buffer = new byte[layers.Sum(layer => layer.Length)];
             var offset = 0;
-            var ipV4Index = -1;
-            var ipV4Offset = 0;
+            var ipIndex = -1;
+            var ipOffset = 0;
             for (var i = 0; i < layers.Length; i++)
             {
                 ((Layer)layers[i]).Write(buffer, offset, buffer.Length - offset - layers[i].Length, Next(layers, i));
-                if (ipV4Index < 0 && layers[i] is IpV4Layer)
+                if (ipIndex < 0 && (layers[i] is IpV4Layer || layers[i] is IpV6Layer))
                 {
-                    ipV4Index = i;
-                    ipV4Offset = offset;
+                    ipIndex = i;
+                    ipOffset = offset;
                 }
 
                 offset += layers[i].Length;
             }
 
-            if (ipV4Index >= 0)
+            if (ipIndex >= 0 && layers[ipIndex] is IpV6Layer ipV6Layer)
             {
-                ((IpV4Layer)layers[ipV4Index]).FillChecksums(buffer, ipV4Offset, Next(layers, ipV4Index));
+                ipV6Layer.FillChecksums(buffer, ipOffset, Next(layers, ipIndex));
+            }
+            else if (ipIndex >= 0)
+            {
+                ((IpV4Layer)layers[ipIndex]).FillChecksums(buffer, ipOffset, Next(layers, ipIndex));
             }
 
             return new Packet(buffer, timestamp, DataLinkKind.Ethernet);

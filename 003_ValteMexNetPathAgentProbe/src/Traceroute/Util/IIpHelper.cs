@@ -12,6 +12,8 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
         int SendArp(UInt32 destIp, UInt32 srcIp, byte[] macAddress, ref UInt32 macAddressLength);
         int GetBestInterfaceIndex(UInt32 destAddr, out UInt32 bestIfIndex);
         int GetBestRouteEntry(UInt32 dwDestAddr, UInt32 dwSourceAddr, out MibIpforwardRow pBestRoute);
+        int GetBestIpV6RouteEntry(ref SockaddrInet destinationAddress, out MibIpforwardRow2 bestRoute, out SockaddrInet bestSourceAddress);
+        int ResolveIpV6NetEntry(ref MibIpnetRow2 row);
         NetworkInterface[] GetAllNetworkInterfaces();
     }
 }

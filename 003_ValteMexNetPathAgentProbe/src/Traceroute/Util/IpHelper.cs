@@ -1,3 +1,4 @@
+using System;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 
@@ -25,6 +26,13 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
         [DllImport("Iphlpapi.dll", SetLastError = true)]
         private static extern int GetBestRoute(uint dwDestAddr, uint dwSourceAddr, out MibIpforwardRow pBestRoute);
 
+        [DllImport("iphlpapi.dll", SetLastError = true)]
+        private static extern int GetBestRoute2(IntPtr interfaceLuid, uint interfaceIndex, IntPtr sourceAddress, ref SockaddrInet destinationAddress,
+            uint addressSortOptions, out MibIpforwardRow2 bestRoute, out SockaddrInet bestSourceAddress);
+
+        [DllImport("iphlpapi.dll", SetLastError = true)]
+        private static extern int ResolveIpNetEntry2(ref MibIpnetRow2 row, IntPtr sourceAddress);
+
         private IpHelper()
         {
             // Hide constructor for singleton
@@ -47,6 +55,22 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
         public int GetBestRouteEntry(uint dwDestAddr, uint dwSourceAddr, out MibIpforwardRow pBestRoute)
         {
             return GetBestRoute(dwDestAddr, dwSourceAddr, out pBestRoute);
+        }
+
+        /// <summary>
+        /// IPv6: the best route to the destination from any interface, and the source address it takes.
+        /// </summary>
+        public int GetBestIpV6RouteEntry(ref SockaddrInet destinationAddress, out MibIpforwardRow2 bestRoute, out SockaddrInet bestSourceAddress)
+        {
+            return GetBestRoute2(IntPtr.Zero, 0, IntPtr.Zero, ref destinationAddress, 0, out bestRoute, out bestSourceAddress);
+        }
+
+        /// <summary>
+        /// IPv6: fills the link address of the row's neighbour, soliciting it when it is not known yet.
+        /// </summary>
+        public int ResolveIpV6NetEntry(ref MibIpnetRow2 row)
+        {
+            return ResolveIpNetEntry2(ref row, IntPtr.Zero);
         }
 
         public NetworkInterface[] GetAllNetworkInterfaces()

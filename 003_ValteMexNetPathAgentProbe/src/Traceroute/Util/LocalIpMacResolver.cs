@@ -166,6 +166,11 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
 
         public bool TryGetLocalIpMacAddress(IPAddress targetIp, out LivePacketDevice matchingInterface, out IPAddress localInterfaceIp, out string localInterfaceMac)
         {
+            if (targetIp?.AddressFamily == AddressFamily.InterNetworkV6)
+            {
+                return TryGetLocalIpV6MacAddress(targetIp, out matchingInterface, out localInterfaceIp, out localInterfaceMac);
+            }
+
             IPAddress interfaceIp = GetOutgoingInterfaceIpAddress(targetIp);
             Logger.Debug($"Outgoing interface for target ip {targetIp} is {interfaceIp}");
             bool isInterfaceAddressDetected = interfaceIp != null;
@@ -203,6 +208,31 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
             }
 
             return res;
+        }
+
+        /// <summary>
+        /// IPv6: the source address of the best route, the capture device that holds it and the MAC of its
+        /// interface. A failed match drops the cached device list, as for IPv4.
+        /// </summary>
+        private bool TryGetLocalIpV6MacAddress(IPAddress targetIp, out LivePacketDevice matchingInterface, out IPAddress localInterfaceIp, out string localInterfaceMac)
+        {
+            var sourceIp = localInterfaceIp = routingHelper.GetIpV6Route(targetIp, out _, out _);
+            matchingInterface = GetAllPacketDevices().OfType<LivePacketDevice>()
+                .FirstOrDefault(d => d.Addresses.Any(a => a.Address is IpV6SocketAddress v6 && IPAddress.Parse(v6.Address.ToString()).Equals(sourceIp)));
+            var networkInterface = routingHelper.GetAllNetworkInterfaces()
+                .FirstOrDefault(i => i.GetIPProperties().UnicastAddresses.Any(u => u.Address.Equals(sourceIp)));
+            localInterfaceMac = networkInterface == null
+                ? string.Empty
+                : string.Join(":", networkInterface.GetPhysicalAddress().GetAddressBytes().Select(x => x.ToString("X2")));
+
+            if (matchingInterface != null && networkInterface != null)
+            {
+                return true;
+            }
+
+            Logger.Error($"Found no interface with the IPv6 source address {sourceIp} for {targetIp}. Error code: {ValteMex.NetPath.Shared.ErrorCodes.Codes.Probe.IpMacResolverFoundNoMatchingInterface}");
+            RemoveAllPacketDevicesFromCache();
+            return false;
         }
 
         private ReadOnlyCollection<IPacketDevice> GetAllPacketDevices()

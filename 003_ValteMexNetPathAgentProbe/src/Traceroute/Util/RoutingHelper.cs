@@ -57,6 +57,11 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
 
         public string GetNextHopGatewayMacAddress(IPAddress targetIp)
         {
+            if (targetIp?.AddressFamily == AddressFamily.InterNetworkV6)
+            {
+                return GetIpV6Route(targetIp, out var interfaceIndex, out var nextHop) != null ? GetIpV6NeighbourMacAddress(interfaceIndex, nextHop) : null;
+            }
+
             var route = this.GetBestRouteEntry(targetIp);
             // The source IP for ARP is the interface address that shares the longest prefix with
             // the gateway on the best route's interface. If no route is found, null is returned
@@ -68,6 +73,42 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
         {
             var route = this.GetBestRouteEntry(targetIp);
             return route != null ? GetInterfaceIp(route.InterfaceIndex, route.NextHopGatewayIp) : null;
+        }
+
+        /// <summary>
+        /// IPv6: the source address of the best route to the target, or null when there is none; with the
+        /// route's interface and next hop (the target itself when it is on-link).
+        /// </summary>
+        public IPAddress GetIpV6Route(IPAddress targetIp, out uint interfaceIndex, out IPAddress nextHop)
+        {
+            var destination = new SockaddrInet(targetIp);
+            var returnCode = this.ipHelper.GetBestIpV6RouteEntry(ref destination, out var row, out var source);
+            interfaceIndex = row.InterfaceIndex;
+            nextHop = row.NextHop.ToIpAddress();
+            if (nextHop.Equals(IPAddress.IPv6Any))
+            {
+                nextHop = targetIp;
+            }
+
+            Logger.DebugFormat("GetBestRoute2 for TargetIp {0} returns {1}, nextHop: {2}, ifIndex: {3}, source: {4}", targetIp, returnCode, nextHop, interfaceIndex, source.ToIpAddress());
+            return returnCode == 0 ? source.ToIpAddress() : null;
+        }
+
+        /// <summary>
+        /// IPv6: the MAC of a neighbour on the interface, formatted as GetMacAddress formats it; null when it
+        /// does not resolve.
+        /// </summary>
+        public string GetIpV6NeighbourMacAddress(uint interfaceIndex, IPAddress neighbourIp)
+        {
+            var row = new MibIpnetRow2 { Address = new SockaddrInet(neighbourIp), InterfaceIndex = interfaceIndex, PhysicalAddress = new byte[32] };
+            var returnCode = this.ipHelper.ResolveIpV6NetEntry(ref row);
+            if (returnCode != 0)
+            {
+                Logger.Warn($"Neighbour resolution failed. Result {returnCode} Ip {neighbourIp} InterfaceIndex {interfaceIndex}");
+                return null;
+            }
+
+            return string.Join(":", row.PhysicalAddress.Take((int)row.PhysicalAddressLength).Select(b => b.ToString("X2")));
         }
 
         private RouteInfo GetBestRouteEntry(IPAddress targetIp)
