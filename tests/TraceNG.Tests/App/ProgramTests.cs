@@ -14,6 +14,7 @@ namespace TraceNG.Tests.App
     public class ProgramTests : IClassFixture<TestNetwork>
     {
         private static readonly string[] Path1 = { "198.51.100.1", "198.51.101.2", "198.51.103.2", "203.0.113.10" };
+        private static readonly string[] IpV6Path1 = { "2001:db8:100::1", "2001:db8:101::2", "2001:db8:103::2", "2001:db8:113::10" };
         private readonly TestNetwork network;
 
         public ProgramTests(TestNetwork network)
@@ -131,6 +132,27 @@ namespace TraceNG.Tests.App
                 terminal.Keys("q");
                 terminal.WaitFor(s => false, 10);
                 Assert.True(terminal.Exited);
+            }
+        }
+
+        [Fact]
+        public void IpV6TraceDrawsTheIpV6HopsAndTheEndpoint()
+        {
+            using (var terminal = new TraceNgTerminal())
+            {
+                terminal.Command("target.test -i IPv6 -r 2");
+                var screen = terminal.WaitFor(s => ShowsPath(s, IpV6Path1));
+                Assert.Contains("target.test:80", screen.Split('\n')[4]);
+            }
+        }
+
+        [Fact]
+        public void IpV6ForANameWithOnlyAnIpV4AddressShowsTheResolveError()
+        {
+            using (var terminal = new TraceNgTerminal())
+            {
+                terminal.Command("v4only.test -i IPv6");
+                terminal.WaitFor(s => s.Contains("Unable to resolve IPv6 v4only.test"));
             }
         }
     }
