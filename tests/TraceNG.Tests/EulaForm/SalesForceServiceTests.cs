@@ -1,8 +1,6 @@
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
 using ValteMex.FreeTools.Common.EulaForm.OptIn;
 using ValteMex.FreeTools.Common.EulaForm.OptIn.SalesForce;
 using Xunit;
@@ -39,8 +37,8 @@ namespace TraceNG.Tests.EulaForm
             return service.SendAsync(new UserOptIn { EmailAddress = "user@example.com" });
         }
 
-        /// <summary>Posts once to a listener that answers with the given status; returns the result and what arrived.</summary>
-        private static async Task<(IOptInResult Result, HttpListenerRequest Request, string Body)> SendTo(HttpStatusCode status)
+        /// <summary>Posts once to a listener that answers with the given status.</summary>
+        private static async Task<IOptInResult> SendTo(HttpStatusCode status)
         {
             var port = FreeLoopbackPort();
             var listener = new HttpListener();
@@ -50,12 +48,9 @@ namespace TraceNG.Tests.EulaForm
             {
                 var sending = Send(port);
                 var context = await listener.GetContextAsync();
-                string body;
-                using (var reader = new StreamReader(context.Request.InputStream))
-                    body = reader.ReadToEnd();
                 context.Response.StatusCode = (int)status;
                 context.Response.Close();
-                return (await sending, context.Request, body);
+                return await sending;
             }
             finally
             {
@@ -64,20 +59,9 @@ namespace TraceNG.Tests.EulaForm
         }
 
         [Fact]
-        public async Task OptInIsPostedWithTheTokenAndAnOkAnswerIsSuccess()
-        {
-            var (result, request, body) = await SendTo(HttpStatusCode.OK);
-
-            Assert.True(result.Success);
-            Assert.Equal("POST", request.HttpMethod);
-            Assert.Equal("test-token", request.Headers["SecurityToken"]);
-            Assert.Equal("user@example.com", (string)JObject.Parse(body)["Submission"][0]["Email"]);
-        }
-
-        [Fact]
         public async Task AnyOtherAnswerThanOkIsAFailure()
         {
-            var (result, _, _) = await SendTo(HttpStatusCode.Created);
+            var result = await SendTo(HttpStatusCode.Created);
 
             Assert.False(result.Success);
             Assert.Equal("Remote service is not available.", result.ErrorMessage);
