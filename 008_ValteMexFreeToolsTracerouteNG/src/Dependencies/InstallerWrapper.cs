@@ -12,8 +12,7 @@ namespace ValteMex.FreeTools.TracerouteNG.Dependencies
     {
         private static ProcessStartInfo CreateNPcapProcess()
         {
-            // CodeBase is a URI form, so the derived directory may carry a file scheme prefix.
-            var executingPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+            var executingPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             var absolutePath = $@"{executingPath}\Dependencies\Installers\npcap-1.73-oem.exe";
             var winPcapStartInfo = new ProcessStartInfo
             {
@@ -29,7 +28,7 @@ namespace ValteMex.FreeTools.TracerouteNG.Dependencies
 
         private static ProcessStartInfo CreateVCppProcess()
         {
-            var executingPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+            var executingPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             var absolutePath = $@"{executingPath}\Dependencies\Installers\2013_vcredist_x86.exe";
             var vcStartInfo = new ProcessStartInfo
             {

@@ -29,7 +29,7 @@ namespace TraceNG.Tests.App
     /// <summary>
     /// The built program, run as the README starts it: in a 140x45 tmux terminal inside the client
     /// namespace, with registries of the test's own (HOME and MONO_REGISTRY_PATH) where the licence
-    /// agreement was accepted and the installer stand-ins recorded their products.
+    /// agreement was accepted; the program's first start there runs the installer stand-ins itself.
     /// </summary>
     public sealed class TraceNgTerminal : IDisposable
     {
@@ -44,8 +44,6 @@ namespace TraceNG.Tests.App
             Directory.CreateDirectory(eulaKey);
             File.WriteAllText(Path.Combine(eulaKey, "values.xml"), "<values><value name=\"eula\" type=\"string\">True</value></values>");
             var environment = $"HOME={home} MONO_REGISTRY_PATH={home}/machine MONO_IOMAP=all";
-            foreach (var installer in new[] { "npcap-1.73-oem.exe", "2013_vcredist_x86.exe" })
-                Run("env", $"{environment} mono {installer}");
             Run("tmux", $"-L {Socket} new-session -d -s {session} -x 140 -y 45 -c {AppDomain.CurrentDomain.BaseDirectory} " +
                         $"'env {environment} ip netns exec {TestNetwork.Prefix}-c mono TraceNG.exe'");
             WaitFor(screen => screen.Contains("Enter command to continue (q to quit):"));
