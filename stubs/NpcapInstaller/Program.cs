@@ -1,9 +1,8 @@
 // Stand-in for the Npcap installer (npcap-1.73-oem.exe). On Linux the capture driver is this machine's libpcap
-// (Debian package libpcap0.8): when it loads, its product is recorded in HKEY_LOCAL_MACHINE's uninstall key,
-// with libpcap's version, as the real installer records Npcap. The installer's options are accepted and ignored.
+// (Debian package libpcap0.8): when it loads, its product name is recorded in HKEY_LOCAL_MACHINE's uninstall key,
+// as the real installer records Npcap. The installer's options are accepted and ignored.
 using System;
 using System.Runtime.InteropServices;
-using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
 namespace NpcapInstaller
@@ -29,8 +28,6 @@ namespace NpcapInstaller
             using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\NpcapInst"))
             {
                 key.SetValue("DisplayName", "Npcap");
-                key.SetValue("DisplayVersion", Regex.Match(libraryVersion, @"\d+(\.\d+)*").Value);
-                key.SetValue("Publisher", "libpcap");
             }
 
             Console.WriteLine($"Npcap recorded: {libraryVersion}");

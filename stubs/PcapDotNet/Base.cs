@@ -15,8 +15,6 @@ namespace PcapDotNet.Base
         }
 
         public static implicit operator int(UInt24 value) => value.value;
-
-        public override string ToString() => value.ToString();
     }
 
     public static class ByteSequenceExtensions

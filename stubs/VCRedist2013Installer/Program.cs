@@ -16,8 +16,6 @@ namespace VCRedist2013Installer
             using (var key = Registry.LocalMachine.CreateSubKey($@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{ProductKey}"))
             {
                 key.SetValue("DisplayName", $"Microsoft Visual C++ 2013 Redistributable (x86) - {Version}");
-                key.SetValue("DisplayVersion", Version);
-                key.SetValue("Publisher", "Microsoft Corporation");
             }
 
             Console.WriteLine("Microsoft Visual C++ 2013 Redistributable (x86) recorded.");

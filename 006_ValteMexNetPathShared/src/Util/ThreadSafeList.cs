@@ -11,15 +11,6 @@ namespace ValteMex.NetPath.Shared.Util
         private readonly List<T> items = new List<T>();
         private readonly object syncRoot = new object();
 
-        public ThreadSafeList()
-        {
-        }
-
-        public ThreadSafeList(IEnumerable<T> collection)
-        {
-            items.AddRange(collection);
-        }
-
         public T this[int index]
         {
             get { using (new Locker(syncRoot)) return items[index]; }

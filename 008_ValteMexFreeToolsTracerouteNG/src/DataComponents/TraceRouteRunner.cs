@@ -94,11 +94,8 @@ namespace ValteMex.FreeTools.TracerouteNG.DataComponents
             client?.CloseAsync().Wait();
             var commandParameters = new CommandParameters
             {
-                Destination = destinationIpAddress,
                 Port = destinationPort,
                 WaitTime = commandOptions.WaitTime,
-                MaxHops = commandOptions.MaxHops,
-                ScanType = scanType,
                 IpVersion = commandOptions.IpVersion
             };
             client = scanType == ScanType.Icmp

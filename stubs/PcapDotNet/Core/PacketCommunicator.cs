@@ -13,8 +13,7 @@ namespace PcapDotNet.Core
     {
         Ok,
         Timeout,
-        Eof,
-        BreakLoop
+        Eof
     }
 
     public sealed class PacketCommunicator : IDisposable

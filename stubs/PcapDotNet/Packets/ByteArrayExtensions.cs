@@ -7,11 +7,10 @@ namespace PcapDotNet.Packets
 {
     public enum Endianity
     {
-        Small,
         Big
     }
 
-    /// <summary>Readers of numbers at an offset; they throw when the bytes run out.</summary>
+    /// <summary>Readers of big-endian numbers at an offset; they throw when the bytes run out.</summary>
     public static class ByteArrayExtensions
     {
         public static byte ReadByte(this byte[] buffer, int offset) => buffer[offset];
@@ -23,15 +22,15 @@ namespace PcapDotNet.Packets
             return bytes;
         }
 
-        public static ushort ReadUShort(this byte[] buffer, int offset, Endianity endianity) => (ushort)Read(buffer, offset, 2, endianity);
+        public static ushort ReadUShort(this byte[] buffer, int offset, Endianity endianity) => (ushort)Read(buffer, offset, 2);
 
-        public static UInt24 ReadUInt24(this byte[] buffer, int offset, Endianity endianity) => new UInt24((int)Read(buffer, offset, 3, endianity));
+        public static UInt24 ReadUInt24(this byte[] buffer, int offset, Endianity endianity) => new UInt24((int)Read(buffer, offset, 3));
 
-        public static uint ReadUInt(this byte[] buffer, int offset, Endianity endianity) => Read(buffer, offset, 4, endianity);
+        public static uint ReadUInt(this byte[] buffer, int offset, Endianity endianity) => Read(buffer, offset, 4);
 
         public static IpV4Address ReadIpV4Address(this byte[] buffer, int offset, Endianity endianity) => new IpV4Address(ReadUInt(buffer, offset, endianity));
 
-        private static uint Read(byte[] buffer, int offset, int count, Endianity endianity)
+        private static uint Read(byte[] buffer, int offset, int count)
         {
             if (offset < 0 || offset + count > buffer.Length)
             {
@@ -41,7 +40,7 @@ namespace PcapDotNet.Packets
             uint value = 0;
             for (var i = 0; i < count; i++)
             {
-                value = (value << 8) | buffer[offset + (endianity == Endianity.Big ? i : count - 1 - i)];
+                value = (value << 8) | buffer[offset + i];
             }
 
             return value;

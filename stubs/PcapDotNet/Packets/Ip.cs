@@ -323,8 +323,6 @@ namespace PcapDotNet.Packets.IpV6
 
         public IpV6Address Source => new IpV6Address(Buffer, StartOffset + 8);
 
-        public IpV6Address Destination => new IpV6Address(Buffer, StartOffset + 24);
-
         public override bool IsValid => HeaderIsSane && (TransportProtocol != (byte)IpV4Protocol.Tcp || Tcp.IsValid);
 
         internal override int HeaderLength => 40;

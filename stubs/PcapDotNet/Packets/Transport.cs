@@ -9,7 +9,7 @@ using PcapDotNet.Packets.IpV4;
 
 namespace PcapDotNet.Packets.Transport
 {
-    /// <summary>The nine TCP flag bits with their wire values.</summary>
+    /// <summary>The TCP flag bits that TraceNG reads or sets, with their wire values.</summary>
     [Flags]
     public enum TcpControlBits : ushort
     {
@@ -17,12 +17,7 @@ namespace PcapDotNet.Packets.Transport
         Fin = 0x001,
         Synchronize = 0x002,
         Reset = 0x004,
-        Push = 0x008,
-        Acknowledgment = 0x010,
-        Urgent = 0x020,
-        ExplicitCongestionNotificationEcho = 0x040,
-        CongestionWindowReduced = 0x080,
-        NonceSum = 0x100
+        Acknowledgment = 0x010
     }
 
     /// <summary>One TCP option: its kind followed by its bytes (kind and length included).</summary>
@@ -143,7 +138,7 @@ namespace PcapDotNet.Packets.Transport
 
         public TcpControlBits ControlBits => (TcpControlBits)(UShortAt(12) & 0x01FF);
 
-        public int HeaderLength => (ByteAt(12) >> 4) * 4;
+        private int HeaderLength => (ByteAt(12) >> 4) * 4;
 
         public int PayloadLength => Length - HeaderLength;
 

@@ -7,11 +7,8 @@ namespace ValteMex.NetPath.Client.Utility.Model
     /// </summary>
     public class CommandParameters
     {
-        public string Destination { get; set; }
         public ushort Port { get; set; }
         public int WaitTime { get; set; }
-        public int MaxHops { get; set; }
-        public ScanType ScanType { get; set; }
         public IpVersion IpVersion { get; set; }
     }
 }
