@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # The project's test network: namespaces PREFIX-c (client), PREFIX-r1..r4 (routers), PREFIX-s (server),
-# wired as ../shared/PLATFORM.md lays out, IPv4 and IPv6, with a TCP listener on the server's port 80.
+# wired client-r1, r1-r2, r1-r3, r2-r4, r3-r4, r4-server (IPv4 and IPv6; r1 routes by r2, so the path is r1, r2, r4,
+# server), with a TCP listener on the server's port 80.
 # Traffic never leaves these namespaces.
 #   testnet.sh up PREFIX      build it (removes an old one of that prefix first)
 #   testnet.sh down PREFIX    remove it

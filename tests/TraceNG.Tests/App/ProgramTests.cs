@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -9,11 +10,14 @@ namespace TraceNG.Tests.App
 {
     /// <summary>
     /// TraceNG as the README starts it, in the client namespace of the test network: each test types
-    /// a command at the prompt and reads the screen (the hop of TTL n stands on row n) or the -l log.
+    /// a command at the prompt or presses a key and reads the screen (the hop of TTL n stands on row n),
+    /// the -l log or the clipboard.
     /// </summary>
-    public class ProgramTests : IClassFixture<TestNetwork>
+    [Collection(nameof(TestNetwork))]
+    public class ProgramTests
     {
         private static readonly string[] Path1 = { "198.51.100.1", "198.51.101.2", "198.51.103.2", "203.0.113.10" };
+        private static readonly string[] Path2 = { "198.51.100.1", "198.51.102.2", "198.51.103.2", "203.0.113.10" };
         private static readonly string[] IpV6Path1 = { "2001:db8:100::1", "2001:db8:101::2", "2001:db8:103::2", "2001:db8:113::10" };
         private readonly TestNetwork network;
 
@@ -32,6 +36,8 @@ namespace TraceNG.Tests.App
                 Regex.IsMatch(rows[i + 1], $@"^{i + 1}\s*\|{Regex.Escape(address)}\s*\|.*\|\s*\d+\.\d\|\s*\d+\.\d\|")).All(x => x);
         }
 
+        private static bool ShowsProbeType(string screen, string probeType) => Regex.IsMatch(screen, $@"Probe Type\|\s*{probeType}");
+
         [Fact]
         public void TcpTraceDrawsTheFourHopsAndTheEndpoint()
         {
@@ -40,7 +46,17 @@ namespace TraceNG.Tests.App
                 terminal.Command("target.test -r 3");
                 var screen = terminal.WaitFor(s => ShowsPath(s, Path1));
                 Assert.Contains("target.test:80", screen.Split('\n')[4]);
-                Assert.Matches(@"Probe Type\|\s*TCP", screen);
+                Assert.True(ShowsProbeType(screen, "TCP"), screen);
+            }
+        }
+
+        [Fact]
+        public void TcpTraceToAClosedPortReachesTheEndpointThroughItsReset()
+        {
+            using (var terminal = new TraceNgTerminal())
+            {
+                terminal.Command("target.test -p 81 -r 2");
+                terminal.WaitFor(s => ShowsPath(s, Path1) && s.Split('\n')[4].Contains("target.test:81"));
             }
         }
 
@@ -51,7 +67,18 @@ namespace TraceNG.Tests.App
             {
                 terminal.Command("target.test -s icmp -r 3");
                 var screen = terminal.WaitFor(s => ShowsPath(s, Path1));
-                Assert.Matches(@"Probe Type\|\s*ICMP", screen);
+                Assert.True(ShowsProbeType(screen, "ICMP"), screen);
+            }
+        }
+
+        [Fact]
+        public void IpV6TraceDrawsTheIpV6HopsAndTheEndpoint()
+        {
+            using (var terminal = new TraceNgTerminal())
+            {
+                terminal.Command("target.test -i IPv6 -r 2");
+                var screen = terminal.WaitFor(s => ShowsPath(s, IpV6Path1));
+                Assert.Contains("target.test:80", screen.Split('\n')[4]);
             }
         }
 
@@ -66,35 +93,123 @@ namespace TraceNG.Tests.App
                 Assert.DoesNotContain("Run 3", terminal.Screen());
                 terminal.Command("--help");
                 terminal.WaitFor(s => s.Contains("Usage:  traceng"));
-                Assert.False(terminal.Exited);
             }
         }
 
         [Fact]
-        public void UnresolvableNameShowsTheResolveError()
+        public void AnUnknownOptionStartsNoTraceAndShowsTheUsageAgain()
         {
             using (var terminal = new TraceNgTerminal())
             {
-                terminal.Command("nosuch.test");
-                terminal.WaitFor(s => s.Contains("Unable to resolve IPv4 nosuch.test"));
+                terminal.Command("-x target.test");
+                var screen = terminal.WaitFor(s => Regex.IsMatch(s, @"-x target\.test\n[\s\S]*Usage:  traceng[\s\S]*Enter command to continue \(q to quit\):\s*$"));
+                Assert.DoesNotContain("Hop|IP", screen);
             }
         }
 
-        [Fact]
-        public void LoggingWritesTheTraceToTheResultsLog()
+        [Theory]
+        [InlineData("nosuch.test", "Unable to resolve IPv4 nosuch.test")]
+        [InlineData("v4only.test -i IPv6", "Unable to resolve IPv6 v4only.test")]
+        public void ANameWithoutAnAddressOfTheIpVersionShowsTheResolveError(string command, string error)
+        {
+            using (var terminal = new TraceNgTerminal())
+            {
+                terminal.Command(command);
+                terminal.WaitFor(s => s.Contains(error));
+            }
+        }
+
+        [Theory]
+        [InlineData("target.test -r 1 -l", null)]
+        [InlineData("target.test", "l")]
+        public void TheOptionOrTheKeyLWritesTheTraceToTheResultsLog(string command, string key)
         {
             var before = Directory.Exists(TraceNgTerminal.LogDirectory) ? Directory.GetFiles(TraceNgTerminal.LogDirectory) : new string[0];
             using (var terminal = new TraceNgTerminal())
             {
-                terminal.Command("target.test -r 1 -l");
+                terminal.Command(command);
+                if (key != null)
+                {
+                    terminal.WaitFor(s => ShowsPath(s, Path1));
+                    terminal.Keys(key);
+                }
+
                 string log = null;
                 terminal.WaitFor(s => Directory.Exists(TraceNgTerminal.LogDirectory)
                                       && (log = Directory.GetFiles(TraceNgTerminal.LogDirectory).Except(before).FirstOrDefault()) != null);
                 Thread.Sleep(1000);
                 var text = File.ReadAllText(log);
-                Assert.Contains("Used configuration: target.test -r 1 -l", text);
+                Assert.Contains($"Used configuration: {command}", text);
                 Assert.True(ShowsPath("\n" + string.Join("\n", text.Split('\n').SkipWhile(l => !l.StartsWith("Hop|IP")).Skip(1)), Path1), text);
                 File.Delete(log);
+            }
+        }
+
+        [Fact]
+        public void KeySSwitchesTheProbeTypeToIcmpAndTracingGoesOn()
+        {
+            using (var terminal = new TraceNgTerminal())
+            {
+                terminal.Command("target.test");
+                terminal.WaitFor(s => ShowsProbeType(s, "TCP") && s.Contains("Run 3 completed"));
+                terminal.Keys("s");
+                terminal.WaitFor(s => ShowsProbeType(s, "ICMP") && s.Contains("Run 2 completed") && ShowsPath(s, Path1));
+            }
+        }
+
+        [Fact]
+        public void KeyDHidesTheDomainNameColumn()
+        {
+            using (var terminal = new TraceNgTerminal())
+            {
+                terminal.Command("target.test");
+                terminal.WaitFor(s => ShowsPath(s, Path1) && s.Contains("Domain Name") && s.Contains("target.test:80"));
+                terminal.Keys("d");
+                terminal.WaitFor(s => ShowsPath(s, Path1) && !s.Contains("Domain Name") && !s.Contains("target.test:80")
+                                      && s.Contains("[d] Enable Dns"));
+            }
+        }
+
+        [Fact]
+        public void KeyCCopiesTheHopRowsToTheClipboard()
+        {
+            const string display = ":97";
+            using (var xvfb = Process.Start("Xvfb", display + " -nolisten tcp"))
+            {
+                try
+                {
+                    for (var waited = 0; waited < 100 && !File.Exists("/tmp/.X11-unix/X97"); waited++)
+                        Thread.Sleep(100);
+                    var answer = Path.GetTempFileName();
+                    using (var terminal = new TraceNgTerminal("ClipboardHost.exe " + answer, "DISPLAY=" + display))
+                    {
+                        terminal.Command("target.test");
+                        terminal.WaitFor(s => ShowsPath(s, Path1));
+                        terminal.Keys("c");
+                        Thread.Sleep(1000);
+                        File.WriteAllText(answer + ".request", "");
+                        terminal.WaitFor(s => !File.Exists(answer + ".request"));
+                        Assert.True(ShowsPath(File.ReadAllText(answer).Replace("\r\n", "\n"), Path1), File.ReadAllText(answer));
+                    }
+
+                    File.Delete(answer);
+                }
+                finally
+                {
+                    xvfb.Kill();
+                }
+            }
+        }
+
+        [Fact]
+        public void KeyQQuits()
+        {
+            using (var terminal = new TraceNgTerminal())
+            {
+                terminal.Command("target.test");
+                terminal.WaitFor(s => ShowsPath(s, Path1));
+                terminal.Keys("q");
+                terminal.WaitForExit(10);
             }
         }
 
@@ -112,8 +227,7 @@ namespace TraceNG.Tests.App
                     Thread.Sleep(3000);
                     Assert.Contains("Path changed - Hit [Enter]", terminal.Screen());
                     terminal.Command("");
-                    terminal.WaitFor(s => ShowsPath(s, "198.51.100.1", "198.51.102.2", "198.51.103.2", "203.0.113.10")
-                                          && !s.Contains("Path changed - Hit [Enter]"));
+                    terminal.WaitFor(s => ShowsPath(s, Path2) && !s.Contains("Path changed - Hit [Enter]"));
                 }
                 finally
                 {
@@ -123,36 +237,54 @@ namespace TraceNG.Tests.App
         }
 
         [Fact]
-        public void QQuits()
+        public void PathChangeUnderWarnGoesOnTracingTheNewPath()
         {
             using (var terminal = new TraceNgTerminal())
             {
-                terminal.Command("target.test");
-                terminal.WaitFor(s => ShowsPath(s, Path1));
-                terminal.Keys("q");
-                terminal.WaitFor(s => false, 10);
-                Assert.True(terminal.Exited);
+                try
+                {
+                    terminal.Command("target.test -a Warn");
+                    terminal.WaitFor(s => ShowsPath(s, Path1));
+                    network.Script("change");
+                    terminal.WaitFor(s => ShowsPath(s, Path2) && s.Contains("Viewing path 2 of 2") && Regex.IsMatch(s, @"Run [2-9] completed"));
+                }
+                finally
+                {
+                    network.Script("up");
+                }
             }
         }
 
         [Fact]
-        public void IpV6TraceDrawsTheIpV6HopsAndTheEndpoint()
+        public void PathChangeUnderTerminateEndsTheProgram()
         {
             using (var terminal = new TraceNgTerminal())
             {
-                terminal.Command("target.test -i IPv6 -r 2");
-                var screen = terminal.WaitFor(s => ShowsPath(s, IpV6Path1));
-                Assert.Contains("target.test:80", screen.Split('\n')[4]);
+                try
+                {
+                    terminal.Command("target.test -a Terminate");
+                    terminal.WaitFor(s => ShowsPath(s, Path1));
+                    network.Script("change");
+                    terminal.WaitForExit();
+                }
+                finally
+                {
+                    network.Script("up");
+                }
             }
         }
 
         [Fact]
-        public void IpV6ForANameWithOnlyAnIpV4AddressShowsTheResolveError()
+        public void TestFileTracesEachNameThatResolvesShowsTheOthersErrorAndEnds()
         {
             using (var terminal = new TraceNgTerminal())
             {
-                terminal.Command("v4only.test -i IPv6");
-                terminal.WaitFor(s => s.Contains("Unable to resolve IPv6 v4only.test"));
+                var file = Path.Combine(terminal.Home, "names.txt");
+                File.WriteAllLines(file, new[] { "target.test", "nosuch.test" });
+                terminal.Command("TEST " + file);
+                terminal.WaitFor(s => ShowsPath(s, Path1) && s.Contains("www.target.test:80"));
+                terminal.WaitFor(s => s.Contains("Unable to resolve IPv4 www.nosuch.test"));
+                terminal.WaitForExit();
             }
         }
     }

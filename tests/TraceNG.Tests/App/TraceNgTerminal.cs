@@ -1,62 +1,44 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Threading;
 
 namespace TraceNG.Tests.App
 {
     /// <summary>
-    /// The test network h8 (tests/testnet.sh), built for the tests of a class and removed after them.
-    /// </summary>
-    public sealed class TestNetwork : IDisposable
-    {
-        public const string Prefix = "h8";
-
-        public TestNetwork() => Script("up");
-
-        public void Script(string command)
-        {
-            var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(directory.FullName, "tests", "testnet.sh")))
-                directory = directory.Parent;
-            TraceNgTerminal.Run("bash", $"{Path.Combine(directory.FullName, "tests", "testnet.sh")} {command} {Prefix}");
-        }
-
-        public void Dispose() => Script("down");
-    }
-
-    /// <summary>
     /// The built program, run as the README starts it: in a 140x45 tmux terminal inside the client
     /// namespace, with registries of the test's own (HOME and MONO_REGISTRY_PATH) where the licence
     /// agreement was accepted; the program's first start there runs the installer stand-ins itself.
+    /// The terminal keeps the program's last screen after it has ended.
     /// </summary>
     public sealed class TraceNgTerminal : IDisposable
     {
-        private const string Socket = "h8-tests";
+        private const string Socket = "tn-tests";
         private readonly string session = "traceng-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        private readonly string home;
 
-        public TraceNgTerminal()
+        /// <param name="program">TraceNG.exe, or a host of the test's that runs it.</param>
+        /// <param name="environment">More variables for the program, e.g. DISPLAY=:97.</param>
+        public TraceNgTerminal(string program = "TraceNG.exe", string environment = "")
         {
-            home = Path.Combine(Path.GetTempPath(), session);
-            var eulaKey = Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "valtemex", "freetools", "traceng");
+            Home = Path.Combine(Path.GetTempPath(), session);
+            var eulaKey = Path.Combine(Home, ".mono", "registry", "CurrentUser", "software", "valtemex", "freetools", "traceng");
             Directory.CreateDirectory(eulaKey);
             File.WriteAllText(Path.Combine(eulaKey, "values.xml"), "<values><value name=\"eula\" type=\"string\">True</value></values>");
-            var environment = $"HOME={home} MONO_REGISTRY_PATH={home}/machine MONO_IOMAP=all";
-            Run("tmux", $"-L {Socket} new-session -d -s {session} -x 140 -y 45 -c {AppDomain.CurrentDomain.BaseDirectory} " +
-                        $"'env {environment} ip netns exec {TestNetwork.Prefix}-c mono TraceNG.exe'");
+            Tmux($"new-session -d -s {session} -x 140 -y 45 -c {AppDomain.CurrentDomain.BaseDirectory} " +
+                 $"'env HOME={Home} MONO_REGISTRY_PATH={Home}/machine MONO_IOMAP=all {environment} ip netns exec {TestNetwork.Prefix}-c mono {program}' " +
+                 $"; set-option -t {session} remain-on-exit on");
             WaitFor(screen => screen.Contains("Enter command to continue (q to quit):"));
         }
 
+        /// <summary>
+        /// The program's HOME, a folder of the test's own.
+        /// </summary>
+        public string Home { get; }
+
         public static string LogDirectory => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs");
 
-        /// <summary>
-        /// Empty once the program has ended and taken the tmux session with it.
-        /// </summary>
-        public string Screen() => Process("tmux", $"-L {Socket} capture-pane -p -t {session}").StandardOutput.ReadToEnd();
+        public string Screen() => Tmux($"capture-pane -p -t {session}");
 
-        public bool Exited => Process("tmux", $"-L {Socket} has-session -t {session}").ExitCode != 0;
+        public bool Exited => Tmux($"display-message -p -t {session} '#{{pane_dead}}'").Trim() == "1";
 
         /// <summary>
         /// Types a line at the prompt and presses Enter.
@@ -64,49 +46,43 @@ namespace TraceNG.Tests.App
         public void Command(string line)
         {
             Keys(line);
-            Run("tmux", $"-L {Socket} send-keys -t {session} Enter");
+            Tmux($"send-keys -t {session} Enter");
         }
 
-        public void Keys(string keys) => Run("tmux", $"-L {Socket} send-keys -t {session} -l -- '{keys}'");
+        public void Keys(string keys) => Tmux($"send-keys -t {session} -l -- '{keys}'");
 
+        /// <summary>
+        /// Waits until the screen meets the condition and returns it; fails when the program ends first.
+        /// </summary>
         public string WaitFor(Func<string, bool> condition, int seconds = 60)
         {
             var screen = string.Empty;
             for (var waited = 0; waited < seconds * 4; waited++)
             {
-                if (Exited || condition(screen = Screen()))
+                var exited = Exited;
+                if (condition(screen = Screen()))
                     return screen;
+                if (exited)
+                    throw new InvalidOperationException("The program ended before the screen showed what was awaited:\n" + screen);
                 Thread.Sleep(250);
             }
             throw new TimeoutException("The screen never showed what was awaited:\n" + screen);
         }
 
-        public static string Run(string command, string arguments)
+        public void WaitForExit(int seconds = 60)
         {
-            var process = Process(command, arguments);
-            if (process.ExitCode != 0)
-                throw new InvalidOperationException($"{command} {arguments} failed: {process.StandardError.ReadToEnd()}");
-            return process.StandardOutput.ReadToEnd();
+            for (var waited = 0; waited < seconds * 4 && !Exited; waited++)
+                Thread.Sleep(250);
+            if (!Exited)
+                throw new TimeoutException("The program did not end:\n" + Screen());
         }
 
-        private static Process Process(string command, string arguments)
-        {
-            var process = System.Diagnostics.Process.Start(new ProcessStartInfo(command, arguments)
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
-            });
-            process.WaitForExit();
-            return process;
-        }
+        private static string Tmux(string arguments) => TestNetwork.Run("tmux", $"-L {Socket} {arguments}");
 
         public void Dispose()
         {
-            if (!Exited)
-                Process("tmux", $"-L {Socket} kill-session -t {session}");
-            Directory.Delete(home, true);
+            Tmux($"kill-session -t {session}");
+            Directory.Delete(Home, true);
         }
     }
 }

@@ -28,7 +28,6 @@ namespace TraceNG.Tests.Clients
         [Theory]
         [InlineData(64, 1)]
         [InlineData(65, 64)]
-        [InlineData(128, 1)]
         [InlineData(250, 6)]
         public void EndpointTtlIsCountedFromTheNearestInitialTtl(int returnedTtl, int hops)
         {

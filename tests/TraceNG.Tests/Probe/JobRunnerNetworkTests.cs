@@ -1,66 +1,14 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using Xunit;
 
 namespace TraceNG.Tests.Probe
 {
     /// <summary>
-    /// Builds the test network (prefix h3) for the class and removes it afterwards.
-    /// </summary>
-    public sealed class TestNetwork : IDisposable
-    {
-        public const string Prefix = "h3";
-
-        private static readonly string Script = FindScript();
-
-        public TestNetwork()
-        {
-            Run("bash", $"{Script} up {Prefix}");
-        }
-
-        public void Dispose()
-        {
-            Run("bash", $"{Script} down {Prefix}");
-        }
-
-        /// <summary>Runs a program and returns what it wrote to standard output and error.</summary>
-        public static string Run(string fileName, string arguments)
-        {
-            var startInfo = new ProcessStartInfo(fileName, arguments)
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
-            using (var process = Process.Start(startInfo))
-            {
-                var error = process.StandardError.ReadToEndAsync();
-                var output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                return output + error.Result;
-            }
-        }
-
-        private static string FindScript()
-        {
-            for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
-            {
-                var script = Path.Combine(dir.FullName, "tests", "testnet.sh");
-                if (File.Exists(script))
-                {
-                    return script;
-                }
-            }
-
-            throw new FileNotFoundException("tests/testnet.sh");
-        }
-    }
-
-    /// <summary>
     /// JobRunner.RunJob through the example program, run in the client namespace of the test network.
     /// </summary>
-    public class JobRunnerNetworkTests : IClassFixture<TestNetwork>
+    [Collection(nameof(TestNetwork))]
+    public class JobRunnerNetworkTests
     {
         private static string RunExample(string endpoint, string port)
         {

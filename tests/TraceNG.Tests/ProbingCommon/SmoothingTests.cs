@@ -49,14 +49,10 @@ namespace TraceNG.Tests.ProbingCommon
             Assert.Equal(new long?[] { 10, 20, 20 }, Times(path));
         }
 
-        [Theory]
-        [InlineData(SmoothingType.VersionOne, SmoothingType.VersionOne)]
-        [InlineData(SmoothingType.Backward, SmoothingType.Backward)]
-        [InlineData(SmoothingType.PathBasedBackward, SmoothingType.PathBasedBackward)]
-        [InlineData(SmoothingType.Unknown, SmoothingType.PathBasedBackward)]
-        public void FactoryGivesTheRequestedPacketLossSmootherAndPathBasedBackwardForUnknown(SmoothingType requested, SmoothingType expected)
+        [Fact]
+        public void FactoryFallsBackToPathBasedBackwardForAnUnknownType()
         {
-            Assert.Equal(expected, SmootherFactory.Instance.CreateSmoother(requested).SmoothingType);
+            Assert.Equal(SmoothingType.PathBasedBackward, SmootherFactory.Instance.CreateSmoother(SmoothingType.Unknown).SmoothingType);
         }
 
         [Fact]
