@@ -184,7 +184,7 @@ namespace TraceNG.Tests.App
                     using (var terminal = new TraceNgTerminal("ClipboardHost.exe " + answer, "DISPLAY=" + display))
                     {
                         terminal.Command("target.test");
-                        terminal.WaitFor(s => ShowsPath(s, Path1));
+                        terminal.WaitFor(s => s.StartsWith("Hop|IP") && ShowsPath(s, Path1));
                         terminal.Keys("c");
                         Thread.Sleep(1000);
                         File.WriteAllText(answer + ".request", "");
