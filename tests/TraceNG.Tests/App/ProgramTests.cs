@@ -213,65 +213,52 @@ namespace TraceNG.Tests.App
             }
         }
 
-        [Fact]
-        public void PathChangeUnderNotifyShowsTheIssueAndWaitsForEnter()
+        /// <summary>
+        /// Traces with the command until the first path shows, moves hop 2 to r3, runs the test's checks on the
+        /// terminal, and restores the path.
+        /// </summary>
+        private void TraceThroughAPathChange(string command, Action<TraceNgTerminal> afterChange)
         {
             using (var terminal = new TraceNgTerminal())
             {
                 try
                 {
-                    terminal.Command("target.test -a Notify");
+                    terminal.Command(command);
                     terminal.WaitFor(s => ShowsPath(s, Path1));
                     network.Script("change");
-                    terminal.WaitFor(s => s.Contains("Path changed - Hit [Enter] to continue probing on a new path."));
-                    Thread.Sleep(3000);
-                    Assert.Contains("Path changed - Hit [Enter]", terminal.Screen());
-                    terminal.Command("");
-                    terminal.WaitFor(s => ShowsPath(s, Path2) && !s.Contains("Path changed - Hit [Enter]"));
+                    afterChange(terminal);
                 }
                 finally
                 {
                     network.Script("up");
                 }
             }
+        }
+
+        [Fact]
+        public void PathChangeUnderNotifyShowsTheIssueAndWaitsForEnter()
+        {
+            TraceThroughAPathChange("target.test -a Notify", terminal =>
+            {
+                terminal.WaitFor(s => s.Contains("Path changed - Hit [Enter] to continue probing on a new path."));
+                Thread.Sleep(3000);
+                Assert.Contains("Path changed - Hit [Enter]", terminal.Screen());
+                terminal.Command("");
+                terminal.WaitFor(s => ShowsPath(s, Path2) && !s.Contains("Path changed - Hit [Enter]"));
+            });
         }
 
         [Fact]
         public void PathChangeUnderWarnGoesOnTracingTheNewPath()
         {
-            using (var terminal = new TraceNgTerminal())
-            {
-                try
-                {
-                    terminal.Command("target.test -a Warn");
-                    terminal.WaitFor(s => ShowsPath(s, Path1));
-                    network.Script("change");
-                    terminal.WaitFor(s => ShowsPath(s, Path2) && s.Contains("Viewing path 2 of 2") && Regex.IsMatch(s, @"Run [2-9] completed"));
-                }
-                finally
-                {
-                    network.Script("up");
-                }
-            }
+            TraceThroughAPathChange("target.test -a Warn", terminal =>
+                terminal.WaitFor(s => ShowsPath(s, Path2) && s.Contains("Viewing path 2 of 2") && Regex.IsMatch(s, @"Run [2-9] completed")));
         }
 
         [Fact]
         public void PathChangeUnderTerminateEndsTheProgram()
         {
-            using (var terminal = new TraceNgTerminal())
-            {
-                try
-                {
-                    terminal.Command("target.test -a Terminate");
-                    terminal.WaitFor(s => ShowsPath(s, Path1));
-                    network.Script("change");
-                    terminal.WaitForExit();
-                }
-                finally
-                {
-                    network.Script("up");
-                }
-            }
+            TraceThroughAPathChange("target.test -a Terminate", terminal => terminal.WaitForExit());
         }
 
         [Fact]
