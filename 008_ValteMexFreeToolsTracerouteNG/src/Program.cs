@@ -137,9 +137,8 @@ namespace ValteMex.FreeTools.TracerouteNG
             try { Console.BufferHeight = 300; } catch (NotSupportedException) { }
             while (true)
             {
-                // The log name uses a 12-hour clock with no AM/PM, so runs exactly twelve hours
-                // apart on the same date produce the same file name.
-                resultsLogFileName = "Tracing results " + $"{DateTime.Now:hh-mm-ss dd.MM.yyyy}" + ".log";
+                // The log name uses a 24-hour clock, so runs on one date get names of their own.
+                resultsLogFileName = "Tracing results " + $"{DateTime.Now:HH-mm-ss dd.MM.yyyy}" + ".log";
 
                 using (new ConsoleState(noCursorReset: true))
                 {
@@ -156,8 +155,8 @@ namespace ValteMex.FreeTools.TracerouteNG
                             args = new [] {"--help"};
                         }
 
-                        // This subscribes again on every prompt iteration, so handlers accumulate.
-                        // Each one ends the process, so only the first ever runs.
+                        // Unsubscribed first, so each prompt iteration leaves one handler.
+                        Console.CancelKeyPress -= Console_CancelKeyPress;
                         Console.CancelKeyPress += Console_CancelKeyPress;
                         options = new CommandOptions();
                       
@@ -192,8 +191,8 @@ namespace ValteMex.FreeTools.TracerouteNG
                 }
 
                 // Blocks for the next command. The whole line becomes a single argument, which is
-                // split further on the next pass.
-                args = new[] {Console.ReadLine()};
+                // split further on the next pass; the end of input quits.
+                args = new[] {Console.ReadLine() ?? "q"};
                 InputParameters = string.Join(" ", args);
             }
         }

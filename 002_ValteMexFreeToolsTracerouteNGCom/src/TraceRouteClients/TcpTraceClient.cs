@@ -215,10 +215,8 @@ namespace ValteMex.FreeTools.TracerouteNG.Common.TraceRouteClients
                 base.Close();
 
                 if (tcpClient != null && tcpClient.Connected)
-                {
                     tcpClient.GetStream().Close();
-                    tcpClient.Close();
-                }
+                tcpClient?.Close();
 
                 tcpClient = null;
 

@@ -33,7 +33,7 @@ namespace ValteMex.NetPath.Agent.Probe.NetworkResponder
         {
             try
             {
-                if (serviceAddress != dataSource.EndPointAddress ||
+                if (!Equals(serviceAddress, dataSource.EndPointAddress) ||
                     port != dataSource.EndPointPort)
                 {
                     return null;

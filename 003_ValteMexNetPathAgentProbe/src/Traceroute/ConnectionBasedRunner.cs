@@ -41,6 +41,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute
         {
             var currentRetry = 0;
             var connectionBasedProbingSucceeds = false;
+            behaveAsBase = false;
 
             while (true)
             {

@@ -304,7 +304,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute
                     timeout.CancelAfter(millisecondsTimeout);
                     try
                     {
-                        job.TestResult = await CreateFailedTestResultAsync(job, jobResultsUpdateService, false, timeout.Token);
+                        job.TestResult = await CreateFailedTestResultAsync(job, jobResultsUpdateService, false, timeout.Token) ?? job.TestResult;
                     }
                     catch (Exception e)
                     {

@@ -14,7 +14,7 @@ namespace ValteMex.NetPath.Probe.Contract.Models
     {
         public override bool CanConvertTo(ITypeDescriptorContext context, Type destinationType)
         {
-            if (destinationType == typeof(IPAddress))
+            if (destinationType == typeof(string))
             {
                 return true;
             }

@@ -41,9 +41,7 @@ namespace ValteMex.NetPath.Probe.Contract.Route
                 // find succeeding responsive node (if there is none, exclude any succedding info)
                 var succ = nodeIndex;
                 while (++succ < route.Length) if (route.GetNodeIpAddress(succ) != null) break;
-                // A responsive node found at the last index is treated like none found, so the
-                // succeeding part is empty.
-                var succeeding = succ < route.Length - 1 ? Get(route, succ) : Enumerable.Empty<byte>();
+                var succeeding = succ < route.Length ? Get(route, succ) : Enumerable.Empty<byte>();
 
                 // The repeated 5 bytes count the timeouts between the preceding node and this one;
                 // e.g. prec 2 and nodeIndex 5 gives two bytes.

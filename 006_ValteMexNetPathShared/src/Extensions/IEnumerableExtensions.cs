@@ -100,14 +100,16 @@ namespace ValteMex.NetPath.Shared.Extensions
 
             var comparer = Comparer<TSource>.Default;
             TSource max = default(TSource);
+            var any = false;
             // Nulls are skipped; an empty source returns default(TSource), for example 0 for int.
             foreach (var val in source.Where(x => x != null))
             {
                 if (comparer.Compare(val, maxResult) >= 0)
                     return val;
 
-                if (comparer.Compare(val, max) > 0)
+                if (!any || comparer.Compare(val, max) > 0)
                     max = val;
+                any = true;
             }
             return max;
         }

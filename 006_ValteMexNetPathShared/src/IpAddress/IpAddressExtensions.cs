@@ -174,8 +174,8 @@ namespace ValteMex.NetPath.Shared.IpAddress
                     throw new ArgumentOutOfRangeException(nameof(sortableIp), sortableIp, $"Invalid digit at index {index}.");
             }
 
-            // Three digits can reach 999, and unchecked wraps it, so "300" becomes 44.
-            return unchecked((byte) val);
+            // Three digits can reach 999; a value above 255 throws OverflowException.
+            return checked((byte) val);
         }
 
         private static byte ParseByteHex(string sortableIp, int index, int upToIndex)

@@ -1,4 +1,4 @@
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Net;
 using ValteMex.FreeTools.TracerouteNG.DisplayComponents;
 using ValteMex.FreeTools.TracerouteNG.Common.Extensions;
@@ -11,7 +11,7 @@ namespace ValteMex.FreeTools.TracerouteNG.DataComponents
     /// </summary>
     public static class DnsManager
     {
-        private static readonly Dictionary<string, string> hostNameByIpAddress = new Dictionary<string, string>();
+        private static readonly ConcurrentDictionary<string, string> hostNameByIpAddress = new ConcurrentDictionary<string, string>();
 
         /// <summary>
         /// Non-blocking: a cache miss starts a lookup and returns empty now; the cache fills when
@@ -29,7 +29,8 @@ namespace ValteMex.FreeTools.TracerouteNG.DataComponents
                     .GetFqdnAsync(IPAddress.Parse(ipAddress))
                     .ContinueWith(task =>
                     {
-                        // Runs on a continuation thread while the dictionary is read elsewhere.
+                        // Runs on a continuation thread while the dictionary is read elsewhere, so
+                        // the dictionary is a concurrent one.
                         hostNameByIpAddress[ipAddress] = task.Result;
                         return task.Result;
                     });

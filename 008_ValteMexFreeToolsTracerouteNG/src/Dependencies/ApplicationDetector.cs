@@ -16,12 +16,16 @@ namespace ValteMex.FreeTools.TracerouteNG.Dependencies
 			var key = Registry.LocalMachine.OpenSubKey(registryKey);
 			if (key != null)
 			{
-				// A matching key is returned still open; only keys that do not match are closed
-				// here.
-				if (checkNode.Check(key))
-					return true;
-
-				key.Close();
+				// The key is closed whether or not it matches.
+				try
+				{
+					if (checkNode.Check(key))
+						return true;
+				}
+				finally
+				{
+					key.Close();
+				}
 			}
 
 			return false;

@@ -50,9 +50,11 @@ namespace ValteMex.FreeTools.TracerouteNG.Dependencies
             // detects the result by re-checking.
             try
             {
-                var process = new Process { StartInfo = CreateNPcapProcess() };
-                process.Start();
-                process.WaitForExit();
+                using (var process = new Process { StartInfo = CreateNPcapProcess() })
+                {
+                    process.Start();
+                    process.WaitForExit();
+                }
             }
             catch { }
             finally
@@ -68,9 +70,11 @@ namespace ValteMex.FreeTools.TracerouteNG.Dependencies
 
             try
             {
-                var process = new Process { StartInfo = CreateVCppProcess() };
-                process.Start();
-                process.WaitForExit();
+                using (var process = new Process { StartInfo = CreateVCppProcess() })
+                {
+                    process.Start();
+                    process.WaitForExit();
+                }
             }
             catch { }
             finally

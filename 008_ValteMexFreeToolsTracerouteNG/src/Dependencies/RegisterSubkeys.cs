@@ -11,10 +11,13 @@ namespace ValteMex.FreeTools.TracerouteNG.Dependencies
     {
         public static IEnumerable<string> Get(RegistryKey registryKey)
         {
-            // Entries without a DisplayName yield null; the opened subkeys are not disposed.
+            // Entries without a DisplayName yield null; each subkey is closed once read.
             return registryKey.GetSubKeyNames()
-                              .Select(registryKey.OpenSubKey)
-                              .Select(subkey => subkey.GetValue("DisplayName") as string);
+                              .Select(name =>
+                              {
+                                  using (var subkey = registryKey.OpenSubKey(name))
+                                      return subkey.GetValue("DisplayName") as string;
+                              });
         }
     }
 }

@@ -189,9 +189,9 @@ namespace ValteMex.FreeTools.TracerouteNG.DisplayComponents
 				var left = Console.CursorLeft;
 
 				var contentBuilder = new StringBuilder(cursorText.PadRight(Console.BufferWidth, ' '));
-				// Removes exactly as many characters as are inserted, so overwriting keeps the
-				// line length constant.
-				contentBuilder.Remove(left, text.Length);
+				// Removes as many characters as are inserted, up to the line's end, so overwriting
+				// keeps the line length constant within the buffer width.
+				contentBuilder.Remove(left, Math.Min(text.Length, contentBuilder.Length - left));
 				contentBuilder.Insert(left, text);
 				lineBuffer[Console.CursorTop] = contentBuilder.ToString();
 			}

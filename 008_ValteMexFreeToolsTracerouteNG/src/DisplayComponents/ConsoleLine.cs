@@ -150,8 +150,9 @@ namespace ValteMex.FreeTools.TracerouteNG.DisplayComponents
 			if (value != null)
 			{
 				nullValue = value;
-				// A fixed text column takes its text length as width unless a width is set later.
-				if (width == 0) width = value.Length;
+				// A fixed text column takes its text length and divider as width unless a width is
+				// set later.
+				if (width == 0) width = value.Length + line.itemDividers.Length;
 			}
 
 			this.line = line;
@@ -239,17 +240,17 @@ namespace ValteMex.FreeTools.TracerouteNG.DisplayComponents
 
 		string SetPadding(string text, int itemWidth)
 		{
-			var displayText = string.Empty;
+			var displayText = text;
 
 			if (padding > 0)
 				displayText = text.PadLeft(padding + text.Length)
-				                  .PadRight(padding + text.Length);
+				                  .PadRight(2 * padding + text.Length);
 
 			if (align == Alignment.Left)
-				displayText = text.PadRight(itemWidth);
+				displayText = displayText.PadRight(itemWidth);
 
 			if (align == Alignment.Right)
-				displayText = text.PadLeft(itemWidth);
+				displayText = displayText.PadLeft(itemWidth);
 			return displayText;
 		}
 
@@ -261,6 +262,8 @@ namespace ValteMex.FreeTools.TracerouteNG.DisplayComponents
 			var clipText = text;
 			if (text.Length + line.itemDividers.Length > itemWidth)
 			{
+				// The divider takes the column's last character.
+				itemWidth -= line.itemDividers.Length;
 				// Very short text is cut without "..."; the Substring on the next line caps the
 				// length either way.
 				if (text.Length - ellipsis.Length > ellipsis.Length)
@@ -294,6 +297,9 @@ namespace ValteMex.FreeTools.TracerouteNG.DisplayComponents
 
 			if (itemData == null && previousItemData != null)
 				itemData = GetItemData(previousItemData);
+
+			if (itemData == null)
+				return nullValue ?? string.Empty;
 
 			// A ConsoleDisplayColors value sets the colours and then shows its inner Data value.
 			if (itemData is ConsoleDisplayColors)

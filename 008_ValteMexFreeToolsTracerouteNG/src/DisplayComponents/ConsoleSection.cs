@@ -153,9 +153,10 @@ namespace ValteMex.FreeTools.TracerouteNG.DisplayComponents
 		{
 			lock (consoleDisplay.UpdateLock)
 			{
-				var bgColor = backgroundColor;
-				// Overrides the section background for this one line; it is put back below.
-				if (lineConsoleColor.HasValue) backgroundColor = lineConsoleColor;
+				var bgColor = ConsoleLines[lineNumber].backgroundColor;
+				// Overrides the line's background, which it took from the section, for this one
+				// row; it is put back below.
+				if (lineConsoleColor.HasValue) ConsoleLines[lineNumber].backgroundColor = lineConsoleColor;
 
 				lineDataCache[displayAt] = itemData;
 				ConsoleLines[lineNumber].DisplayItems(displayAt, itemData);
@@ -166,7 +167,7 @@ namespace ValteMex.FreeTools.TracerouteNG.DisplayComponents
 				LineCount =  isLastLine ? displayAt 
 					                    : Math.Max(LineCount, currentLineCount);
 
-				backgroundColor = bgColor;
+				ConsoleLines[lineNumber].backgroundColor = bgColor;
 			}
 		}
 

@@ -207,7 +207,7 @@ namespace TraceNG.Tests.App
             using (var terminal = new TraceNgTerminal())
             {
                 terminal.Command("target.test");
-                terminal.WaitFor(s => ShowsPath(s, Path1));
+                terminal.WaitFor(s => ShowsPath(s, Path1) && s.Contains("Commands     | [q] Quit | [c] Copy | [s] Switch Probe Type |"));
                 terminal.Keys("q");
                 terminal.WaitForExit(10);
             }

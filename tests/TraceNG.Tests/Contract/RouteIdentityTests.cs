@@ -49,6 +49,9 @@ namespace TraceNG.Tests.Contract
             Assert.NotEqual(timeout, provider.Get(Route(AgentA, "198.51.100.1", "", "203.0.113.5", "203.0.113.10"), 1));
             Assert.NotEqual(timeout, provider.Get(Route(AgentA, "203.0.113.1", "", "203.0.113.6", "203.0.113.10"), 1));
             Assert.NotEqual(timeout, provider.Get(Route(AgentA, "203.0.113.1", "", "", "203.0.113.5", "203.0.113.10"), 2));
+            // That holds for the hop after it when it is the last one, the destination.
+            Assert.NotEqual(provider.Get(Route(AgentA, "203.0.113.1", "", "203.0.113.10"), 1),
+                            provider.Get(Route(AgentA, "203.0.113.1", "", "203.0.113.11"), 1));
         }
     }
 }

@@ -47,6 +47,7 @@ namespace TraceNG.Tests.Logging
             log.Debug("debug line");
             log.Info("info line");
             log.Warn("warn line", 10014.From());
+            log.Warn("failed line", 10015.From(new InvalidOperationException("lost connection")));
         }
 
         [Fact]
@@ -56,6 +57,7 @@ namespace TraceNG.Tests.Logging
 
             Assert.Contains("INFO TraceNG.Tests.Logging.LogTests info line", text);
             Assert.Contains("WARN TraceNG.Tests.Logging.LogTests warn line ErrorCode: 10014", text);
+            Assert.Contains("WARN TraceNG.Tests.Logging.LogTests failed line ErrorCode: 10015 System.InvalidOperationException: lost connection", text);
             Assert.DoesNotContain("debug line", text);
         }
     }

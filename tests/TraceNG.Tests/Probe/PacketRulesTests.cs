@@ -28,7 +28,10 @@ namespace TraceNG.Tests.Probe
         private static readonly IPAddress Router = IPAddress.Parse("198.51.101.2");
         private static readonly IPAddress Target = IPAddress.Parse("203.0.113.10");
 
-        /// <summary>Answers each probe sent with a Time Exceeded from Router quoting it, its IP ID changed by idShift.</summary>
+        /// <summary>
+        /// Answers each probe sent after the first Unanswered ones with a Time Exceeded from Router quoting it, its IP
+        /// ID changed by idShift; with NullFirst, the first receive gives no packet.
+        /// </summary>
         private class RouterCommunicator : IPacketDeviceWrapper, IPacketCommunicatorWrapper
         {
             private readonly Queue<PcapDotNet.Packets.Packet> replies = new Queue<PcapDotNet.Packets.Packet>();
@@ -39,11 +42,17 @@ namespace TraceNG.Tests.Probe
                 this.idShift = idShift;
             }
 
+            public int Sent { get; private set; }
+            public int Unanswered { get; set; }
+            public bool NullFirst { get; set; }
+
             public Task<IPacketCommunicatorWrapper> OpenAsync(int pcapSnapLen, int readTimeout, CancellationToken ct) =>
                 Task.FromResult<IPacketCommunicatorWrapper>(this);
 
             public void SendPacket(PcapDotNet.Packets.Packet probe)
             {
+                if (++Sent <= Unanswered)
+                    return;
                 var quoted = probe.Ethernet.ToArray().Skip(14).Take(28).ToArray();
                 var id = (ushort)((quoted[4] << 8 | quoted[5]) + idShift);
                 quoted[4] = (byte)(id >> 8);
@@ -57,6 +66,12 @@ namespace TraceNG.Tests.Probe
 
             public PacketCommunicatorReceiveResult ReceivePacket(out PcapDotNet.Packets.Packet packet)
             {
+                if (NullFirst)
+                {
+                    NullFirst = false;
+                    packet = null;
+                    return PacketCommunicatorReceiveResult.Ok;
+                }
                 packet = replies.Count > 0 ? replies.Dequeue() : null;
                 return packet == null ? PacketCommunicatorReceiveResult.Timeout : PacketCommunicatorReceiveResult.Ok;
             }
@@ -68,15 +83,18 @@ namespace TraceNG.Tests.Probe
             public void Dispose() { }
         }
 
-        private static IList<HopInfo> ProbeTtl2(ushort idShift)
+        private static HttpGetSender SenderForTtl2(int retries = 0)
         {
             var senderSettings = new SenderSettings();
             senderSettings.SetSender("02:00:00:00:00:02", Local, null);
             var job = new TracerouteJob(Target, senderSettings, 60, DateTime.UtcNow, new JobSettings("target.test", 80, ProtocolType.Tcp, TimeSpan.FromSeconds(60)));
             var packetSettings = new PacketSettings(new MacAddress("02:00:00:00:00:02"), new MacAddress("02:00:00:00:00:01"),
                 new IpV4Address(Local.ToString()), new IpV4Address(Target.ToString()), ProtocolType.Tcp, 80) { Ttl = 2 };
-            return new HttpGetSender(job, new DataHolder(0), 200, packetSettings).RunAsync(new RouterCommunicator(idShift), CancellationToken.None).Result;
+            return new HttpGetSender(job, new DataHolder(retries), 200, packetSettings);
         }
+
+        private static IList<HopInfo> ProbeTtl2(ushort idShift) =>
+            SenderForTtl2().RunAsync(new RouterCommunicator(idShift), CancellationToken.None).Result;
 
         [Fact]
         public void TimeExceededQuotingTheProbeGivesTheRouterHop()
@@ -95,6 +113,35 @@ namespace TraceNG.Tests.Probe
 
             Assert.Equal(HopStatus.Timeout, hop.Hopstatus);
             Assert.Null(hop.Ipaddr);
+        }
+
+        [Fact]
+        public void AReceiveWithoutAPacketIsSkipped()
+        {
+            var hop = SenderForTtl2().RunAsync(new RouterCommunicator(0) { NullFirst = true }, 1, CancellationToken.None).Result;
+
+            Assert.Equal(Router, hop.Ipaddr);
+        }
+
+        [Fact]
+        public void AReplyToTheRetriedProbeEndsTheWait()
+        {
+            var router = new RouterCommunicator(0) { Unanswered = 1 };
+            var hop = SenderForTtl2(retries: 3).RunAsync(router, 1, CancellationToken.None).Result;
+
+            Assert.Equal(2, router.Sent);
+            Assert.Equal(HopStatus.Reachable, hop.Hopstatus);
+            Assert.Equal(Router, hop.Ipaddr);
+            Assert.Equal(0, hop.LostPackets);
+        }
+
+        [Fact]
+        public void EndpointRepliesKeepTheirResponseTime()
+        {
+            var sender = SenderForTtl2();
+            var replies = new[] { 4, 6 }.Select(ms => sender.CreateHop(new IpV4Address(Target.ToString()), ms, HopStatus.AckIcmp, IcmpExtension.None, "AckIcmp", true)).ToList();
+
+            Assert.Equal(5, sender.ConsolidateHops(replies, 2).Responsetime);
         }
 
         [Fact]

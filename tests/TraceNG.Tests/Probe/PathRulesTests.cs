@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization;
 using ValteMex.NetPath.Agent.Probe.Traceroute.Jobs;
 using ValteMex.NetPath.Agent.Probe.Traceroute.Results;
 using ValteMex.NetPath.Agent.Probe.Traceroute.Results.Estimator;
@@ -71,6 +73,29 @@ namespace TraceNG.Tests.Probe
         }
 
         [Fact]
+        public void APathIsBuiltWhenItsLastHopIsMissing()
+        {
+            var path = new TraceRoutePath(Round("198.51.100.2", "198.51.100.1").Concat(new HopInfo[] { null }), false);
+
+            Assert.Equal(2, path.Nodes.Count);
+            Assert.False(path.PortClosed);
+        }
+
+        [Fact]
+        public void AHopWithLossReadsBackThroughItsDataContract()
+        {
+            var serializer = new DataContractSerializer(typeof(HopInfo));
+            var stream = new MemoryStream();
+            serializer.WriteObject(stream, new HopInfo { Ttl = 2, Fqdn = "", SentPackets = 10, LostPackets = 2 });
+            stream.Position = 0;
+
+            var hop = (HopInfo)serializer.ReadObject(stream);
+            Assert.Equal(10, hop.SentPackets);
+            Assert.Equal(2, hop.LostPackets);
+            Assert.Equal(20f, hop.PacketLoss);
+        }
+
+        [Fact]
         public void SilentHopIsCachedUntilItAnswers()
         {
             var silent = JobWithRounds("silent.test", Round("198.51.100.2", "198.51.100.1", null, "203.0.113.10"));
@@ -86,6 +111,20 @@ namespace TraceNG.Tests.Probe
             TimeoutHopsCache.Instance.UpdateCache(JobWithRounds("silent.test", Round("198.51.100.2", "198.51.100.1", "198.51.101.2", "203.0.113.10")));
 
             Assert.False(TimeoutHopsCache.Instance.ContainsHop(2, silent.JobSettings));
+        }
+
+        [Fact]
+        public void AHighResponsiveTtlIsNotLoweredByALaterJob()
+        {
+            var settings = new JobSettings("deep.test", 80, ProtocolType.Tcp, TimeSpan.FromSeconds(60));
+            foreach (var ttl in new[] { Settings.Instance.MaxTtl - 1, 3 })
+            {
+                var job = new TracerouteJob(IPAddress.Parse("203.0.113.10"), new SenderSettings(), 60, DateTime.UtcNow, settings);
+                job.Hops.Add(new HopInfo { Ttl = ttl, Hopstatus = HopStatus.Reachable, SentPackets = 1 });
+                TimeoutHopsCache.Instance.UpdateCache(job);
+            }
+
+            Assert.Equal(Settings.Instance.MaxTtl, TimeoutHopsCache.Instance.GetCachedMaxTtl(settings));
         }
 
         private static PercentRange[] EstimateRuns(params string[] secondHops)
@@ -107,9 +146,22 @@ namespace TraceNG.Tests.Probe
         {
             var ratios = EstimateRuns("198.51.101.2", "198.51.101.2", "198.51.101.2");
 
-            Assert.Equal(0f, ratios[0].LowerBound);
-            Assert.True(ratios[1].LowerBound < Settings.Instance.CompletionRatioThreshold);
-            Assert.Equal(100f, ratios[2].LowerBound);
+            // With every edge recaptured, Chapman's (M+1)(C+1)/(R+1)-1 estimates exactly the edges seen.
+            Assert.Equal(new[] { 0f, 100f, 100f }, ratios.Select(r => r.LowerBound));
+        }
+
+        [Fact]
+        public void ChapmanBoundsHoldForHundredsOfEdges()
+        {
+            var counts = new TraceResultsCacheBase.MrmCounts { NumOfMarkedUniquePaths = 1, NumOfCapturedUniquePaths = 1, NumOfRecapturedUniquePaths = 1 };
+            counts.NumOfMarkedUniqueEdges[1] = 400;
+            counts.NumOfCapturedUniqueEdges[1] = 400;
+            counts.NumOfRecapturedUniqueEdges[1] = 200;
+
+            // 401*401/201-1 = 799 edges estimated, give or take t(399) * sqrt(401*401*200*200 / (201*201*202)) = 55.2.
+            var ratio = new SchumacherEschmeyerEstimator("chapman.test:80").CalculateChapmanCompletionRatio(counts);
+            Assert.Equal(46.8, ratio.LowerBound, 1);
+            Assert.Equal(53.8, ratio.UpperBound, 1);
         }
 
         [Fact]

@@ -47,6 +47,11 @@ namespace TraceNG.Tests.ProbingCommon
             new LatencySmoother().SmoothResponseTimes(path.Hops);
 
             Assert.Equal(new long?[] { 10, 20, 20 }, Times(path));
+
+            // A path on which no hop answered has nothing to smooth.
+            var silent = Path(null, false, Hop(1, "203.0.113.1"), Hop(2, "203.0.113.2"));
+            new LatencySmoother().SmoothResponseTimes(silent.Hops);
+            Assert.Equal(new long?[] { null, null }, Times(silent));
         }
 
         [Fact]
@@ -80,20 +85,21 @@ namespace TraceNG.Tests.ProbingCommon
         [Fact]
         public void VersionOneSmootherLowersEndpointsAboveTheFirstRoundEstimateAndCorrectsTheTestTotal()
         {
-            // One of four reached paths lost its first-round endpoint packet: 75% estimated loss.
+            // One of four reached paths lost its first-round endpoint packet: 25% estimated loss.
             var lossy = Path(new PacketCounter(1, 1), true, Hop(1, "203.0.113.1", lost: 2), Hop(2, "203.0.113.10", lost: 10));
             var others = Enumerable.Range(0, 3).Select(_ => Path(new PacketCounter(1, 0), true, Hop(1, "203.0.113.10"))).ToArray();
             var test = new TestResult { LostPackets = 10 };
 
             SmootherFactory.Instance.CreateSmoother(SmoothingType.VersionOne).SmoothPacketLoss(others.Concat(new[] { lossy }), test);
 
-            Assert.Equal(new double[] { 2, 8 }, Smoothed(lossy));
-            Assert.Equal(8, test.LostPackets);
+            Assert.Equal(new double[] { 2, 2 }, Smoothed(lossy));
+            Assert.Equal(2, test.LostPackets);
 
             // Without first-round loss the test's loss counts as a false positive.
             var clean = Path(new PacketCounter(1, 0), true, Hop(1, "203.0.113.10", lost: 1));
             SmootherFactory.Instance.CreateSmoother(SmoothingType.VersionOne).SmoothPacketLoss(new[] { clean }, test);
             Assert.Equal(0, test.LostPackets);
+            Assert.Equal(new double[] { 0 }, Smoothed(clean));
         }
 
         [Fact]

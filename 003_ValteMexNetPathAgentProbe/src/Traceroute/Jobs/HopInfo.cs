@@ -63,7 +63,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Jobs
             }
         }
 
-        [DataMember(Name = "LostPackets", EmitDefaultValue = false)]
+        [DataMember(Name = "LostPackets", EmitDefaultValue = false, Order = 1)]
         public int LostPackets
         {
             get
@@ -72,8 +72,8 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Jobs
             }
             set
             {
-                // Sent must be set before lost, and a deserializer has to apply the members in
-                // that order.
+                // Sent must be set before lost; Order puts this member after SentPackets in the
+                // data contract, so a deserializer applies them in that order.
                 if (this.SentPackets <= 0)
                 {
                     throw new InvalidOperationException("SentPackets has to be set before setting LostPackets");

@@ -30,7 +30,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Jobs
             var info = hopInfos as HopInfo[] ?? hopInfos.ToArray();
             // The port counts as closed only when the final hop answered with a reset; an empty
             // hop list gives false.
-            PortClosed = info.Length != 0 && HopStatus.Reset.Equals(info.Last().Hopstatus);
+            PortClosed = info.Length != 0 && HopStatus.Reset.Equals(info.Last()?.Hopstatus);
             // Null hops are dropped, so node indexes can differ from the positions in hopInfos.
             var nonNullNodes = info.Where(hop => hop != null);
             foreach (var nonNullNode in nonNullNodes)

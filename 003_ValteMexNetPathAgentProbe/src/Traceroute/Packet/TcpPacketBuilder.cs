@@ -38,9 +38,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Packet
 
         public PcapDotNet.Packets.Packet BuildPacket(PacketType packetType, PacketSettings packetSettings)
         {
-            // This logs the enum's type name rather than its value, so every message reads the
-            // same whatever packet is requested.
-            Logger.DebugFormat("building {0} packet", packetType.GetType());
+            Logger.DebugFormat("building {0} packet", packetType);
 
             var ethernetLayer = new EthernetLayer
             {

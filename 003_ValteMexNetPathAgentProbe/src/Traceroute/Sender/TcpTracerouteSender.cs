@@ -94,7 +94,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
                 return null;
             }
 
-            while (true)
+            while (JobTimer.GetElapsedMilliseconds() <= OptWaitTime)
             {
                 Packet packet;
                 var result = communicator.ReceivePacket(out packet);
@@ -139,8 +139,8 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
                     }
                 }
                 
-                // The wait limit is checked only after each receive, so the total wait can exceed
-                // OptWaitTime by up to one read timeout.
+                // The wait limit is checked after each receive and before the next, skipped packets
+                // included, so the total wait can exceed OptWaitTime by up to one read timeout.
                 if (JobTimer.GetElapsedMilliseconds() > OptWaitTime)
                 {
                     break;
@@ -198,7 +198,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
         {
             if (!IsPacketValidIpv4(packet) || packet.Ethernet.IpV4.Protocol != IpV4Protocol.Tcp || !packet.Ethernet.IpV4.Tcp.IsValid)
             {
-                Logger.DebugFormat("Packet has no valid Tcp header. DataLink Kind {0} Continue ReceivePacket", packet.DataLink.Kind);
+                Logger.DebugFormat("Packet has no valid Tcp header. DataLink Kind {0} Continue ReceivePacket", packet?.DataLink.Kind);
                 return false;
             }
 
@@ -277,7 +277,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
             if (EnableAdvancedBpf && !ExtractIcmpExtension)
             {
                 hops.Add(UpdateHop(packet.Ethernet.IpV4.Source, elapsedTime, HopStatus.Reachable, IcmpExtension.None, packet.Ethernet.IpV4.Icmp.MessageType.ToString(), false, numOfPackets == 1));
-                if (hops.Count == numOfPackets)
+                if (hops.Count(h => h.Hopstatus != HopStatus.Timeout) == numOfPackets)
                 {
                     return true;
                 }
@@ -298,7 +298,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
                 Logger.Debug("Found ICMP extension");
             }
             hops.Add(UpdateHop(ipV4Header.Source, elapsedTime, HopStatus.Reachable, icmpExtension, packet.Ethernet.IpV4.Icmp.MessageType.ToString(), false, numOfPackets == 1));
-            if (hops.Count == numOfPackets)
+            if (hops.Count(h => h.Hopstatus != HopStatus.Timeout) == numOfPackets)
             {
                 return true;
             }
@@ -384,7 +384,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
                 var status = packet.Ethernet.IpV4.Tcp.ControlBits.HasFlag(TcpControlBits.Reset) ? HopStatus.Reset : HopStatus.AckIcmp;
 
                 hops.Add(UpdateHop(PacketSettings.DestinationIpV4, elapsedTime, status, IcmpExtension.None, status.ToString(),true, numOfPackets == 1));
-                if (hops.Count == numOfPackets)
+                if (hops.Count(h => h.Hopstatus != HopStatus.Timeout) == numOfPackets)
                 {
                     return true;
                 }
@@ -510,7 +510,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
                         Ipaddr = routerIps.FirstOrDefault(),
                         Ttl = PacketSettings.Ttl,
                         Hopstatus = HopInfoHelper.ConsolidateHopStatus(hopsOnSameHop),
-                        Responsetime = (long?)hopsOnSameHop.Where(r => r.Hopstatus == HopStatus.Reachable).Average(r => r.Responsetime),
+                        Responsetime = (long?)hopsOnSameHop.Where(r => r.Hopstatus != HopStatus.Timeout).Average(r => r.Responsetime),
                         SentPackets = numOfPackets,
                         LostPackets =
                             hopsOnSameHop.Sum(r => r.LostPackets) + numOfPackets - hopsOnSameHop.Sum(r => Math.Max(r.SentPackets, 1)),

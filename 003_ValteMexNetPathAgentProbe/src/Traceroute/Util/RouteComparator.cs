@@ -203,10 +203,11 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
 
             // if none of the path endpoint is completed we should use the max TTL
             // otherwise the Min TTL
-            if (minTtl == Settings.Instance.MaxTtl && Logger.IsDebugEnabled)
+            if (minTtl == Settings.Instance.MaxTtl)
             {
-                Logger.DebugFormat("None of the paths is complete. Return min endpoint TTL as {0}.{1}{2}",
-                    minTtl, Environment.NewLine, string.Join(Environment.NewLine, traceRoutePaths));
+                if (Logger.IsDebugEnabled)
+                    Logger.DebugFormat("None of the paths is complete. Return min endpoint TTL as {0}.{1}{2}",
+                        minTtl, Environment.NewLine, string.Join(Environment.NewLine, traceRoutePaths));
             }
             else
             {

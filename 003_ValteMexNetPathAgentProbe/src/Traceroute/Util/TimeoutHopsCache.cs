@@ -128,9 +128,9 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
                 ? Settings.Instance.MaxTtl
                 : highestResponsiveHop;
 
-            var cachedMaxTtl = GetCachedMaxTtl(job.JobSettings);
-            // A cached value equal to MaxTtl means "unknown" and is always replaced. Otherwise the
-            // stored ceiling only grows: a lower new value never overwrites it.
+            var cachedMaxTtl = (int?)Get(CreateKeyForMaxResponsiveTtl(job.JobSettings.Endpoint, job.JobSettings.EndpointPort)) ?? Settings.Instance.MaxTtl;
+            // A stored value equal to MaxTtl, or none, means "unknown" and is always replaced.
+            // Otherwise the stored value only grows: a lower new value never overwrites it.
             if (cachedMaxTtl == Settings.Instance.MaxTtl || cachedMaxTtl < highestResponsiveHop)
             {
                 Log.Debug(

@@ -22,9 +22,13 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
                 try
                 {
                     var result = await request.GetResponseAsync();
-                    // Covers cancellation that arrives just as the response completes. Note that
-                    // result is not disposed on this path.
-                    ct.ThrowIfCancellationRequested();
+                    // Covers cancellation that arrives just as the response completes; the response
+                    // is then disposed.
+                    if (ct.IsCancellationRequested)
+                    {
+                        result.Dispose();
+                        ct.ThrowIfCancellationRequested();
+                    }
 
                     return result;
                 }

@@ -13,9 +13,9 @@ namespace ValteMex.NetPath.Probing.Common.Smoothing.Latency
         public void SmoothData(IEnumerable<IHopMetric<long?>> list)
         {
             // Hops without a reading are skipped. The remaining hops run last to first, so each
-            // later hop's value can flow back to the hop before it. An empty sequence makes
-            // Aggregate throw.
-            list.Where(x => x.Metric != null).Reverse().Aggregate(Update);
+            // later hop's value can flow back to the hop before it. DefaultIfEmpty gives Aggregate
+            // a single null when no hop has a reading, so nothing is updated.
+            list.Where(x => x.Metric != null).Reverse().DefaultIfEmpty().Aggregate(Update);
         }
 
         private static IHopMetric<long?> Update(IHopMetric<long?> n1, IHopMetric<long?> n2)

@@ -44,6 +44,9 @@ namespace ValteMex.NetPath.Probing.Common.Smoothing.PacketLoss
             {
                 foreach (var path in paths.Where(path => path.EndpointReached))
                 {
+                    // Filled first, so the final hop's reset to zero below is kept.
+                    FillSmoothedLostPacketsWithLostPackets(path);
+
                     // Final hops that are not HopResult are not changed, and maxPaths only counts
                     // those that are.
                     var lastHop = path.Hops.LastOrDefault() as HopResult;
@@ -52,8 +55,6 @@ namespace ValteMex.NetPath.Probing.Common.Smoothing.PacketLoss
                         lastHop.SmoothedLostPackets = 0;
                         maxPaths++;
                     }
-
-                    FillSmoothedLostPacketsWithLostPackets(path);
                 }
 
                 int oldTestResultLostPackets = 0;
@@ -75,12 +76,15 @@ namespace ValteMex.NetPath.Probing.Common.Smoothing.PacketLoss
             //and adjust per hop and total loss
             var actualEndpointPathsReached = paths.Count(path => path.EndpointReached);
             // Assumes each path sends one first-round endpoint packet; for example 1 lost over 4
-            // reached paths gives 100 - 25 = 75. This line only runs when there are first-round
+            // reached paths gives 25. This line only runs when there are first-round
             // losses; if no path reached the endpoint, the float division yields a non-finite
             // value rather than throwing.
-            double estimatedLoss = 100 - ((float)(endpointPacketsAtFirstRound * 100.0) / actualEndpointPathsReached);
+            double estimatedLoss = (float)(endpointPacketsAtFirstRound * 100.0) / actualEndpointPathsReached;
             foreach (var path in paths.Where(path => path.EndpointReached))
             {
+                // Filled first, so a final hop lowered to zero below is kept.
+                FillSmoothedLostPacketsWithLostPackets(path);
+
                 var lastHop = path.Hops.LastOrDefault() as HopResult;
                 // Only final hops whose loss exceeds the estimate are lowered; the others keep
                 // their loss.
@@ -91,8 +95,6 @@ namespace ValteMex.NetPath.Probing.Common.Smoothing.PacketLoss
                     newLostPacketsSum += lastHop.SmoothedLostPackets;
                     maxPaths++;
                 }
-
-                FillSmoothedLostPacketsWithLostPackets(path);
             }
 
             if (testResult != null)

@@ -13,13 +13,13 @@ namespace ValteMex.FreeTools.TracerouteNG.Dependencies.Checks
 
         public bool Check(Microsoft.Win32.RegistryKey registryKey)
         {
-            // With a version set, one display name must contain both the name and the version
-            // text. These are ordinal, case-sensitive substring tests.
-            if(ProgramVersion.HasValue)
+            // With a version or architecture set, one display name must contain both the name and
+            // that text. These are ordinal, case-sensitive substring tests.
+            if(ProgramVersion.HasValue || Version != null)
                 return RegisterSubkeys.Get(registryKey)
                     .Any(displayName => displayName != null
                                         && displayName.Contains(ApplicationName)
-                                        && displayName.Contains(ProgramVersion.ToString()));
+                                        && displayName.Contains(ProgramVersion?.ToString() ?? Version.ToString()));
 
             return RegisterSubkeys.Get(registryKey).Any(ValidateRegistryEntry);
         }

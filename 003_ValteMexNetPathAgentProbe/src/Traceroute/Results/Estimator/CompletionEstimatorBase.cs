@@ -95,14 +95,10 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Results.Estimator
 
             int sCapturedEdges = mrmCounts.NumOfCapturedUniqueEdges.Sum(x=>x.Value);
             int sRecapturedEdges = mrmCounts.NumOfRecapturedUniqueEdges.Sum(x => x.Value);
-            // The edge formula below divides by R rather than R+1, so zero recaptures would divide
-            // by zero.
-            if (sRecapturedEdges == 0)
-                return PercentRange.ZeroRange;
 
-            // For example M=20, C=18, R=10 gives 21*19/10-1 = 38 in integer division.
+            // For example M=20, C=18, R=10 gives 21*19/11-1 = 35 in integer division.
             var estimatedEdges = (mrmCounts.NumOfMarkedUniqueEdges.Sum(x => x.Value) + 1) *
-                                  (sCapturedEdges + 1) / sRecapturedEdges - 1;
+                                  (sCapturedEdges + 1) / (sRecapturedEdges + 1) - 1;
 
             if (estimatedEdges <= 0)
             {
@@ -134,7 +130,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Results.Estimator
             var marked = mrmCounts.NumOfMarkedUniqueEdges.Sum(x=>x.Value);
             var captured = mrmCounts.NumOfCapturedUniqueEdges.Sum(x => x.Value);
             var recaptured = mrmCounts.NumOfRecapturedUniqueEdges.Sum(x => x.Value);
-            var multi =  (marked - recaptured) * (captured - recaptured);
+            var multi =  (double)(marked - recaptured) * (captured - recaptured);
             // A negative product, which means recaptures exceeded marked or captured edges, is
             // logged and replaced by 1 so the root stays real.
             if(multi < 0)
@@ -143,8 +139,6 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Results.Estimator
                 multi = 1;
             }
 
-            // The product is done in int, so large edge counts can overflow before the conversion
-            // to double.
             return GetStudentTValue(captured -1) * 
                 Math.Sqrt((marked + 1) * (captured + 1) * multi / 
                           (Math.Pow((recaptured + 1), 2)* (recaptured + 2)));

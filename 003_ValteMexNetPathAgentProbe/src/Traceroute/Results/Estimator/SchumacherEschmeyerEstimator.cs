@@ -179,6 +179,9 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Results.Estimator
                 if (MrmCacheLock.TryEnterWriteLock(10))
                 {
                     this.historicalMrmCounts.Add(mrmResult);
+                    // Only the latest SlidingWindowSize runs are ever used.
+                    if (this.historicalMrmCounts.Count > SlidingWindowSize)
+                        this.historicalMrmCounts.RemoveAt(0);
                 }
             }
             catch

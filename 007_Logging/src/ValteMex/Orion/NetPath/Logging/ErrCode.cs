@@ -30,11 +30,11 @@ namespace ValteMex.Orion.NetPath.Logging {
 
         public override string ToString()
         {
-            // With an inner exception the standard exception text is used; otherwise only the
-            // code, such as "ErrorCode: 42".
+            // The code, such as "ErrorCode: 42", followed by the provided exception if there is
+            // one.
             if (ProvidedException != null)
             {
-                return base.ToString();
+                return $"ErrorCode: {this.CodeNumber} {ProvidedException}";
             }
             return $"ErrorCode: {this.CodeNumber}";
         }
