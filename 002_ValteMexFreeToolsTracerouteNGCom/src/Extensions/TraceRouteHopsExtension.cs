@@ -32,35 +32,31 @@ namespace ValteMex.FreeTools.TracerouteNG.Common.Extensions
 
         public static List<IHopResult> ToHopResults(this IList<ITraceRouteHop> hops)
         {
-            List<IHopResult> list;
-            list = new List<IHopResult>();
+            var hopResults = new List<IHopResult>();
             // The cast to TraceRouteHop throws if the list holds any other ITraceRouteHop type.
             // Null entries are skipped.
-            foreach (TraceRouteHop item in hops)
+            foreach (TraceRouteHop hop in hops)
             {
-                TraceRouteHop current = item;
-                if (current == null)
+                if (hop == null)
                 {
                     continue;
                 }
 
                 // Latency is scaled by 100 and rounded, e.g. 12.345 becomes 1235. A scaled value
                 // of zero becomes null, so it reads as no response.
-                long? latencyReduced = ((current.Latency.HasValue) ? new long?(Convert.ToInt64(Math.Round(current.Latency.Value * latencyScalingFactor))) : ((long?)null));
-                long? num = latencyReduced;
-                long? num2 = ((num.HasValue && num.GetValueOrDefault() == 0) ? ((long?)null) : latencyReduced);
-                list.Add(new HopResult
+                long? latencyReduced = hop.Latency.HasValue ? Convert.ToInt64(Math.Round(hop.Latency.Value * latencyScalingFactor)) : null;
+                hopResults.Add(new HopResult
                 {
-                    IpAddr = current.IpAddress,
-                    LostPackets = current.TotalTimeouts,
-                    Ttl = current.Ttl,
-                    ResponseTime = num2,
-                    SentPackets = current.TotalPings
+                    IpAddr = hop.IpAddress,
+                    LostPackets = hop.TotalTimeouts,
+                    Ttl = hop.Ttl,
+                    ResponseTime = latencyReduced == 0 ? null : latencyReduced,
+                    SentPackets = hop.TotalPings
                 });
             }
 
             // Results come back ordered by TTL, whatever the input order.
-            return list.OrderBy((IHopResult h) => h.Ttl).ToList();
+            return hopResults.OrderBy(h => h.Ttl).ToList();
         }
     }
 }
