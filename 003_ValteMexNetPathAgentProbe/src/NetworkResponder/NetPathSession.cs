@@ -103,7 +103,7 @@ namespace ValteMex.NetPath.Agent.Probe.NetworkResponder
             // A transition matches when its send bits contain all of the packet's control bits.
             // Order in the table matters: a bare ACK in Established satisfies both ACK and
             // FIN+ACK, and the first one, GetHop, wins. FIN+ACK matches only Close.
-            NetPathSessionStateTransition matchingTransition = this.currentSessionState.Transitions.Where(transition => transition.SendEventControlBits.HasFlag((TcpControlBits)((NetPathPacket)packet).ControlBits.Value)).FirstOrDefault();
+            NetPathSessionStateTransition matchingTransition = this.currentSessionState.Transitions.Where(transition => transition.SendEventControlBits.HasFlag(((NetPathPacket)packet).ControlBits.Value)).FirstOrDefault();
             // Packets with no matching transition leave the state and the pending reply unchanged.
             if (matchingTransition == null)
             {
@@ -160,22 +160,21 @@ namespace ValteMex.NetPath.Agent.Probe.NetworkResponder
             responsePacket.Protocol = stateTransition.ResponseEventProtocol;
             responsePacket.PreviousPacket = (NetPathPacket)currentSentPacket;
             
-            NetworkResponderHop hop;
             switch (stateTransition.Name)
             {
                 case "Open":
                     this.currentSequenceNumber = this.traceRouteClient.Connect(this.dataSource.EndPointAddress, this.dataSource.EndPointPort);
                     // Acknowledges one past the reply's own sequence number, when it has one.
-                    responsePacket.AcknowledgmentNumber = responsePacket.SequenceNumber == null ? (uint?)null : (responsePacket.SequenceNumber.Value + 1);
+                    responsePacket.AcknowledgmentNumber = responsePacket.SequenceNumber == null ? null : responsePacket.SequenceNumber.Value + 1;
                     break;
                 case "GetHop":
                     // The reply's TTL selects the recorded hop; 1 is used when none is set. A hop
                     // with no matching TTL gives null, and the reply then keeps its endpoint
                     // source.
-                    hop = this.traceRouteClient.GetHop(responsePacket.Ttl ?? 1);
+                    NetworkResponderHop hop = this.traceRouteClient.GetHop(responsePacket.Ttl ?? 1);
                     if (hop is NetworkResponderDeviceHop)
                     {
-                        NetworkResponderDeviceHop deviceHop = (NetworkResponderDeviceHop)hop as NetworkResponderDeviceHop;
+                        NetworkResponderDeviceHop deviceHop = (NetworkResponderDeviceHop)hop;
                         // A device hop answers as ICMP Time Exceeded from that hop's IP, imitating
                         // a router that dropped the probe.
                         responsePacket.SourceIp = deviceHop.Ip.ToString();

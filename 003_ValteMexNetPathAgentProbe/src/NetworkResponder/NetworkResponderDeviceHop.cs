@@ -9,9 +9,8 @@ namespace ValteMex.NetPath.Agent.Probe.NetworkResponder
     {
         public NetworkResponderDeviceHop(int ttl, string ipAddress, long responseTime = 0)
         {
-            // An unparsable address leaves Ip null; the parsed default is not assigned to it.
-            IPAddress ip = IPAddress.Parse("0.0.0.0");
-            if (IPAddress.TryParse(ipAddress, out ip))
+            // An unparsable address leaves Ip null.
+            if (IPAddress.TryParse(ipAddress, out var ip))
             {
                 Ip = ip;
             }

@@ -1,4 +1,3 @@
-using ValteMex.NetPath.Agent.Probe.NetworkResponder;
 using System;
 using System.Linq;
 using System.Net;
@@ -61,7 +60,7 @@ namespace ValteMex.NetPath.Agent.Probe.NetworkResponder
                 return null;
             }
 
-            return this.currentPath.Hops.Where(hop => hop.Ttl == ttl)?.FirstOrDefault();
+            return this.currentPath.Hops.Where(hop => hop.Ttl == ttl).FirstOrDefault();
         }
     }
 }
