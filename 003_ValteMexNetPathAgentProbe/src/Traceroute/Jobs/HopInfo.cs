@@ -59,7 +59,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Jobs
                 if (value <= 0) throw new ArgumentOutOfRangeException(nameof(this.SentPackets));
 
                 this.sentPackets = value;
-                this.PacketLoss = 100f * this.lostPackets / (float)this.sentPackets;
+                this.PacketLoss = 100f * this.lostPackets / this.sentPackets;
             }
         }
 
@@ -82,7 +82,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Jobs
                 if (value < 0) throw new ArgumentOutOfRangeException(nameof(this.LostPackets));
 
                 this.lostPackets = value;
-                this.PacketLoss = 100f * this.lostPackets / (float)this.SentPackets;
+                this.PacketLoss = 100f * this.lostPackets / this.SentPackets;
             }
         }
 

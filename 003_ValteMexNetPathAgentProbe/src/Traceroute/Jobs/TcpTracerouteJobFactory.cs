@@ -36,10 +36,10 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Jobs
             var additionalEndpoints = new List<Endpoint>();
             // The key is matched without regard to case. A missing Properties list or a missing
             // key gives null and no extra endpoints.
-            var additionaEndpointsProperty = job.JobSettings.Properties?.FirstOrDefault(p => p.Key.Equals("AdditionalEndpoints", StringComparison.OrdinalIgnoreCase)).Value?.ToString();
-            if (!string.IsNullOrEmpty(additionaEndpointsProperty))
+            var additionalEndpointsProperty = job.JobSettings.Properties?.FirstOrDefault(p => p.Key.Equals("AdditionalEndpoints", StringComparison.OrdinalIgnoreCase)).Value?.ToString();
+            if (!string.IsNullOrEmpty(additionalEndpointsProperty))
             {
-                additionalEndpoints.AddRange(additionaEndpointsProperty.ToEndpoints().Distinct());
+                additionalEndpoints.AddRange(additionalEndpointsProperty.ToEndpoints().Distinct());
                 // The job's own endpoint is taken out of the list so it is not traced twice; it
                 // goes back in first through Prepend.
                 additionalEndpoints.Remove(new Endpoint() { HostName = job.JobSettings.Endpoint, Port = job.JobSettings.EndpointPort, Protocol = job.JobSettings.ProtocolType });
@@ -62,9 +62,9 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Jobs
             // When a new target is given, the sender is rebound to the local interface and gateway
             // for that target. This changes the source job's SenderSettings, which the copy then
             // shares.
-            if(targetIp != null && LocalIpMacResolver.Default.TryGetLocalIpMacAddress(targetIp, out var networkDevice, out var sourceIpAddress, out var gatewayIP))
+            if(targetIp != null && LocalIpMacResolver.Default.TryGetLocalIpMacAddress(targetIp, out var networkDevice, out var sourceIpAddress, out var localInterfaceMac))
             {
-                ((TracerouteJob)job).SenderSettings.SetSender(gatewayIP, sourceIpAddress, networkDevice);
+                job.SenderSettings.SetSender(localInterfaceMac, sourceIpAddress, networkDevice);
             }
 
             var newJob = new TracerouteJob(targetIp ?? job.TargetIp,
@@ -96,7 +96,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Jobs
             var probeStartTime = DateTime.UtcNow;
             var senderSettings = new SenderSettings
             {
-                Properties = (List<KeyValuePair<string, object>>)jobSettings.Properties ?? new List<KeyValuePair<string, object>>()
+                Properties = jobSettings.Properties ?? new List<KeyValuePair<string, object>>()
             };
 
             Logger.DebugFormat("Creating traceroute job for Endpoint: {0},Protocol:{1},Port{2}",jobSettings.Endpoint,jobSettings.ProtocolType,jobSettings.EndpointPort);

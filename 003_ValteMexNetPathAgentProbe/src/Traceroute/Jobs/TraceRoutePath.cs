@@ -165,7 +165,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Jobs
                 ResponseTime = n.HopInfo.Responsetime,
                 RawResponseTime = n.HopInfo.Responsetime,
                 Ttl = n.HopInfo.Ttl,
-                MplsLabel = n.HopInfo.IcmpExtension.ExtensionType == IcmpExtensionType.None ? string.Empty : string.Join(",", (((IcmpMPLSExtension)n.HopInfo.IcmpExtension).MplsInfos.Select(y => y.Label.ToString(CultureInfo.InvariantCulture))))
+                MplsLabel = n.HopInfo.IcmpExtension.ExtensionType == IcmpExtensionType.None ? string.Empty : string.Join(",", ((IcmpMPLSExtension)n.HopInfo.IcmpExtension).MplsInfos.Select(y => y.Label.ToString(CultureInfo.InvariantCulture)))
             }));
             // The path id is worked out after the hops are filled in, because it depends on the
             // finished result.

@@ -103,10 +103,10 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Packet
             }
 
             // remove the IP version
-            var temp = ipVersion & 15;
+            var headerLengthInWords = ipVersion & 15;
 
             // IHL counts 32-bit words, so for example 5 * 32 / 8 gives 20 bytes.
-            var ipHeaderLength = (temp * 32) / 8;
+            var ipHeaderLength = (headerLengthInWords * 32) / 8;
 
             // wrong format? try and get what you can by returning headerlength as the rest of the packet
             if (ipHeaderLength < 20) ipHeaderLength = ipHeaderBytes.Length - 20;

@@ -64,7 +64,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Results
 
             return new TraceRoutePath(
                 path.Nodes.Take(start).Select(n => n.HopInfo).ToList().Concat(new[] { consolidatedNode }),
-                (path.DestinationReached || consolidatedNode.DestinationReached) ? true : false)
+                path.DestinationReached || consolidatedNode.DestinationReached)
             {
                 EndpointPacketCounts = path.EndpointPacketCounts,
                 PortClosed = path.PortClosed && !(HopStatus.Reachable == consolidatedNode.Hopstatus)

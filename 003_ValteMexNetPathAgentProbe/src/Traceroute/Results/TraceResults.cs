@@ -78,14 +78,14 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Results
             var marked = new Dictionary<int, HashSet<string>>();
             foreach (string cachekey in cache)
             {
-                int pathId;
+                int indexId;
                 string[] splits = cachekey.Split(':');
-                if(int.TryParse(splits[0], out pathId)){
+                if(int.TryParse(splits[0], out indexId)){
                     HashSet<string> set;
-                    if (!marked.TryGetValue(pathId, out set))
+                    if (!marked.TryGetValue(indexId, out set))
                     {
                         set = new HashSet<string>(System.StringComparer.InvariantCulture);
-                        marked[pathId] = set;
+                        marked[indexId] = set;
                     }
                     // A key without a colon would throw here, so keys must look like "id:element".
                     set.Add(splits[1]);

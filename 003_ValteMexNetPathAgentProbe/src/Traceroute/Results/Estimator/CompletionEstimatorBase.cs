@@ -12,7 +12,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Results.Estimator
     /// </summary>
     public class PercentRange
     {
-        private static readonly ValteMex.Orion.NetPath.Logging.Log Logger = new ValteMex.Orion.NetPath.Logging.Log();
+        private static readonly Log Logger = new Log();
 
         public PercentRange(float lowerBound, float upperBound)
         {
@@ -58,7 +58,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Results.Estimator
 
         public EstimationAlgorithmType AlgorithmType { get; }
 
-        private static readonly Orion.NetPath.Logging.Log Logger = new Log();
+        private static readonly Log Logger = new Log();
 
         protected CompletionEstimatorBase(string endpointId, EstimationAlgorithmType algorithmType)
         {
@@ -91,7 +91,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Results.Estimator
             }
 
             // This ratio is only logged; the returned range is based on edges.
-            var pathCompletionRatio = (100f * mrmCounts.NumOfCapturedUniquePaths / estimatedPaths);
+            var pathCompletionRatio = 100f * mrmCounts.NumOfCapturedUniquePaths / estimatedPaths;
 
             int sCapturedEdges = mrmCounts.NumOfCapturedUniqueEdges.Sum(x=>x.Value);
             int sRecapturedEdges = mrmCounts.NumOfRecapturedUniqueEdges.Sum(x => x.Value);
@@ -107,13 +107,12 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Results.Estimator
             }
 
             // calculate the bounds
-            var standardErrors = CaculateChapmanStandardErrors(mrmCounts);
-            var edgeRatio = mrmCounts.NumOfCapturedUniqueEdges.Sum(x => x.Value);
+            var standardErrors = CalculateChapmanStandardErrors(mrmCounts);
             // Adding the standard error gives the lower bound and subtracting it gives the upper;
             // if the error is at least the estimate the upper bound turns negative or infinite and
             // is clamped or fails validation.
-            var edgeCompletionBounds = new PercentRange((float)(100f * edgeRatio / (estimatedEdges + standardErrors)),
-                (float)(100f * edgeRatio / (estimatedEdges - standardErrors)));
+            var edgeCompletionBounds = new PercentRange((float)(100f * sCapturedEdges / (estimatedEdges + standardErrors)),
+                (float)(100f * sCapturedEdges / (estimatedEdges - standardErrors)));
 
             Logger.InfoFormat("Algorithm: {0} for EndPoint: {1} - CompletionRatioBasedOnPaths:{2}%;  CompletionRatioBasedOnEdges:{3}%\n\r", AlgorithmType, EndpointId, pathCompletionRatio, edgeCompletionBounds);
 
@@ -125,7 +124,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Results.Estimator
         /// <summary>
         /// calculating the Chapman standard errors.
         /// </summary>
-        protected double CaculateChapmanStandardErrors(MrmCounts mrmCounts)
+        protected double CalculateChapmanStandardErrors(MrmCounts mrmCounts)
         {
             var marked = mrmCounts.NumOfMarkedUniqueEdges.Sum(x=>x.Value);
             var captured = mrmCounts.NumOfCapturedUniqueEdges.Sum(x => x.Value);

@@ -108,7 +108,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Results.Estimator
             }
 
             // d is the Schumacher-Eschmeyer population estimate Σ(C·M²)/Σ(R·M) over the window.
-            double d = (double) SigmaRd2Cd / SigmaRdMd;
+            double d = SigmaRd2Cd / SigmaRdMd;
             // Sums recaptured²/captured over the runs in the window. A run with zero captured
             // gives 0/0 (NaN), which is caught below, or x/0 (infinity), which is not caught.
             double rd2Cd = mrmCountList.Sum(x => Math.Pow(useEdge ? x.NumOfRecapturedUniqueEdges.Sum(k => k.Value) : x.NumOfRecapturedUniquePaths, 2) / (useEdge ? x.NumOfCapturedUniqueEdges.Sum(k => k.Value) : x.NumOfCapturedUniquePaths));
@@ -119,7 +119,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Results.Estimator
                 return PercentRange.ZeroRange;
             }
             
-            double SigmaRdMd2 = Math.Pow(mrmCountList.Sum(x => (useEdge ? x.NumOfRecapturedUniqueEdges.Sum(k => k.Value) * x.NumOfMarkedUniqueEdges.Sum(k => k.Value) : x.NumOfRecapturedUniquePaths * x.NumOfMarkedUniquePaths)), 2);
+            double SigmaRdMd2 = Math.Pow(mrmCountList.Sum(x => useEdge ? x.NumOfRecapturedUniqueEdges.Sum(k => k.Value) * x.NumOfMarkedUniqueEdges.Sum(k => k.Value) : x.NumOfRecapturedUniquePaths * x.NumOfMarkedUniquePaths), 2);
             double rdMd2CdMd2 = SigmaRdMd2 / SigmaRd2Cd;
             // This difference is the variance term. When it is zero or negative, the square roots
             // below would be zero or NaN, so it is clamped to a small positive value to keep an
