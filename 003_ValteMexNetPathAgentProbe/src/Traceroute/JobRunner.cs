@@ -163,7 +163,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute
 
             // IsValid sets JobStatus and TestResult itself when it returns false, so the job is
             // returned as is.
-            if (!(await IsValid(job, jobResultsUpdateService, ct, runTimeJobs)))
+            if (!await IsValid(job, jobResultsUpdateService, ct, runTimeJobs))
             {
                 return job;
             }
@@ -281,8 +281,8 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute
                     UtcStartTime = job.ProbeStartTime,
                     AgentId = job.SenderSettings.AgentId,
                     Target = job.JobSettings.Endpoint,
-                    Port = (int)job.JobSettings.EndpointPort,
-                    CompletionRatio = (float)completionRatio.LowerBound,
+                    Port = job.JobSettings.EndpointPort,
+                    CompletionRatio = completionRatio.LowerBound,
                     UniqueEdgeCount = estimator.GetCountOfMarkedUniqueEdges(job.GetEndpointId()),
                     UniquePathCount = estimator.GetCountOfMarkedUniquePaths(job.GetEndpointId())
                 };
@@ -436,7 +436,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute
 
                     job.PacketRecorder = new PacketRecorder(
                         job.JobSettings.Endpoint,
-                        (int)job.JobSettings.EndpointPort,
+                        job.JobSettings.EndpointPort,
                         devices.ToArray(),
                         localIps.ToArray(),
                         runTimeJobs.Select(j => j.TargetIp).ToArray(), // Filter out packets coming from any IP other than those of the endpoints
@@ -501,7 +501,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute
                 testResult = new ProbeResults.TestResult()
                 {
                     AgentId = failedJob.SenderSettings.AgentId,
-                    Port = (int)job.JobSettings.EndpointPort,
+                    Port = job.JobSettings.EndpointPort,
                     Target = failedJob.JobSettings.Endpoint,
                     UtcStartTime = failedJob.ProbeStartTime,
                     CompletionRatio = 0f,

@@ -543,8 +543,9 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute
                     hop.HopInfo.Responsetime = hopInfoResult.Responsetime ?? hop.HopInfo.Responsetime;
                     var originalPacketLoss = hop.HopInfo.PacketLoss;
                     var isDestinationReached = hop.HopInfo.DestinationReached;
-                    HopInfoHelper.UpdateHopPacketLossWithPerfTest(hop.HopInfo, hopInfoResult, isDestinationReached);                    // If last hop is unreachable, ITracerouteSender will wait for timeout of 2 seconds unless the packet is duplicate.
-                                                                                                                                        // wait for 2s is too long, so set least packet loss to previous ttl packet loss.
+                    HopInfoHelper.UpdateHopPacketLossWithPerfTest(hop.HopInfo, hopInfoResult, isDestinationReached);
+                    // If last hop is unreachable, ITracerouteSender will wait for timeout of 2 seconds unless the packet is duplicate.
+                    // wait for 2s is too long, so set least packet loss to previous ttl packet loss.
                     if (hopInfoResult.Ttl == SystemMaxTtl && hopInfoResult.Hopstatus == HopStatus.Timeout)
                     {
                         Logger.Info("Endpoint performance test ran into timeout");
@@ -647,17 +648,17 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute
         {
             // Binding to the local probing address with port 0 lets the OS pick the source port,
             // and the check goes out from the same address as the probes.
-            using var result = new TcpClient(new IPEndPoint(job.SenderSettings.LocalIpAddress, 0))
+            using var client = new TcpClient(new IPEndPoint(job.SenderSettings.LocalIpAddress, 0))
             {
                 ReceiveTimeout = TcpConnectionTimeout
             };
-            bool isMixedIpAvailable = result.ConnectWithTimeout(job.TargetIp, job.JobSettings.EndpointPort, TimeSpan.FromMilliseconds(TcpConnectionTimeout));
+            bool isPortAvailable = client.ConnectWithTimeout(job.TargetIp, job.JobSettings.EndpointPort, TimeSpan.FromMilliseconds(TcpConnectionTimeout));
 
-            if (result.Connected)
-                result.Close();
+            if (client.Connected)
+                client.Close();
 
-            Logger.Info($"TCP 3way handshaking {(isMixedIpAvailable ? "succeeded" : "failed")} with Endpoint: {job.TargetIp} on Port {job.JobSettings.EndpointPort} ");
-            return isMixedIpAvailable;
+            Logger.Info($"TCP 3way handshaking {(isPortAvailable ? "succeeded" : "failed")} with Endpoint: {job.TargetIp} on Port {job.JobSettings.EndpointPort} ");
+            return isPortAvailable;
         }
     }
 }

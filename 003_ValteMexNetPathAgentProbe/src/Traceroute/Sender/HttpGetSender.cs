@@ -26,12 +26,11 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
             Dh = dh;
             OptWaitTime = optWaitTime;
             PacketSettings = packetSettings;
-            PacketSettings.SequenceNumber = packetSettings.SequenceNumber;
             // An explicit source port overrides the job's port; the TCP protocol and a random IP
             // identification between 500 and 65534 are set on the shared packet settings.
             PacketSettings.SourcePort = sourcePort ?? job.SourcePort;
             PacketSettings.Protocol = System.Net.Sockets.ProtocolType.Tcp;
-            PacketSettings.IdentificationNumber = (ushort)RandomGen.Next(500, 65535);
+            PacketSettings.IdentificationNumber = (ushort)RandomGen.Next(500, ushort.MaxValue);
             ExtractIcmpExtension = extractIcmpExtention;
         }
 

@@ -77,8 +77,8 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
             else if (packet.Ethernet.IpV4.Tcp.ControlBits.HasFlag(TcpControlBits.Reset) ||
                      packet.Ethernet.IpV4.Tcp.ControlBits.HasFlag(TcpControlBits.Fin))
             {
-                var msg = "";
-                Logger.InfoFormat(msg += $"Captured {packet.Ethernet.IpV4.Tcp.ControlBits} packet. Something is not right.");
+                var msg = $"Captured {packet.Ethernet.IpV4.Tcp.ControlBits} packet. Something is not right.";
+                Logger.InfoFormat(msg);
 
                 throw new TracerouteException(msg);
             }

@@ -26,7 +26,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
     public abstract class TcpTracerouteSender : ITracerouteSender
     {
         protected readonly bool EnableAdvancedBpf = Settings.Instance.EnableAdvancedBpf;
-        protected readonly int TcpConnectTimeoutInSeconds = Settings.Instance.TcpConnectTimeout;
+        protected readonly int TcpConnectTimeout = Settings.Instance.TcpConnectTimeout;
         private readonly IList<HopInfo> mostRecentHopList = new List<HopInfo>();
         protected readonly IJobTimer JobTimer = new JobTimer();
         protected bool ExtractIcmpExtension = true;
@@ -88,16 +88,14 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
             communicator.SetFilter(BuildResponsePacketFilter(Job));
             JobTimer.RestartTimer();
 
-            // The value is in seconds by name but is passed as milliseconds.
-            if (!tcpClient.ConnectWithTimeout(Job.TargetIp, Job.JobSettings.EndpointPort ,TimeSpan.FromMilliseconds(TcpConnectTimeoutInSeconds)))
+            if (!tcpClient.ConnectWithTimeout(Job.TargetIp, Job.JobSettings.EndpointPort ,TimeSpan.FromMilliseconds(TcpConnectTimeout)))
             {
                 return null;
             }
 
             while (JobTimer.GetElapsedMilliseconds() <= OptWaitTime)
             {
-                Packet packet;
-                var result = communicator.ReceivePacket(out packet);
+                var result = communicator.ReceivePacket(out var packet);
 
                 if (result == PacketCommunicatorReceiveResult.Ok)
                 {
@@ -111,13 +109,12 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
                     
                     if (packet.Ethernet.IpV4.Tcp.ControlBits.HasFlag(TcpControlBits.Acknowledgment))
                     {
-                        int offset;
                         // The IP header is parsed from the IPv4 bytes at offset 14, and the TCP
                         // layer is read after it.
-                        if (PacketHelper.Default.TryGetIpV4Layer(packet.IpV4.ToArray(), 14, out var ipV4, out offset))
+                        if (PacketHelper.Default.TryGetIpV4Layer(packet.IpV4.ToArray(), 14, out var ipV4, out _))
                         {
-                            int icmpLen = 14 + ipV4.Length;
-                            if (PacketHelper.Default.TryGetTcpLayer(packet.IpV4.ToArray(), icmpLen, out var tcpLayer))
+                            int tcpOffset = 14 + ipV4.Length;
+                            if (PacketHelper.Default.TryGetTcpLayer(packet.IpV4.ToArray(), tcpOffset, out var tcpLayer))
                             {
                                 var localEndPoint = tcpClient.Client.LocalEndPoint as IPEndPoint;
                                 // Replies to an earlier connection's source port are skipped. Only
@@ -220,7 +217,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
                 return false;
             }
 
-            if (!(PacketHelper.Default.TryGetIcmpPayloadIpV4Layer(packet.IpV4.ToArray(), 14 + ipV4Header.Length, out var payLoadIpV4Layer, out var bytesConsumed)))
+            if (!PacketHelper.Default.TryGetIcmpPayloadIpV4Layer(packet.IpV4.ToArray(), 14 + ipV4Header.Length, out var payLoadIpV4Layer, out var bytesConsumed))
             {
                 if (Logger.IsDebugEnabled)
                 {
@@ -420,9 +417,8 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
 
             while (true)
             {
-                var packetValid = false;
-                Packet packet;
-                var result = communicator.ReceivePacket(out packet);
+                var skipPacket = false;
+                var result = communicator.ReceivePacket(out var packet);
 
                 if (result == PacketCommunicatorReceiveResult.Ok)
                 {
@@ -431,7 +427,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
                     // rejects them.
                     if (!IsPacketValidIpv4(packet))
                     {
-                        packetValid = true;
+                        skipPacket = true;
                     }
 
                     // Our own outgoing probe matches the first filter clause. It provides the
@@ -440,10 +436,10 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
                     {
                         capturedRequest = true;
                         requestTimeStamp = packet.Timestamp;
-                        packetValid = true;
+                        skipPacket = true;
                     }
 
-                    if (!packetValid && ProcessResponsePacket(capturedRequest, requestTimeStamp, packet, communicator, numOfPackets, hopInfos))
+                    if (!skipPacket && ProcessResponsePacket(capturedRequest, requestTimeStamp, packet, communicator, numOfPackets, hopInfos))
                     {
                         break;
                     }
@@ -540,7 +536,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
             // at tcp[8:4] is compared with SequenceNumber + 1 as big-endian hex. For example,
             // sequence 0x00000010 gives the check tcp[8:4]==0x00000011. The unsigned add wraps at
             // 0xFFFFFFFF to 0.
-            var hex1 = string.Join("", BitConverter.GetBytes(PacketSettings.SequenceNumber + 1u).Reverse().Select(x => x.ToString("X2")));
+            var expectedAckHex = string.Join("", BitConverter.GetBytes(PacketSettings.SequenceNumber + 1u).Reverse().Select(x => x.ToString("X2")));
             // The reversed little-endian bytes give the network-order hex a BPF literal needs.
             // icmp[0]==0x0b matches time-exceeded. icmp[12:2] is the IP ID of the quoted original
             // header, which sits after the 8-byte ICMP header.
@@ -564,7 +560,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
 
             filter += $"(tcp and src {PacketSettings.DestinationIpV4} and dst {PacketSettings.SourceIpV4} and " +
                       $"src port {PacketSettings.DestinationPort} and " +
-                      $"dst port {PacketSettings.SourcePort} {(checkAckNumberForReplyPacket ? " and tcp[8:4]==0x" + hex1 : "")})";
+                      $"dst port {PacketSettings.SourcePort} {(checkAckNumberForReplyPacket ? " and tcp[8:4]==0x" + expectedAckHex : "")})";
 
             var icmpFilter = " or icmp ";
 
@@ -575,7 +571,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Sender
                 ? ""
                 : EnableAdvancedBpf
                     ? " or ( " + firstFilter + " " + secondFilter + " " + thirdFilter + " )"
-                    : icmpFilter;;
+                    : icmpFilter;
 
             Logger.DebugFormat("Endpoint: {0}, {1} Filter: {2}", job.JobSettings.Endpoint, endpointResponseOnly ? "TCP ONLY" : "ICMP", filter);
 

@@ -306,13 +306,12 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
                 return false;
             }
 
-            IPAddress localIp;
             // An unparsable or absent IP skips IP matching and considers every device that passed
             // the gateway check.
-            var ipMatchingInterfaces = IPAddress.TryParse(localIpToMatch, out localIp) ? GetInterfacesWithIp(ipV4Interfaces, localIp).ToArray() : ipV4Interfaces;
+            var ipMatchingInterfaces = IPAddress.TryParse(localIpToMatch, out var localIp) ? GetInterfacesWithIp(ipV4Interfaces, localIp).ToArray() : ipV4Interfaces;
 
-            // If no device carries the requested IP, all devices are searched. The match on line
-            // 279 still needs that IP, though, so this only changes the log output unless localIp
+            // If no device carries the requested IP, all devices are searched. The match below
+            // still needs that IP, though, so this only changes the log output unless localIp
             // is null.
             if (ipMatchingInterfaces.Length == 0)
             {
@@ -323,34 +322,34 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
 
             // The state snapshot is taken once per call and shared by every candidate device.
             var ipHelperLib = new WinIPHelper(ipHelper);
-            var dADConfig = ipHelperLib.GetIPsDadState();
+            var dadConfig = ipHelperLib.GetIPsDadState();
 
             foreach (var ipInterface in ipMatchingInterfaces)
             {
                 Logger.Debug($"Addresses {ipInterface.Name} / {ipInterface.Description} Addresses: {string.Join(";", ipInterface.Addresses)}");
-                IPAddress dummyIp = null;
-                // The Select reads dummyIp, which the Where has just set for the same element.
+                IPAddress parsedIp = null;
+                // The Select reads parsedIp, which the Where has just set for the same element.
                 // This works only because the two steps run lazily, one element at a time. If the
                 // Where were materialized first, every element would take the last parsed address.
-                var internetAddresses = ipInterface.Addresses.Where(adr => adr.Address is IpV4SocketAddress && IPAddress.TryParse(((IpV4SocketAddress)adr.Address).Address.ToString(), out dummyIp)).Select(sd => dummyIp);
+                var internetAddresses = ipInterface.Addresses.Where(adr => adr.Address is IpV4SocketAddress && IPAddress.TryParse(((IpV4SocketAddress)adr.Address).Address.ToString(), out parsedIp)).Select(sd => parsedIp);
                 Logger.Debug($"Interface {ipInterface.Name} / {ipInterface.Description} Addresses: {string.Join(";", internetAddresses)}");
 
                 // Addresses with no resolvable MAC are dropped here. What remains is ordered by
                 // duplicate address detection state: Preferred (0), then Duplicate (1), then any
                 // other known state (2), then addresses with no state entry (int.MaxValue).
                 // OrderBy is stable, so addresses with equal rank keep the device's order.
-                var tuples = OrderAddresses(internetAddresses, dADConfig);
+                var tuples = OrderAddresses(internetAddresses, dadConfig);
 
                 LogOrderedIps(tuples, localIp);
 
                 // When localIpToMatch did not parse, localIp is null and the best-ranked address
                 // on the first device with any usable address wins.
-                var f = tuples.FirstOrDefault(t => localIp == null || localIp.Equals(t.Item2));
+                var match = tuples.FirstOrDefault(t => localIp == null || localIp.Equals(t.Item2));
 
-                if (f != null)
+                if (match != null)
                 {
-                    matchingLocalInterfaceIp = f.Item2;
-                    matchingLocalInterfaceMac = f.Item1;
+                    matchingLocalInterfaceIp = match.Item2;
+                    matchingLocalInterfaceMac = match.Item1;
                     matchingInterface = ipInterface as LivePacketDevice;
 
                     return true;
@@ -455,7 +454,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
             return address != null && address.Address.ToString().Equals(matchingIp.ToString(), StringComparison.InvariantCultureIgnoreCase);
         }
 
-        private IEnumerable<Tuple<string, IPAddress>> OrderAddresses(IEnumerable<IPAddress> internetAddresses, List<WinIPHelper.AdapterAddress> daDConfig)
+        private IEnumerable<Tuple<string, IPAddress>> OrderAddresses(IEnumerable<IPAddress> internetAddresses, List<WinIPHelper.AdapterAddress> dadConfig)
         {
             return
                 internetAddresses
@@ -480,7 +479,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
                 {
                     // The state is looked up by both MAC and IP, because one adapter can hold
                     // several addresses with different states.
-                    var dadState = daDConfig?.FirstOrDefault(aa => aa.AdapterPhysicalAddress.Equals(a.Item1, StringComparison.InvariantCultureIgnoreCase) &&
+                    var dadState = dadConfig?.FirstOrDefault(aa => aa.AdapterPhysicalAddress.Equals(a.Item1, StringComparison.InvariantCultureIgnoreCase) &&
                                                                   a.Item2.Equals(aa.IPAddress));
                     if (dadState == null)
                     {

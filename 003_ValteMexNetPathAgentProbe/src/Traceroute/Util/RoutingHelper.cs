@@ -121,10 +121,9 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
             {
                 throw new ArgumentException("Address must be IPv4.");
             }
-            MibIpforwardRow row;
             // The second argument passes a source address of 0, so the route lookup is not tied to
             // a particular local address. Any nonzero return code is treated as having no route.
-            var returnCode = this.ipHelper.GetBestRouteEntry(ConvertToUint(targetIp), 0, out row);
+            var returnCode = this.ipHelper.GetBestRouteEntry(ConvertToUint(targetIp), 0, out var row);
             if (returnCode != 0)
             {
                 return null;
@@ -308,7 +307,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
             var dnsEnabledIpAddresses = hostEntry.AddressList;
 
             // If DNS eligible IP Address are available use it else use non DNS eligible address
-            var result = (ips.Any(ua => dnsEnabledIpAddresses.Contains(ua.Address)) ? ips.Where(ua => dnsEnabledIpAddresses.Contains(ua.Address)) : ips);
+            var result = ips.Any(ua => dnsEnabledIpAddresses.Contains(ua.Address)) ? ips.Where(ua => dnsEnabledIpAddresses.Contains(ua.Address)) : ips;
 
             var interfaceIp = SelectLongestPrefixMatchingIp(result.Select(ua => ua.Address).ToArray(), gatewayIp);
             Logger.InfoFormat("{0}found interface IP: {1}", interfaceIp == null ? "failed to " : "", interfaceIp);
@@ -342,8 +341,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
         {
             try
             {
-                uint bestInterfaceIndex;
-                var returnCode = this.ipHelper.GetBestInterfaceIndex(ConvertToUint(targetIp), out bestInterfaceIndex);
+                var returnCode = this.ipHelper.GetBestInterfaceIndex(ConvertToUint(targetIp), out var bestInterfaceIndex);
                 if (returnCode == 0)
                 {
                     return bestInterfaceIndex;
