@@ -21,8 +21,8 @@ namespace ValteMex.NetPath.Probing.Common.Smoothing
 
         public Smoother(SmoothingType smoothingType)
         {
-            this.packetLossSmoother = GetPacketLossSmoother(smoothingType);
-            this.latencySmoother = new LatencySmoother();
+            packetLossSmoother = GetPacketLossSmoother(smoothingType);
+            latencySmoother = new LatencySmoother();
         }
 
         private IPacketLossSmoothing GetPacketLossSmoother(SmoothingType smoothingType)

@@ -18,11 +18,11 @@ namespace ValteMex.NetPath.Probing.Common.Util
     /// </summary>
     public sealed class DnsResolver
     {
-        private readonly IDnsWrapper dsnWrapper;
+        private readonly IDnsWrapper dnsWrapper;
 
-        internal DnsResolver(IDnsWrapper dsnWrapper)
+        internal DnsResolver(IDnsWrapper dnsWrapper)
         {
-            this.dsnWrapper = dsnWrapper;
+            this.dnsWrapper = dnsWrapper;
         }
 
         /// <summary>
@@ -68,7 +68,7 @@ namespace ValteMex.NetPath.Probing.Common.Util
             // the write lock would throw under the default no-recursion policy.
             try
             {
-                var hostEntry = await dsnWrapper.GetHostEntryAsync(hostName);
+                var hostEntry = await dnsWrapper.GetHostEntryAsync(hostName);
                 var ipAddresses = hostEntry.AddressList;
                 if (ipAddresses != null)
                 {
@@ -157,7 +157,7 @@ namespace ValteMex.NetPath.Probing.Common.Util
 
             try
             {
-                var hostEntry = await dsnWrapper.GetHostEntryAsync(ip.ToString());
+                var hostEntry = await dnsWrapper.GetHostEntryAsync(ip.ToString());
                 var fqdn = hostEntry.HostName;
                 if (fqdn != null)
                 {

@@ -76,13 +76,13 @@ namespace ValteMex.NetPath.Probing.Common.Smoothing.PacketLoss
             var maxHopPacketLoss = targetEndpointPacketLoss;
             if (endpoint != null)
             {
-                var endpointPacketLossFromFirstRound = pathResult.EndpointPacketsAtFirstRound?.SentPackets ?? 0;
-                if (endpointPacketLossFromFirstRound > 0)
+                var endpointSentPacketsAtFirstRound = pathResult.EndpointPacketsAtFirstRound?.SentPackets ?? 0;
+                if (endpointSentPacketsAtFirstRound > 0)
                 {
                     var length = pathResult.Length;
                     var hopsWithPacketLossTotalCount = length > 2 ? pathResult.Hops.Take(length - 1).Count(h => h.LostPackets > 0) : 0;
                     // First-round endpoint loss as a percent, e.g. 3 lost of 20 sent gives 15.
-                    var targetEndpointPacketLossCap = (100f * pathResult.EndpointPacketsAtFirstRound.LostPackets) / endpointPacketLossFromFirstRound;
+                    var targetEndpointPacketLossCap = (100f * pathResult.EndpointPacketsAtFirstRound.LostPackets) / endpointSentPacketsAtFirstRound;
                     var endpointMaxPacketLoss = endpoint.PacketLoss;
                     // With more than one lossy hop before the endpoint and no first-round endpoint
                     // loss, the target from all paths is used; otherwise the lower of this path's
