@@ -183,13 +183,13 @@ namespace ValteMex.NetPath.Shared.IpAddress
             int val = 0;
             for (; index < upToIndex; index++)
             {
-                var ch = (int) sortableIp[index];
+                var ch = sortableIp[index];
                 int digit;
-                if (48 <= ch && ch <= 57)
+                if ('0' <= ch && ch <= '9')
                     digit = ch - '0';
-                else if (65 <= ch && ch <= 70)
+                else if ('A' <= ch && ch <= 'F')
                     digit = ch - 'A' + 10;
-                else if (97 <= ch && ch <= 102)
+                else if ('a' <= ch && ch <= 'f')
                     digit = ch - 'a' + 10;
                 else
                     throw new ArgumentOutOfRangeException(nameof(sortableIp), sortableIp, $"Invalid digit at index {index}.");

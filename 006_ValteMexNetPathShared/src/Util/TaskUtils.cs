@@ -7,14 +7,14 @@ namespace ValteMex.NetPath.Shared.Util
 {
     public static class TaskUtils
     {
-        private static readonly TimeSpan DefaultRetryInternal = TimeSpan.FromMilliseconds(200);
+        private static readonly TimeSpan DefaultRetryInterval = TimeSpan.FromMilliseconds(200);
         private const int MaxRetryCount = 5;
 
         // Runs the action and retries it on failure until it succeeds or the retry count is used up.
         public static async Task<T> Try<T>(Func<T> action, CancellationToken cancellationToken, TimeSpan? retryInterval = null, int maxRetryCount = MaxRetryCount)
         {
             if (retryInterval == null)
-                retryInterval = DefaultRetryInternal;
+                retryInterval = DefaultRetryInterval;
 
             if (maxRetryCount < 0)
                 throw new NotSupportedException($"maxRetryCount ({maxRetryCount}) is negative. No action will be tried.");
