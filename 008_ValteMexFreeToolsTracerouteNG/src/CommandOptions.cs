@@ -95,8 +95,7 @@ namespace ValteMex.FreeTools.TracerouteNG
             help.AppendLine("   --help           Displays this help screen");
             help.AppendLine();
             help.Append("Enter command to continue (q to quit): ");
-            var text = help.ToString();
-            return text;
+            return help.ToString();
         }
     }
 }

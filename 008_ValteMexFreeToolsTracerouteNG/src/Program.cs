@@ -133,7 +133,7 @@ namespace ValteMex.FreeTools.TracerouteNG
          
             // Removes the Size entry from the console's system menu, so the 135-column layout
             // cannot be resized by the user.
-            DeleteMenu(GetSystemMenu(GetConsoleWindow(), false), SC_SIZE, 0);
+            DeleteMenu(GetSystemMenu(GetConsoleWindow(), false), SC_SIZE, MF_BYCOMMAND);
             try { Console.BufferHeight = 300; } catch (NotSupportedException) { }
             while (true)
             {
@@ -231,7 +231,7 @@ namespace ValteMex.FreeTools.TracerouteNG
                     commandOptions.PortNumber, maxHops);
 
                 traceRouteRunner.TraceAsync(commandOptions).Wait();
-                if ((traceRouteRunner.EndPointPacketLoss > 0 || traceRouteRunner.PathChanged) || !traceRouteRunner.EndpointResponded)
+                if (traceRouteRunner.EndPointPacketLoss > 0 || traceRouteRunner.PathChanged || !traceRouteRunner.EndpointResponded)
                     Logger.Info($"{commandOptions.Destination}:{commandOptions.PortNumber} Run {traceRouteRunner.RunNumber}: Probe:{traceRouteRunner.ProbeType} Ttl:{traceRouteRunner.EndPointTtl} Responses:{traceRouteRunner.EndPointResponses} PL:{traceRouteRunner.EndPointPacketLoss} PathChanged:{traceRouteRunner.PathChanged} Responded:{traceRouteRunner.EndpointResponded}");
                 // A path change ends the whole Run loop only if HandlePathChanged returns true.
                 // Terminate exits the process inside that call, and the other two actions carry on

@@ -120,7 +120,7 @@ namespace ValteMex.FreeTools.TracerouteNG.DataComponents
             running = true;
 
             // Setup to listen to events.
-            InitializeProveEventHandlers();
+            InitializeProbeEventHandlers();
         }
         #endregion
 
@@ -240,7 +240,7 @@ namespace ValteMex.FreeTools.TracerouteNG.DataComponents
 
         #region Initialization
 
-        private void InitializeProveEventHandlers()
+        private void InitializeProbeEventHandlers()
         {
             probeEvents.EndPointResponded += ProbeEvents_EndPointResponded;
             probeEvents.HopTimedOut += ProbeEvents_HopTimedOut;
@@ -561,7 +561,7 @@ namespace ValteMex.FreeTools.TracerouteNG.DataComponents
         /// </summary>
         public void DumpLog()
         {
-            if (this.EnableLogging)
+            if (EnableLogging)
             {
                 var results = consoleDisplay.GetLineBuffer().ToList();
 
@@ -578,7 +578,7 @@ namespace ValteMex.FreeTools.TracerouteNG.DataComponents
                     Directory.CreateDirectory(traceDirectory);
                 // AppendAllLines creates the file if it does not exist and otherwise adds to its
                 // end.
-                File.AppendAllLines(Path.Combine(traceDirectory, this.ResultLogFileName), results);
+                File.AppendAllLines(Path.Combine(traceDirectory, ResultLogFileName), results);
             }
         }
 
@@ -659,14 +659,14 @@ namespace ValteMex.FreeTools.TracerouteNG.DataComponents
         /// Resizes the hop section only when a count is given and it differs from the current
         /// count.
         /// </summary>
-        public void SetTotalContentLines(LineCount totaLineCount = null)
+        public void SetTotalContentLines(LineCount totalLineCount = null)
         {
-            if (totaLineCount == null)
+            if (totalLineCount == null)
                 return;
             var currentTotal = consoleDisplay.Section(nameof(Section.Hops), false).LineCount;
-            if (totaLineCount == currentTotal)
+            if (totalLineCount == currentTotal)
                 return;
-            consoleDisplay.Section(nameof(Section.Hops), false).Refresh(totaLineCount);
+            consoleDisplay.Section(nameof(Section.Hops), false).Refresh(totalLineCount);
         }
         /// <summary>
         /// Each call counts one more hop toward the progress figure, capped at maxHops. For
@@ -771,7 +771,7 @@ namespace ValteMex.FreeTools.TracerouteNG.DataComponents
             if (command.Length == 0) return;
 
             if (OptionsChanged == null) return;
-            OptionsChanged(this, new OptionsChangedEventArgs { Command = "-" + command?.ToString() });
+            OptionsChanged(this, new OptionsChangedEventArgs { Command = "-" + command });
             command = new StringBuilder();
         }
 

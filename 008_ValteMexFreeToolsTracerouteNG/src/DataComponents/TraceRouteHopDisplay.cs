@@ -30,9 +30,9 @@ namespace ValteMex.FreeTools.TracerouteNG.DataComponents
         /// <summary>
         /// Loss in percent; empty until the hop has been probed.
         /// </summary>
-        public double? PacketLossDisplay => hop.TotalPings == 0 ? (double?)null : 100 * hop.PacketLoss;
+        public double? PacketLossDisplay => hop.TotalPings == 0 ? null : 100 * hop.PacketLoss;
         public double? CurrentLatency => hop.IsTimeoutHop ? null : hop.Latency;
-        public double? AvgLatencyDisplay => hop.Latencies.Count == 0 ? (double?)null : hop.AvgLatencySmoothed;
+        public double? AvgLatencyDisplay => hop.Latencies.Count == 0 ? null : hop.AvgLatencySmoothed;
         public string LatencyBar { get; set; }
 
         /// <summary>
@@ -61,6 +61,6 @@ namespace ValteMex.FreeTools.TracerouteNG.DataComponents
         /// <summary>
         /// A hop whose address changed stands out; the others keep the section's colour.
         /// </summary>
-        public ConsoleColor? GetHopBackgroundColor() => hop.IpAddressChanged ? ConsoleColor.DarkMagenta : (ConsoleColor?)null;
+        public ConsoleColor? GetHopBackgroundColor() => hop.IpAddressChanged ? ConsoleColor.DarkMagenta : null;
     }
 }

@@ -68,7 +68,7 @@ namespace ValteMex.FreeTools.TracerouteNG.DataComponents
                 {
                     HopInfo = hop,
                     IsLastHop = hop.IsEndpoint,
-                    EndPointTtl = hop.IsEndpoint ? client.EndPointTtl ?? hop.Ttl : (int?)null,
+                    EndPointTtl = hop.IsEndpoint ? client.EndPointTtl ?? hop.Ttl : null,
                     ProbeType = client.ProbeType
                 });
         }
@@ -100,7 +100,7 @@ namespace ValteMex.FreeTools.TracerouteNG.DataComponents
             };
             client = scanType == ScanType.Icmp
                 ? new IcmpTraceRouteClient(commandParameters)
-                : (ITraceRouteClient)new TcpTraceRouteClient(commandParameters);
+                : new TcpTraceRouteClient(commandParameters);
             connected = false;
             return true;
         }

@@ -38,7 +38,7 @@ namespace ValteMex.FreeTools.TracerouteNG.Dependencies
                 InstallerWrapper.LaunchNPcapInstaller();
 
             if (!VC2013Installed())
-                InstallerWrapper.LaunchVCcapInstaller();
+                InstallerWrapper.LaunchVCppInstaller();
         }
 
         /// <summary>
@@ -48,8 +48,7 @@ namespace ValteMex.FreeTools.TracerouteNG.Dependencies
         private static bool PcapBinariesExist()
         {
             var systemDir = Environment.SystemDirectory;
-            var exist = DllExists($@"{systemDir}\NPcap\Packet.dll");
-            return exist;
+            return DllExists($@"{systemDir}\NPcap\Packet.dll");
         }
 
         /// <summary>

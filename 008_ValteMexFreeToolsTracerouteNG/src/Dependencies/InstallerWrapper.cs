@@ -64,7 +64,7 @@ namespace ValteMex.FreeTools.TracerouteNG.Dependencies
             }
         }
 
-        public static void LaunchVCcapInstaller()
+        public static void LaunchVCppInstaller()
         {
             Console.WriteLine("Installing Visual C++ Redistributable Packages for Visual Studio 2013...");
 

@@ -215,7 +215,7 @@ namespace ValteMex.FreeTools.TracerouteNG.DisplayComponents
 			{
 				using (new ConsoleState())
 				{
-					var line = LastConsoleLine() as LineIndex;
+					var line = LastConsoleLine();
 					// Clears four lines past the deepest line used so stray text left by a
 					// shrinking layout is removed.
 					var clearTo = lowestLineUsed + 4;

@@ -281,8 +281,8 @@ namespace ValteMex.FreeTools.TracerouteNG.DisplayComponents
 			// Right-aligned text loses its first character and left-aligned text its last, so
 			// padding is removed, not content.
 			return align == Alignment.Right
-				? text.Substring(1, text.Length - 1) ?? ""
-				: text.Substring(0, text.Length - 1) ?? "";
+				? text.Substring(1, text.Length - 1)
+				: text.Substring(0, text.Length - 1);
 		}
 
 		string GetItemData(object data, object previousItemData = null)
@@ -322,7 +322,7 @@ namespace ValteMex.FreeTools.TracerouteNG.DisplayComponents
 				var type = item.GetType();
 				var property = type.GetProperty(propertyName);
 				// A missing property or an exception thrown by the getter both give null.
-				return property?.GetValue(item) ?? null;
+				return property?.GetValue(item);
 			}
 			catch { }
 			return null;
@@ -401,9 +401,9 @@ namespace ValteMex.FreeTools.TracerouteNG.DisplayComponents
 			return line.Item(value);
 		}
 
-		public ConsoleLineItem BoundItem(string value = null)
+		public ConsoleLineItem BoundItem(string propertyName = null)
 		{
-			return line.BoundItem(value);
+			return line.BoundItem(propertyName);
 		}
 
 		public ConsoleSection Section(string sectionId, bool isItemList = false)

@@ -219,8 +219,8 @@ namespace ValteMex.FreeTools.TracerouteNG.DisplayComponents
 				if (lastContentLineIndex != null)
 					LineCount = lastContentLineIndex;
 
-				// Loops to LineCount inclusive, one row past the last line, so a row left over
-				// from a shrink is cleared too.
+				// Loops over every line of the section, up to its last index; a line with no
+				// cached data is cleared.
 				for (LineIndex lineIndex = 0; lineIndex <= (LineIndex) LineCount; lineIndex++)
 				{
 					if (lineDataCache.ContainsKey(lineIndex))
