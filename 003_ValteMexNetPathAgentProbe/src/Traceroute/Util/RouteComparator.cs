@@ -191,7 +191,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
             // only when no path reached the destination.
             var minTtl = traceRoutePaths.Min(path =>
             {
-                var endPointHopInfo = path.Nodes.FirstOrDefault(node => node != null && node.HopInfo.DestinationReached == true);
+                var endPointHopInfo = path.Nodes.FirstOrDefault(node => node != null && node.HopInfo.DestinationReached);
                 if (endPointHopInfo != null)
                 {
                     Logger.DebugFormat("GetMinEndPointTtl endPoint Hop:{0}", endPointHopInfo.HopInfo.ToString());
@@ -271,7 +271,7 @@ namespace ValteMex.NetPath.Agent.Probe.Traceroute.Util
                 
                 // The last destination-reached node is chosen, since a single path can hold
                 // several replies from the destination.
-                HopInfo endpoint = consolidatedRoute.Nodes.LastOrDefault(node => node.HopInfo.DestinationReached == true)?.HopInfo;
+                HopInfo endpoint = consolidatedRoute.Nodes.LastOrDefault(node => node.HopInfo.DestinationReached)?.HopInfo;
 
                 if (endpoint != null)
                 {
