@@ -65,8 +65,10 @@ up)
     printf '127.0.0.1\tlocalhost\n203.0.113.10\ttarget.test\n2001:db8:113::10\ttarget.test\n203.0.113.10\tv4only.test\n203.0.113.10\twww.target.test\n' \
         > "/etc/netns/$c/hosts"
     # The server answers without TCP timestamps, as Windows does by default: Linux silently drops an ACK probe
-    # whose timestamp fails its PAWS check, so a trace on an open connection would not see the endpoint.
-    ip netns exec $s sysctl -qw net.ipv4.tcp_timestamps=0
+    # whose timestamp fails its PAWS check, so a trace on an open connection would not see the endpoint. It also
+    # answers every ACK probe: Linux answers out-of-window ACKs at most once each 500 ms, so after a path change the
+    # endpoint's probe went unanswered and the endpoint showed one hop further on.
+    ip netns exec $s sysctl -qw net.ipv4.tcp_timestamps=0 net.ipv4.tcp_invalid_ratelimit=0
     ip netns exec $s setsid socat TCP6-LISTEN:80,ipv6only=0,fork,reuseaddr SYSTEM:'echo hi' </dev/null >/dev/null 2>&1 &
     # Fill the neighbour tables so that the first probes are not lost to address resolution.
     ip netns exec $c ping -c1 -W2 203.0.113.10 >/dev/null || true
